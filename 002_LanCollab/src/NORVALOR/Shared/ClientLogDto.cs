@@ -1,0 +1,12 @@
+namespace NORVALOR.Shared
+{
+    /// <summary>
+    /// 客户端日志接收 DTO（GS-TCP-P4-26）。
+    /// </summary>
+    public record ClientLogDto(
+        string Device,
+        string User,
+        string Level,
+        string Message
+    );
+}

@@ -1,0 +1,9 @@
+namespace NORVALOR.Shared;
+
+/// <summary>
+/// Declares no members and carries no state or behaviour.
+/// </summary>
+public class Class1
+{
+
+}
