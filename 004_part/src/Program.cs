@@ -26,6 +26,9 @@ class Program
         // opened under them.
         Directory.CreateDirectory(dataRoot);
         Directory.CreateDirectory(shareRoot);
+        // 服务的所有文件（数据库、令牌、密钥、分享链接、头像、模板……）都放在数据目录下
+        Environment.SetEnvironmentVariable("NORVALOR_DATA_ROOT", dataRoot);
+        ConfigService.Current.DataRoot = dataRoot;
         Console.WriteLine($"[NORVALOR.Cloud] dataRoot={dataRoot} shareRoot={shareRoot} port={port}");
 
         // 核心协作引擎
@@ -52,6 +55,8 @@ class Program
         // Setting Cancel keeps the runtime from killing the process on Ctrl+C. Completing the task
         // lets Main return normally, and the process then exits through ProcessExit.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; tcs.TrySetResult(true); };
+        using var sigterm = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+            System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; tcs.TrySetResult(true); });
         // Stop runs on ProcessExit, so it covers both a SIGTERM and Main returning after Ctrl+C.
         AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Stop();
         await tcs.Task;

@@ -234,7 +234,7 @@ public partial class AppServer
                     if (string.IsNullOrEmpty(pcId) || string.IsNullOrEmpty(token) || string.IsNullOrEmpty(account)) return false;
                     try
                     {
-                        OnUi(() => AppDataService.Instance.SaveBindingFromPhone(pcId, token, account, device));
+                        OnUi(() => RegisterBinding(account, pcId, token, device));
                         BroadcastSyncAsync(SyncJsonForTable("pcbindings"));
                         return true;
                     }
@@ -245,7 +245,7 @@ public partial class AppServer
                     var pcId = ParseDocProp(doc!, "PcId");
                     var account = ParseDocProp(doc!, "Account");
                     if (string.IsNullOrEmpty(pcId) || string.IsNullOrEmpty(account)) return false;
-                    OnUi(() => AppDataService.Instance.RemoveBinding(pcId, account));
+                    OnUi(() => { lock (_bindingsLock) { if (_bindings.RemoveAll(x => string.Equals(x.PcId, pcId, StringComparison.OrdinalIgnoreCase) && string.Equals(x.PhoneAccount, account, StringComparison.OrdinalIgnoreCase)) > 0) SaveBindings(); } });
                     BroadcastSyncAsync(SyncJsonForTable("pcbindings"));
                     return true;
                 }
@@ -253,7 +253,7 @@ public partial class AppServer
                 {
                     var v = JsonSerializer.Deserialize<VoucherItem>(doc!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (v == null || string.IsNullOrWhiteSpace(v.Id)) return false;
-                    OnUi(() => AppDataService.Instance.SaveVoucher(v));
+                    OnUi(() => new lv { v = v }.Apply());
                     BroadcastSyncAsync(SyncJsonForTable("vouchers"));
                     return true;
                 }
@@ -274,24 +274,7 @@ public partial class AppServer
                     // A missing or non-numeric AuditLevel leaves level at 0.
                     int.TryParse(ParseDocProp(doc!, "AuditLevel"), out level);
 
-                    OnUi(() =>
-                    {
-                        var app = AppDataService.Instance;
-                        var v = app.Vouchers.FirstOrDefault(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase));
-                        if (v != null && hasFull)
-                        {
-                            v.AuditLevel = level;
-                            v.State = state;
-                            if (!string.IsNullOrWhiteSpace(auditor)) v.Auditor = auditor;
-                            if (!string.IsNullOrWhiteSpace(actual)) v.ActualAuditor = actual;
-                            if (!string.IsNullOrWhiteSpace(history)) v.History = history;
-                            app.SaveVoucher(v);
-                        }
-                        else
-                        {
-                            app.ApproveVoucher(id, state, null);
-                        }
-                    });
+                    OnUi(() => new VoucherApprovalUpdate { id = id, hasFull = hasFull, level = level, state = state, auditor = auditor, actual = actual, history = history, outer = this }.Apply());
                     // Approval can post notices and chat messages, so several tables are
                     // re-broadcast, not just vouchers.
                     BroadcastSyncAsync(SyncJsonForTable("vouchers"));
@@ -304,14 +287,14 @@ public partial class AppServer
                 {
                     var cid = ParseDocProp(doc!, "conversationId");
                     if (string.IsNullOrEmpty(cid)) return false;
-                    OnUi(() => AppDataService.Instance.MarkConversationRead(cid));
+                    OnUi(() => new ConversationReadUpdate { cid = cid }.Apply());
                     return true;
                 }
                 case "conv_upsert":
                 {
                     var c = JsonSerializer.Deserialize<Conversation>(doc!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (c == null || string.IsNullOrWhiteSpace(c.Id)) return false;
-                    OnUi(() => AppDataService.Instance.SaveConversation(c));
+                    OnUi(() => new ConversationUpsertUpdate { c = c }.Apply());
                     return true;
                 }
                 case "replace_table":
@@ -320,7 +303,7 @@ public partial class AppServer
                     var ok = false;
                     // ok is set inside the OnUi delegate and is read right after it. The broadcast
                     // only happens if the replace reported success.
-                    OnUi(() => ok = AppDataService.Instance.ReplaceTableAll(tbl!, doc!));
+                    OnUi(() => ok = ApplyRemoteTable(tbl!, doc!));
                     if (ok) BroadcastSyncAsync(SyncJsonForTable(tbl!));
                     return ok;
                 }

@@ -488,7 +488,7 @@ public partial class AppServer
                 var body = await JsonSerializer.DeserializeAsync<NORVALOR.Shared.AuthLoginRequest>(ctx.Request.Body, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (body == null || string.IsNullOrWhiteSpace(body.Account) || string.IsNullOrWhiteSpace(body.Password))
                 {
-                    string err1 = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "账号或密码为空" });
+                    string err1 = Json(new RemoteAuthResponse { Ok = false, Error = "账号或密码为空" });
                     return Results.Text(err1, "application/json; charset=utf-8");
                 }
 
@@ -496,7 +496,7 @@ public partial class AppServer
                 var verify = auth.VerifyOnlyWithDetail(body.Account, body.Password);
                 if (!verify.Ok)
                 {
-                    string err2 = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = verify.Error ?? "账号“" + body.Account + "”不存在" });
+                    string err2 = Json(new RemoteAuthResponse { Ok = false, Error = verify.Error ?? "账号“" + body.Account + "”不存在" });
                     return Results.Text(err2, "application/json; charset=utf-8");
                 }
 
@@ -506,7 +506,7 @@ public partial class AppServer
                 var people = AppDataService.Instance.People.ToList();
                 var departments = AppDataService.Instance.Departments.ToList();
 
-                var resp = new NORVALOR.Shared.AuthLoginResponse
+                var resp = new RemoteAuthResponse
                 {
                     Ok = true,
                     Account = body.Account.Trim(),
@@ -516,14 +516,14 @@ public partial class AppServer
                     PasswordHash = "",
                     Token = IssueAuthToken(body.Account.Trim()), // 登录 Token（后续请求携带鉴权）
                     ShareSigSecret = ShareSigSecret, // 登录即下发分享签名密钥（客户端逐片校验）
-                    People = people.Select(p => new NORVALOR.Shared.AuthPersonDto
+                    People = people.Select(p => new RemotePersonDto
                     {
                         Id = p.Id, Name = p.Name, Account = p.Account,
                         Department = p.Department, Position = p.Position,
                         Role = p.Role, Permissions = p.Permissions,
                         Status = p.IsOnline ? "在线" : "离线"
                     }).ToList(),
-                    Departments = departments.Select(d => new NORVALOR.Shared.AuthDepartmentDto
+                    Departments = departments.Select(d => new RemoteDepartmentDto
                     {
                         Id = d.Id, Name = d.Name, SortOrder = d.SortOrder
                     }).ToList(),
@@ -538,7 +538,7 @@ public partial class AppServer
             catch (Exception ex)
             {
                 Log?.Invoke("登录 API 异常: " + ex.Message);
-                string errResp = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "服务器内部错误" });
+                string errResp = Json(new RemoteAuthResponse { Ok = false, Error = "服务器内部错误" });
                 return Results.Text(errResp, "application/json; charset=utf-8");
             }
         });
@@ -1427,26 +1427,26 @@ public partial class AppServer
             var body = await ReadJsonAsync<AuthRegisterRequest>(ctx);
             if (body == null || string.IsNullOrWhiteSpace(body.Account) || string.IsNullOrWhiteSpace(body.Password))
             {
-                    string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "账号或密码为空" });
+                    string err = Json(new RemoteAuthResponse { Ok = false, Error = "账号或密码为空" });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
             // 操作者验证：须为已存在账号且凭证正确（防匿名调用）
             var auth = AuthService.Instance;
             if (!auth.VerifyOnlyWithDetail(body.OperatorAccount ?? "", body.OperatorPassword ?? "").Ok)
             {
-                string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
                 return Results.Text(err, "application/json; charset=utf-8");
             }
             // 账号管理权限校验
             var denyR = CheckAccountManageAllowed(ctx, body.OperatorAccount);
             if (denyR != null)
             {
-                string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = denyR });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = denyR });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
                 if (!auth.Register(body.Name ?? body.Account, body.Account, body.Password, body.Role ?? "成员"))
                 {
-                    string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "账号已存在" });
+                    string err = Json(new RemoteAuthResponse { Ok = false, Error = "账号已存在" });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
                 Log?.Invoke($"账号已注册  {body.Account}（{body.Name ?? body.Account}）");
@@ -1460,7 +1460,7 @@ public partial class AppServer
                         phone = newUser.Value.Phone, dept = newUser.Value.Dept
                     }));
                 }
-                var resp = new NORVALOR.Shared.AuthLoginResponse { Ok = true };
+                var resp = new RemoteAuthResponse { Ok = true };
                 return Results.Text(Json(resp), "application/json; charset=utf-8");
             });
 
@@ -1470,20 +1470,20 @@ public partial class AppServer
             var body = await ReadJsonAsync<AuthUpdateRequest>(ctx);
             if (body == null || string.IsNullOrWhiteSpace(body.Account))
             {
-                    string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "参数错误" });
+                    string err = Json(new RemoteAuthResponse { Ok = false, Error = "参数错误" });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
             // 操作者验证（防匿名改账号/提权）
             var authU = AuthService.Instance;
             if (!authU.VerifyOnlyWithDetail(body.OperatorAccount ?? "", body.OperatorPassword ?? "").Ok)
             {
-                string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
                 return Results.Text(err, "application/json; charset=utf-8");
             }
             var denyU = CheckAccountManageAllowed(ctx, body.OperatorAccount);
             if (denyU != null)
             {
-                string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = denyU });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = denyU });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
                 var auth = AuthService.Instance;
@@ -1494,12 +1494,12 @@ public partial class AppServer
                 {
                     if (auth.AccountExists(body.NewAccount))
                     {
-                        string error = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "新账号已存在" });
+                        string error = Json(new RemoteAuthResponse { Ok = false, Error = "新账号已存在" });
                         return Results.Text(error, "application/json; charset=utf-8");
                     }
                     if (!auth.UpdateAccount(accountToUpdate, body.NewAccount))
                     {
-                        string error = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "账号不存在" });
+                        string error = Json(new RemoteAuthResponse { Ok = false, Error = "账号不存在" });
                         return Results.Text(error, "application/json; charset=utf-8");
                     }
                     accountToUpdate = body.NewAccount;
@@ -1525,7 +1525,7 @@ public partial class AppServer
                     dept = updatedUsr?.Dept
                 }));
                 Log?.Invoke("账号已更新  " + accountToUpdate);
-                string okResp = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = true });
+                string okResp = Json(new RemoteAuthResponse { Ok = true });
                 return Results.Text(okResp, "application/json; charset=utf-8");
             });
 
@@ -1535,20 +1535,20 @@ public partial class AppServer
             var body = await ReadJsonAsync<AuthDeleteRequest>(ctx);
             if (body == null || string.IsNullOrWhiteSpace(body.Account))
             {
-                    string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "参数错误" });
+                    string err = Json(new RemoteAuthResponse { Ok = false, Error = "参数错误" });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
             // 操作者验证（防匿名删号）
             var authD = AuthService.Instance;
             if (!authD.VerifyOnlyWithDetail(body.OperatorAccount ?? "", body.OperatorPassword ?? "").Ok)
             {
-                string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
                 return Results.Text(err, "application/json; charset=utf-8");
             }
             var denyD = CheckAccountManageAllowed(ctx, body.OperatorAccount);
             if (denyD != null)
             {
-                string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = denyD });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = denyD });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
                 bool ok = authD.DeleteUser(body.Account);
@@ -1560,7 +1560,7 @@ public partial class AppServer
                     }));
                 }
                 Log?.Invoke($"账号已删除  {body.Account}（{ok}）");
-                string resp = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = ok });
+                string resp = Json(new RemoteAuthResponse { Ok = ok });
                 return Results.Text(resp, "application/json; charset=utf-8");
             });
 
@@ -1570,20 +1570,20 @@ public partial class AppServer
             var body = await ReadJsonAsync<AuthChangePasswordRequest>(ctx);
             if (body == null || string.IsNullOrWhiteSpace(body.Account) || string.IsNullOrWhiteSpace(body.NewPassword))
             {
-                    string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "参数错误" });
+                    string err = Json(new RemoteAuthResponse { Ok = false, Error = "参数错误" });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
                 var auth = AuthService.Instance;
                 var vPwd = auth.VerifyOnlyWithDetail(body.Account, body.OldPassword ?? "");
                 if (!vPwd.Ok)
                 {
-                    string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = vPwd.Error ?? "原密码错误" });
+                    string err = Json(new RemoteAuthResponse { Ok = false, Error = vPwd.Error ?? "原密码错误" });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
                 var (ph, sa) = AuthService.HashPasswordStrong(body.NewPassword);
                 auth.UpdatePassword(body.Account, ph, sa);
                 Log?.Invoke("密码已修改  " + body.Account);
-                string resp = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = true });
+                string resp = Json(new RemoteAuthResponse { Ok = true });
                 return Results.Text(resp, "application/json; charset=utf-8");
             });
 
@@ -1727,7 +1727,7 @@ public partial class AppServer
             var authS = AuthService.Instance;
             if (!authS.VerifyOnlyWithDetail(body.OperatorAccount ?? "", body.OperatorPassword ?? "").Ok)
             {
-                string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
                 return Results.Text(err, "application/json; charset=utf-8");
             }
 
@@ -1736,7 +1736,7 @@ public partial class AppServer
             bool isSysAdmin = string.Equals(opUserInfo?.Role, "管理员", StringComparison.OrdinalIgnoreCase);
             if (!isSysAdmin)
             {
-                string err = Json(new NORVALOR.Shared.AuthLoginResponse { Ok = false, Error = "仅系统管理员可修改共享配置" });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = "仅系统管理员可修改共享配置" });
                 return Results.Text(err, "application/json; charset=utf-8");
             }
 
@@ -1799,7 +1799,7 @@ public partial class AppServer
         app.Map("/ws/sync", HandleSyncWs);
 
         // WebSocket：会议通话信令
-        app.Map("/ws/meeting", HandleMeetingWs);
+        app.Map("/ws/meeting", MeetingSignalingAsync);
 
         _app = app;
         Task.Run(() => _app.StartAsync()).GetAwaiter().GetResult();

@@ -9,10 +9,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using NORVALOR.Host.Services;
-using NORVALOR.Host.Models;
-using NORVALOR.Core;
-using NORVALOR.Core.Models;
-using NORVALOR.Core.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
@@ -26,6 +22,7 @@ namespace NORVALOR.Host.Server
     /// <summary>局域网服务器：HTTP 静态资源 + Web API</summary>
     public partial class AppServer
     {
+#if false // 旧版停止流程（_web/_cancel/_running 已不存在），由 AppServer.8.cs 的 StopAsync 取代
         /// <summary>异步停止服务：先停 WebSocket 同步，再优雅停止 Kestrel（等当前请求处理完/超时），避免客户端收到突然断开而报“已断开”。</summary>
         public async Task StopAsync()
         {
@@ -55,6 +52,8 @@ namespace NORVALOR.Host.Server
             _cancel?.Cancel();
             _running = false;
         }
+
+#endif
 
         /// <summary>同步停止（兼容旧调用）。优先走 <see cref="StopAsync"/>。</summary>
         public void Stop()
@@ -235,10 +234,22 @@ namespace NORVALOR.Host.Server
         /// <summary>在 UI 线程执行：没有 WPF Application 时直接同步执行，否则经 Dispatcher 调度。</summary>
         private static void OnUi(Action action)
         {
+            if (OperatingSystem.IsWindows() && OnUiWpf(action)) return;
+            // With no WPF Application, the action runs directly on the calling thread, one at a
+            // time, as the dispatcher would have run it.
+            lock (_onUiLock) action();
+        }
+
+        private static readonly object _onUiLock = new();
+
+        /// <summary>WPF 类型只在此方法中出现，Linux 服务端不会编译到它。</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool OnUiWpf(Action action)
+        {
             var app = System.Windows.Application.Current;
-            // With no WPF Application, the action runs directly on the calling thread.
-            if (app == null) { action(); return; }
+            if (app == null) return false;
             app.Dispatcher.Invoke(action);
+            return true;
         }
 
         private static async Task<string> ReadBodyAsync(HttpContext ctx)

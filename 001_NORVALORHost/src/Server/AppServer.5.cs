@@ -19,17 +19,9 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
 using LanCollab.Desktop.Services;
 using LanCollab.Desktop.Models;
-using NORVALOR.Core.Services;
-using NORVALOR.Host.Windows;
-using Microsoft.Win32; 
 using System.Runtime.InteropServices;
 using System.Net.Sockets;
-using Renci.SshNet;
-using Renci.SshNet.Sftp;
 using NORVALOR.Shared;
-using PdfSharpCore.Pdf;
-using PdfSharpCore.Pdf.IO;
-using PdfSharpCore.Drawing;
 
 namespace NORVALOR.Host.Server
 {

@@ -74,7 +74,7 @@ public partial class AppServer
 
     // ============ 数据同步 WebSocket（替代轮询） ============
 
-    private static string SyncJson(string type, string table, object? data = null)
+    private static string SyncJson(string type, string table = "", object? data = null)
         => JsonSerializer.Serialize(new { type, table, data });
 
     /// <summary>
@@ -148,6 +148,13 @@ public partial class AppServer
     private static string EncodeThumbBase64(string? imageBase64)
     {
         if (string.IsNullOrEmpty(imageBase64)) return "";
+        // 缩略图用 WPF 编码；Linux 服务端没有 WPF，不生成缩略图。
+        return OperatingSystem.IsWindows() ? EncodeThumbBase64Wpf(imageBase64) : "";
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static string EncodeThumbBase64Wpf(string imageBase64)
+    {
         try
         {
             var bytes = Convert.FromBase64String(imageBase64);

@@ -53,7 +53,7 @@ public partial class AppServer
 
     // 会议成员表：会议 Id → (成员 → 连接)；连接 → (会议 Id, 成员)
     private readonly Dictionary<string, Dictionary<string, WebSocket>> _meetingRosters = new();
-    private readonly Dictionary<WebSocket, (string, string)> _meetingSockets = new();
+    private readonly Dictionary<WebSocket, (string MeetingId, string DeviceId)> _meetingSockets = new();
 
     public AppServer()
     {

@@ -184,6 +184,8 @@ public partial class AppServer
 
     private sealed partial class lv
     {
+        public VoucherItem v;
+
         /// <summary>
         /// Inserts the voucher or replaces the one with the same Id at the same index, so list
         /// order is kept. Submit notices go out only for a new voucher, after saving.
@@ -218,7 +220,7 @@ public partial class AppServer
         public string auditor;
         public string actual;
         public string history;
-        public lm outer;
+        public AppServer outer;
 
         /// <summary>
         /// With hasFull and level of 1 or more, state, level and any non-blank auditor, actual
@@ -264,7 +266,7 @@ public partial class AppServer
             }
             // An approved Makeup voucher also writes the attendance record it makes up for.
             if (string.Equals(item.Category, "Makeup", StringComparison.OrdinalIgnoreCase) && string.Equals(item.State, "已通过", StringComparison.Ordinal))
-                outer.bjh.ApplyMakeupAttendance(item);
+                outer.ApplyMakeupAttendance(item);
         }
     }
 

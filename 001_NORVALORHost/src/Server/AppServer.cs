@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using LanCollab.Desktop;
-using LanCollab.Desktop.Helpers;
 using LanCollab.Desktop.Models;
 using LanCollab.Desktop.Services;
 using Microsoft.AspNetCore.Builder;

@@ -338,7 +338,7 @@ VALUES (@id, @name, @account, @hash, @salt, @role, @created)";
     /// Like VerifyOnly, but returns a message for the user saying which check failed. It also
     /// triggers the legacy-hash upgrade.
     /// </summary>
-    public (bool ok, string? reason) VerifyOnlyWithDetail(string account, string password)
+    public (bool Ok, string? Error) VerifyOnlyWithDetail(string account, string password)
     {
         if (string.IsNullOrWhiteSpace(account) || string.IsNullOrWhiteSpace(password))
             return (false, "账号或密码为空");
@@ -364,12 +364,13 @@ VALUES (@id, @name, @account, @hash, @salt, @role, @created)";
         return (true, null);
     }
 
-    public (string name, string role, string pwdHash, string salt)? GetUserInfo(string account)
+    /// <summary>账号的姓名、角色，以及人员表中同账号的电话与部门（没有则为空）。</summary>
+    public (string Name, string Role, string Phone, string Dept)? GetUserInfo(string account)
     {
         if (string.IsNullOrWhiteSpace(account)) return null;
         using var conn = DatabaseService.Instance.CreateConnection();
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT Name, Role, PasswordHash, Salt FROM Users WHERE Account = @a";
+        cmd.CommandText = "SELECT u.Name, u.Role, COALESCE(p.Phone, ''), COALESCE(p.Department, '') FROM Users u LEFT JOIN People p ON p.Account = u.Account WHERE u.Account = @a LIMIT 1";
         cmd.Parameters.AddWithValue("@a", account.Trim());
         using var reader = cmd.ExecuteReader();
         if (!reader.Read()) return null;

@@ -37,8 +37,9 @@ public class DatabaseService
     /// </summary>
     private DatabaseService()
     {
-        // 保存到「我的文档\NORVALOR_Data\data」
-        var docsRoot = Path.Combine(
+        // 保存到「我的文档\NORVALOR_Data\data」；设置了 NORVALOR_DATA_ROOT（公网服务端）时放在该目录下
+        var envRoot = Environment.GetEnvironmentVariable("NORVALOR_DATA_ROOT");
+        var docsRoot = !string.IsNullOrWhiteSpace(envRoot) ? envRoot : Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             "NORVALOR_Data");
         var dataDir = Path.Combine(docsRoot, "data");

@@ -106,3 +106,27 @@ public class PcBindingDto
     public string BoundAt { get; set; } = "";
     public string LastSeenAt { get; set; } = "";
 }
+
+/// <summary>考勤记录（与主机 attendances.json 字段一致）。</summary>
+public class AttendanceRecordItem
+{
+    public string Id { get; set; } = "";
+    public string Account { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Time { get; set; } = "";
+    public string Type { get; set; } = "";
+    public double Latitude { get; set; }
+    public double Longitude { get; set; }
+    public string Address { get; set; } = "";
+    public string Remark { get; set; } = "";
+}
+
+/// <summary>在线设备（主机最近一次心跳）。</summary>
+public class OnlineDeviceDto
+{
+    public string Device { get; set; } = "";
+    public string User { get; set; } = "";
+    public string Version { get; set; } = "";
+    public string Ip { get; set; } = "";
+    public DateTime LastSeen { get; set; }
+}

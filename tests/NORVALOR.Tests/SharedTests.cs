@@ -1,0 +1,26 @@
+using NORVALOR.Shared;
+
+namespace NORVALOR.Tests;
+
+public class SharedTests
+{
+    [Fact]
+    public void WsMessage_FromJson_gives_null_for_non_json_and_keeps_payload()
+    {
+        // AppServer.6.cs skips a frame when FromJson gives null; a throw would end the socket.
+        Assert.Null(WsMessage.FromJson("not json"));
+        var shape = new WbShape { Id = "s1", Kind = "line", Pts = { 1, 2, 3, 4 } };
+        var msg = WsMessage.FromJson(new WsMessage { Type = "wb-draw", Data = System.Text.Json.JsonSerializer.Serialize(shape) }.ToJson());
+        Assert.Equal("wb-draw", msg!.Type);
+        Assert.Equal(new double[] { 1, 2, 3, 4 }, msg.GetData<WbShape>()!.Pts);
+    }
+
+    [Fact]
+    public void LicenseClock_counts_blank_or_broken_time_as_expired()
+    {
+        // ActivationStore treats !(hours <= grace) as expired, so these must not be a small number.
+        Assert.True(double.IsPositiveInfinity(LicenseClock.HoursSinceUtc("")));
+        Assert.True(double.IsPositiveInfinity(LicenseClock.HoursSinceUtc("garbage")));
+        Assert.InRange(LicenseClock.HoursSinceUtc(LicenseClock.NowUtc()), 0, 0.1);
+    }
+}
