@@ -8,12 +8,6 @@ namespace NORVALOR.Tests;
 [Collection("engine")]
 public class EngineTests
 {
-    static EngineTests()
-    {
-        AppDataService.Instance.SkipSeedData = true;
-        AppDataService.Instance.Initialize();
-    }
-
     [Fact]
     public void Disk_password_is_stored_as_the_hash_the_server_checks()
     {

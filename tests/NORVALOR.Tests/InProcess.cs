@@ -15,5 +15,8 @@ internal static class InProcess
     {
         DataRoot = Directory.CreateTempSubdirectory("norvalor-inproc-").FullName;
         Environment.SetEnvironmentVariable("NORVALOR_DATA_ROOT", DataRoot);
+        // As Program.cs does: the database and the engine, empty, before anything uses them.
+        LanCollab.Desktop.Services.AppDataService.Instance.SkipSeedData = true;
+        LanCollab.Desktop.Services.AppDataService.Instance.Initialize();
     }
 }

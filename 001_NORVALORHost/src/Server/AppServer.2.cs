@@ -227,10 +227,10 @@ public partial class AppServer
                 }
                 case "bind_register":
                 {
-                    var pcId = ParseDocProp(doc!, "PcId");
-                    var token = ParseDocProp(doc!, "BindToken");
-                    var account = ParseDocProp(doc!, "Account");
-                    var device = ParseDocProp(doc!, "PhoneDevice");
+                    var pcId = ParseDocProp(doc!, "pcId");
+                    var token = ParseDocProp(doc!, "bindToken");
+                    var account = ParseDocProp(doc!, "account");
+                    var device = ParseDocProp(doc!, "device");
                     if (string.IsNullOrEmpty(pcId) || string.IsNullOrEmpty(token) || string.IsNullOrEmpty(account)) return false;
                     try
                     {
@@ -242,8 +242,8 @@ public partial class AppServer
                 }
                 case "bind_unbind":
                 {
-                    var pcId = ParseDocProp(doc!, "PcId");
-                    var account = ParseDocProp(doc!, "Account");
+                    var pcId = ParseDocProp(doc!, "pcId");
+                    var account = ParseDocProp(doc!, "account");
                     if (string.IsNullOrEmpty(pcId) || string.IsNullOrEmpty(account)) return false;
                     OnUi(() => { lock (_bindingsLock) { if (_bindings.RemoveAll(x => string.Equals(x.PcId, pcId, StringComparison.OrdinalIgnoreCase) && string.Equals(x.PhoneAccount, account, StringComparison.OrdinalIgnoreCase)) > 0) SaveBindings(); } });
                     BroadcastSyncAsync(SyncJsonForTable("pcbindings"));
@@ -504,11 +504,119 @@ public partial class AppServer
         return doc.Value.TryGetProperty(prop, out var p) ? p.ToString()! : "";
     }
 
+    // ============ 云端出站队列（云端记录每次写入，主机拉取后回写并确认） ============
+
+    private static readonly object _outboxLock = new();
+    private static string _outboxPath = "";
+    private static List<CloudOutboxItem> _outbox = new();
+
+    /// <summary>启用出站队列（仅云端调用）：读入 outboxPath 中尚未确认的条目。</summary>
     public void ConfigureCloudOutbox(string outboxPath)
     {
+        lock (_outboxLock)
+        {
+            _outboxPath = outboxPath;
+            try
+            {
+                _outbox = File.Exists(outboxPath)
+                    ? JsonSerializer.Deserialize<List<CloudOutboxItem>>(File.ReadAllText(outboxPath)) ?? new()
+                    : new();
+            }
+            catch { _outbox = new(); }
+        }
     }
 
+    /// <summary>记录一次写入；未启用出站队列（主机端）时不记录。</summary>
     public static void RecordCloudWrite(string action, string table, string docJson)
     {
+        lock (_outboxLock)
+        {
+            if (string.IsNullOrEmpty(_outboxPath)) return;
+            _outbox.Add(new CloudOutboxItem
+            {
+                Seq = _outbox.Count == 0 ? 1 : _outbox.Max(x => x.Seq) + 1,
+                Id = Guid.NewGuid().ToString("N"),
+                Action = action,
+                Table = table,
+                DocJson = docJson,
+                Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
+            });
+            SaveOutboxLocked();
+        }
+    }
+
+    /// <summary>账号当前的口令哈希与盐（随出站条目带给主机，主机按此导入）。</summary>
+    private static (string pwdHash, string salt) UserSecretsOf(string account)
+    {
+        var u = AuthService.Instance.GetAllUsersWithSecrets()
+            .FirstOrDefault(x => string.Equals(x.account, account?.Trim(), StringComparison.OrdinalIgnoreCase));
+        return (u.pwdHash ?? "", u.salt ?? "");
+    }
+
+    private static void SaveOutboxLocked()
+    {
+        try { File.WriteAllText(_outboxPath, JsonSerializer.Serialize(_outbox)); }
+        catch { }
+    }
+
+    /// <summary>/api/cloud/* 同步接口（中间件已校验 X-Sync-Key）：出站队列拉取与确认，主机推送账号、设置，拉取绑定。</summary>
+    private void MapCloudSyncRoutes(WebApplication app)
+    {
+        app.MapGet("/api/cloud/outbox", () =>
+        {
+            lock (_outboxLock) return Results.Json(new { Ok = true, Items = _outbox.OrderBy(x => x.Seq).ToList() });
+        });
+
+        app.MapPost("/api/cloud/outbox/ack", async (HttpContext ctx) =>
+        {
+            var req = await ReadJsonAsync<CloudAckRequest>(ctx);
+            var ids = new HashSet<string>(req?.Ids ?? new List<string>());
+            int removed;
+            lock (_outboxLock)
+            {
+                removed = _outbox.RemoveAll(x => ids.Contains(x.Id));
+                if (removed > 0) SaveOutboxLocked();
+            }
+            return Results.Json(new { Ok = true, Removed = removed });
+        });
+
+        // 主机账号库 → 云端（按账号导入或更新口令与角色）
+        app.MapPost("/api/cloud/accounts", async (HttpContext ctx) =>
+        {
+            var rows = await ReadJsonAsync<List<CloudAccountSyncRow>>(ctx) ?? new List<CloudAccountSyncRow>();
+            var auth = AuthService.Instance;
+            foreach (var r in rows.Where(r => !string.IsNullOrWhiteSpace(r.Account) && !string.IsNullOrEmpty(r.PasswordHash)))
+            {
+                if (!auth.AccountExists(r.Account!))
+                    auth.ImportUser(r.Account!, string.IsNullOrEmpty(r.Name) ? r.Account! : r.Name!, string.IsNullOrEmpty(r.Role) ? "成员" : r.Role!, r.PasswordHash!, r.Salt ?? "");
+                else
+                {
+                    auth.UpdatePassword(r.Account!, r.PasswordHash!, r.Salt ?? "");
+                    if (!string.IsNullOrEmpty(r.Role)) auth.UpdateRole(r.Account!, r.Role!);
+                }
+            }
+            return Results.Json(new { Ok = true, Count = rows.Count });
+        });
+
+        // 主机共享磁盘配置与考勤规则 → 云端
+        app.MapPost("/api/cloud/settings", async (HttpContext ctx) =>
+        {
+            var row = await ReadJsonAsync<CloudSettingsSyncRow>(ctx);
+            if (row == null) return Results.Json(new { Ok = false, Error = "空数据" });
+            var s = SettingsService.Instance;
+            if (row.DiskConfigs != null) s.DiskConfigs = row.DiskConfigs;
+            if (row.AttendanceSettings is JsonElement a && a.ValueKind == JsonValueKind.Object)
+            {
+                if (a.TryGetProperty("workStart", out var ws) && TimeSpan.TryParse(ws.GetString(), out var t1)) s.WorkStartTime = t1;
+                if (a.TryGetProperty("workEnd", out var we) && TimeSpan.TryParse(we.GetString(), out var t2)) s.WorkEndTime = t2;
+                if (a.TryGetProperty("otStart", out var ot) && TimeSpan.TryParse(ot.GetString(), out var t3)) s.OvertimeStartTime = t3;
+                if (a.TryGetProperty("countWeekendOvertime", out var cw) && (cw.ValueKind == JsonValueKind.True || cw.ValueKind == JsonValueKind.False)) s.CountWeekendOvertime = cw.GetBoolean();
+            }
+            s.Save();
+            return Results.Json(new { Ok = true });
+        });
+
+        // 云端绑定清单（主机拉取后 ReplaceBindingsFromCloud 覆盖本机）
+        app.MapGet("/api/cloud/bindings", () => Results.Json(new { Ok = true, Items = GetBindings() }));
     }
 }

@@ -206,7 +206,7 @@ public partial class AppServer
                 var body = await reader.ReadToEndAsync();
                 if (!string.IsNullOrWhiteSpace(body))
                 {
-                    var dir = Path.Combine(AppContext.BaseDirectory, "logs");
+                    var dir = LogsDir();
                     Directory.CreateDirectory(dir);
                     var file = Path.Combine(dir, $"share-{DateTime.Now:yyyy-MM-dd}.txt");
                     var remote = ctx.Connection.RemoteIpAddress?.ToString() ?? "?";
@@ -234,7 +234,7 @@ public partial class AppServer
                 var body = await reader.ReadToEndAsync();
                 if (!string.IsNullOrWhiteSpace(body))
                 {
-                    var dir = Path.Combine(AppContext.BaseDirectory, "logs");
+                    var dir = LogsDir();
                     Directory.CreateDirectory(dir);
                     var file = Path.Combine(dir, $"datasync-{DateTime.Now:yyyy-MM-dd}.txt");
                     var remote = ctx.Connection.RemoteIpAddress?.ToString() ?? "?";
@@ -276,8 +276,8 @@ public partial class AppServer
                 var safeName = Path.GetFileName(req.Filename);
                 if (string.IsNullOrWhiteSpace(safeName)) return Results.Ok();
 
-                // 接收目录 = 程序目录 logs\upload\<机器名>\
-                var dir = Path.Combine(AppContext.BaseDirectory, "logs", "upload", deviceDir);
+                // 接收目录 = 日志目录 upload\<机器名>\
+                var dir = Path.Combine(LogsDir(), "upload", deviceDir);
                 Directory.CreateDirectory(dir);
                 var fullDir = Path.GetFullPath(dir);
                 var target = Path.GetFullPath(Path.Combine(dir, safeName));
@@ -305,7 +305,7 @@ public partial class AppServer
                 // 收集功能绝不“抛到上层”：记到 logupload-error.txt 后一律返回 Ok，不影响客户端心跳/登录
                 try
                 {
-                    var ed = Path.Combine(AppContext.BaseDirectory, "logs");
+                    var ed = LogsDir();
                     Directory.CreateDirectory(ed);
                     File.AppendAllText(Path.Combine(ed, "logupload-error.txt"),
                         $"[{DateTime.Now:HH:mm:ss.fff}] {ex}\r\n");
@@ -1286,6 +1286,7 @@ public partial class AppServer
                 return Results.Json(new { ok = false, error = ex.Message });
             }
         });
+        MapCloudSyncRoutes(app);
         // 单据保存（首次保存时发送提交通知）
         app.MapPost("/api/voucher/save", async (HttpContext ctx) =>
         {
@@ -1457,7 +1458,8 @@ public partial class AppServer
                     RecordCloudWrite("account_register", "accounts", JsonSerializer.Serialize(new
                     {
                         account = body.Account, name = body.Name ?? body.Account, role = body.Role ?? "成员",
-                        phone = newUser.Value.Phone, dept = newUser.Value.Dept
+                        phone = newUser.Value.Phone, dept = newUser.Value.Dept,
+                        salt = UserSecretsOf(body.Account).salt, passwordHash = UserSecretsOf(body.Account).pwdHash
                     }));
                 }
                 var resp = new RemoteAuthResponse { Ok = true };
@@ -1522,7 +1524,8 @@ public partial class AppServer
                     newAccount = (!string.IsNullOrWhiteSpace(body.NewAccount) && !string.Equals(body.Account, body.NewAccount, StringComparison.OrdinalIgnoreCase)) ? body.NewAccount : null,
                     role = body.Role != null ? body.Role : updatedUsr?.Role,
                     phone = updatedUsr?.Phone,
-                    dept = updatedUsr?.Dept
+                    dept = updatedUsr?.Dept,
+                    salt = UserSecretsOf(accountToUpdate).salt, passwordHash = UserSecretsOf(accountToUpdate).pwdHash
                 }));
                 Log?.Invoke("账号已更新  " + accountToUpdate);
                 string okResp = Json(new RemoteAuthResponse { Ok = true });
@@ -1582,6 +1585,7 @@ public partial class AppServer
                 }
                 var (ph, sa) = AuthService.HashPasswordStrong(body.NewPassword);
                 auth.UpdatePassword(body.Account, ph, sa);
+                RecordCloudWrite("account_password", "accounts", JsonSerializer.Serialize(new { account = body.Account, salt = sa, passwordHash = ph }));
                 Log?.Invoke("密码已修改  " + body.Account);
                 string resp = Json(new RemoteAuthResponse { Ok = true });
                 return Results.Text(resp, "application/json; charset=utf-8");

@@ -246,7 +246,7 @@ public partial class AppServer
     {
         try
         {
-            var dir = Path.Combine(AppContext.BaseDirectory, "logs");
+            var dir = LogsDir();
             Directory.CreateDirectory(dir);
             File.AppendAllText(Path.Combine(dir, $"sync-{DateTime.Now:yyyy-MM-dd}.txt"), $"[{DateTime.Now:HH:mm:ss.fff}] {msg}\r\n");
         }

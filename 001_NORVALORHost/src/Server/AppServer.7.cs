@@ -110,7 +110,7 @@ public partial class AppServer
             // The tag becomes part of a file name, so invalid characters are replaced and it is
             // capped at 60 characters.
             var safeTag = SanitizeFileName(string.IsNullOrWhiteSpace(tag) ? "unknown" : tag);
-            var logsDir = Path.Combine(AppContext.BaseDirectory, "logs");
+            var logsDir = LogsDir();
             Directory.CreateDirectory(logsDir);
             var date = DateTime.Now.ToString("yyyy-MM-dd");
             var file = Path.Combine(logsDir, $"clientlog-{safeTag}-{date}.txt");
@@ -123,6 +123,13 @@ public partial class AppServer
             }
         }
         catch { /* 旁路：日志写入失败不能影响接口返回 */ }
+    }
+
+    /// <summary>日志目录：设置了 NORVALOR_DATA_ROOT（公网服务端）时在其下 logs，否则程序目录 logs。</summary>
+    private static string LogsDir()
+    {
+        var env = Environment.GetEnvironmentVariable("NORVALOR_DATA_ROOT");
+        return Path.Combine(string.IsNullOrWhiteSpace(env) ? AppContext.BaseDirectory : env, "logs");
     }
 
     private static string Truncate(string s, int max)
