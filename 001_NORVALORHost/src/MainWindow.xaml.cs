@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using NORVALOR.Host.Server;
 using NORVALOR.Host.Services;
 using NORVALOR.Shared.Controls;
+using TextInputWindow = LanCollab.Desktop.Views.TextInputWindow;
 
 namespace NORVALOR.Host;
 

@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using NORVALOR.Host.Services;
 using NORVALOR.Shared.Controls;
+using TextInputWindow = LanCollab.Desktop.Views.TextInputWindow;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,52 @@
+using System.Text.Json;
+using NORVALOR.Shared;
+using NORVALOR.Shared.Services;
+
+namespace NORVALOR.Tests;
+
+/// <summary>The calls NORVALOR.Shared's FileSharePage and WhiteboardPage make, against a real NORVALOR.Cloud.</summary>
+public class SharedPagesTests
+{
+    [Fact]
+    public async Task HostClient_lists_uploads_downloads_makes_folders_and_deletes()
+    {
+        using var cloud = new CloudServer(prepare: d => CloudServer.SeedAdmin(d));
+        var host = new HostClient { FullBase = cloud.BaseUrl };
+        host.SetAuthToken(await cloud.LoginAsync());
+        Assert.Equal("ok", (await host.HealthAsync()).Status);
+
+        Assert.True((await host.MkdirAsync("", "docs")).ok);
+        var local = Path.Combine(cloud.DataRoot, "note.txt");
+        File.WriteAllText(local, "共享内容");
+        var up = await host.UploadAsync("docs", local);
+        Assert.True(up.ok, up.msg);
+        var item = Assert.Single(await host.ListFilesAsync("docs"));
+        Assert.Equal("note.txt", item.Name);
+
+        var saved = Path.Combine(cloud.DataRoot, "back.txt");
+        Assert.True((await host.DownloadAsync(item.RelPath, saved)).ok);
+        Assert.Equal("共享内容", File.ReadAllText(saved));
+
+        Assert.True((await host.DeleteAsync(item.RelPath)).ok);
+        Assert.Empty(await host.ListFilesAsync("docs"));
+    }
+
+    [Fact]
+    public async Task Whiteboard_draw_reaches_the_other_client_of_the_room()
+    {
+        using var cloud = new CloudServer();
+        var a = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r1", DeviceId = "A" };
+        var b = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r1", DeviceId = "B" };
+        var got = new TaskCompletionSource<WsMessage>();
+        b.OnMessage += m => { if (m.Type == "wb-draw") got.TrySetResult(m); };
+        await a.ConnectAsync();
+        await b.ConnectAsync();
+        await a.SendAsync(new WsMessage { Type = "wb-draw", Data = JsonSerializer.Serialize(new WbShape { Id = "s1", Kind = "rect", W = 10, H = 5 }) });
+
+        var msg = await got.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("A", msg.From);
+        Assert.Equal("s1", msg.GetData<WbShape>()!.Id);
+        await a.DisconnectAsync();
+        await b.DisconnectAsync();
+    }
+}
