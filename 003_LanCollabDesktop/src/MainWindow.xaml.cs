@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -242,6 +243,8 @@ public partial class MainWindow : Window
     public void NotifyNewMessage(string sender, string preview)
     {
         LanCollab.Desktop.Services.NotificationSoundService.Play();
+        // 控制台的通知列表，点击跳到消息页
+        Dispatcher.BeginInvoke(new Action(() => NotificationService.Instance.Add(sender, preview, "\uE8BD", "Message")));
 
         // 托盘气泡（窗口最小化后仍可见）
         try { _tray.ShowBalloon(sender, preview, 3000); }
@@ -773,7 +776,9 @@ public partial class MainWindow : Window
 
         var settings = SettingsService.Instance;
         var saved = settings.ServerAddress;
-        _ = NorvalorApiClient.ExtractHost(saved);
+        // 数据同步的服务端是主机上的 AccountServerService（8123 端口）
+        ClientSyncService.Instance.Start(NorvalorApiClient.ExtractHost(saved) + ":" + AccountServerService.DefaultPort,
+            user.Account, user.Password, user.Role);
 
         // 主机服务端为唯一基准：先拉取主机端的全量数据（持久化在主机上），再订阅变更，
         // 这样账号/人员/设备等卡片永远以主机为准，不受客户端本机修改影响

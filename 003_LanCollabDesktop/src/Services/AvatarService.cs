@@ -167,20 +167,20 @@ namespace LanCollab.Desktop.Services
                     if (token.Length > 0) req.Headers.Add("X-Auth-Token", token);
                     using var resp = await _http.SendAsync(req);
                     using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-                    // The host may rename the file; its returned Avatar name wins over the local
-                    // one when Ok is true.
-                    if (doc.RootElement.TryGetProperty("Ok", out var ok) && ok.ValueKind == JsonValueKind.True
-                        && doc.RootElement.TryGetProperty("Avatar", out var av))
+                    // The host may rename the file; its returned avatar name wins over the local
+                    // one when ok is true.
+                    if (doc.RootElement.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True
+                        && doc.RootElement.TryGetProperty("avatar", out var av))
                     {
                         avatarFile = av.GetString() ?? avatarFile;
                     }
-                    else if (doc.RootElement.TryGetProperty("Error", out var err))
+                    else if (doc.RootElement.TryGetProperty("error", out var err))
                     {
                         error = err.GetString() ?? "上传失败";
                     }
                     else
                     {
-                        // A reply without Ok or Error is reported by its HTTP status code; a body
+                        // A reply without ok or error is reported by its HTTP status code; a body
                         // that is not JSON throws and lands in the catch below.
                         error = $"上传失败（HTTP {(int)resp.StatusCode}）";
                     }

@@ -141,7 +141,7 @@ public sealed class DataSyncClient : IDisposable
                 Log("Connected OK: " + _logUrl);
                 _lastActivity = System.DateTime.UtcNow;
                 if (!token.IsCancellationRequested)
-                    Application.Current?.Dispatcher.InvokeAsync(() => Connected?.Invoke());
+                    OnUi(() => Connected?.Invoke());
                 await ReceiveLoopAsync(ws, token);
                 Log($"ReceiveLoop ended (state={ws.State})");
             }
@@ -249,7 +249,7 @@ public sealed class DataSyncClient : IDisposable
                         string capturedType = type, capturedTable = table, capturedData = data;
                         // Handlers always run on the WPF UI thread. With no Application (for
                         // example during shutdown) the notice is not delivered.
-                        Application.Current?.Dispatcher.InvokeAsync(() =>
+                        OnUi(() =>
                         {
                             MessageReceived?.Invoke(capturedType, capturedTable, capturedData);
                         });
@@ -266,6 +266,16 @@ public sealed class DataSyncClient : IDisposable
             try { await bgTask; } catch { }
         }
     }
+
+    /// <summary>在 WPF 界面线程上执行；不在 Windows 上（没有 WPF）时就地执行。</summary>
+    private static void OnUi(System.Action act)
+    {
+        if (System.OperatingSystem.IsWindows()) OnUiWpf(act);
+        else act();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void OnUiWpf(System.Action act) => Application.Current?.Dispatcher.InvokeAsync(act);
 
     /// <summary>读取一条完整消息（可能分多帧）。返回最终帧结果及完整字节。</summary>
     private static async Task<(WebSocketReceiveResult result, byte[] bytes)> ReceiveMessageAsync(ClientWebSocket ws, CancellationToken token)

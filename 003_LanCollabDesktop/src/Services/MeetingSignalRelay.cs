@@ -181,7 +181,7 @@ namespace LanCollab.Desktop.Services
             catch { }
         }
 
-        /// <summary>处理从 signal-relay 收到的消息:{type:'signal',from,data} / {type:'roster',peers:[...]} / {type:'peer-join',deviceId} / {type:'peer-leave',deviceId}。</summary>
+        /// <summary>处理从 signal-relay 收到的消息:{type:'signal',from,data} / {type:'roster',peerIds:[...]} / {type:'peer-join',id} / {type:'peer-leave',id}。</summary>
         private void HandleMessage(string json)
         {
             try
@@ -204,7 +204,7 @@ namespace LanCollab.Desktop.Services
                     }
                     case "roster":
                     {
-                        if (root.TryGetProperty("peers", out var peers) && peers.ValueKind == JsonValueKind.Array)
+                        if (root.TryGetProperty("peerIds", out var peers) && peers.ValueKind == JsonValueKind.Array)
                         {
                             var list = new List<string>();
                             foreach (var p in peers.EnumerateArray())
@@ -215,13 +215,13 @@ namespace LanCollab.Desktop.Services
                     }
                     case "peer-join":
                     {
-                        if (root.TryGetProperty("deviceId", out var d) && d.ValueKind == JsonValueKind.String)
+                        if (root.TryGetProperty("id", out var d) && d.ValueKind == JsonValueKind.String)
                             PeerJoined?.Invoke(d.GetString() ?? "");
                         break;
                     }
                     case "peer-leave":
                     {
-                        if (root.TryGetProperty("deviceId", out var d) && d.ValueKind == JsonValueKind.String)
+                        if (root.TryGetProperty("id", out var d) && d.ValueKind == JsonValueKind.String)
                             PeerLeft?.Invoke(d.GetString() ?? "");
                         break;
                     }

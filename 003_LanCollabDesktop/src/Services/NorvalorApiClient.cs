@@ -170,10 +170,10 @@ namespace LanCollab.Desktop.Services
                 var json = await resp.Content.ReadAsStringAsync();
                 using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
-                if (!root.TryGetProperty("ok", out var ok) || !ok.GetBoolean()) return (false, null, null);
-                var connected = root.TryGetProperty("cloudConnected", out var cc) && cc.GetBoolean();
-                var cloud = root.TryGetProperty("cloudUrl", out var cu) ? cu.GetString() : null;
-                var publicUrl = root.TryGetProperty("publicHostUrl", out var pu) ? pu.GetString() : null;
+                if (!root.TryGetProperty("Ok", out var ok) || !ok.GetBoolean()) return (false, null, null);
+                var connected = root.TryGetProperty("CloudConnected", out var cc) && cc.GetBoolean();
+                var cloud = root.TryGetProperty("CloudServer", out var cu) ? cu.GetString() : null;
+                var publicUrl = root.TryGetProperty("PublicHostUrl", out var pu) ? pu.GetString() : null;
                 if (!string.IsNullOrWhiteSpace(publicUrl)) HostPublicUrl = publicUrl.Trim().TrimEnd('/');
                 return (connected && !string.IsNullOrWhiteSpace(cloud), cloud, publicUrl);
             }
@@ -495,7 +495,7 @@ namespace LanCollab.Desktop.Services
 
         /// <summary>把登录用户名一起带上，服务器端用它做审计显示</summary>
         public (bool ok, string? error) ApproveVoucher(string id, string state)
-            => PostJsonAuth(BaseUrl + "/api/voucher/approve", new { Id = id, State = state, ApproverName = AuthService.Instance.CurrentUser?.Name ?? "" });
+            => PostJsonAuth(BaseUrl + "/api/voucher/approve", new { Id = id, State = state, Auditor = AuthService.Instance.CurrentUser?.Name ?? "" });
 
         public bool PostProject(ProjectItem project)
             => PostJson(BaseUrl + "/api/project", JsonSerializer.Serialize(project, _remoteJsonOpts));
@@ -610,8 +610,8 @@ namespace LanCollab.Desktop.Services
                 if (!resp.IsSuccessStatusCode) return;
 
                 using var doc = JsonDocument.Parse(json);
-                if (!doc.RootElement.TryGetProperty("Ok", out var ok) || !ok.GetBoolean()) return;
-                if (!string.Equals(doc.RootElement.TryGetProperty("Command", out var cmd) ? cmd.GetString() : "", "shutdown", StringComparison.OrdinalIgnoreCase)) return;
+                if (!doc.RootElement.TryGetProperty("ok", out var ok) || !ok.GetBoolean()) return;
+                if (!string.Equals(doc.RootElement.TryGetProperty("command", out var cmd) ? cmd.GetString() : "", "shutdown", StringComparison.OrdinalIgnoreCase)) return;
 
                 // 向主机确认已收到
                 _ = AckPowerCommandAsync(pcName);
@@ -683,9 +683,9 @@ namespace LanCollab.Desktop.Services
                 if (!resp.IsSuccessStatusCode)
                     return (false, $"HTTP {(int)resp.StatusCode}: {Truncate(body)}");
                 using var doc = JsonDocument.Parse(body);
-                if (doc.RootElement.TryGetProperty("Ok", out var okProp) && okProp.GetBoolean())
+                if (doc.RootElement.TryGetProperty("ok", out var okProp) && okProp.GetBoolean())
                     return (true, null);
-                var err = doc.RootElement.TryGetProperty("Error", out var errProp) ? errProp.GetString() : null;
+                var err = doc.RootElement.TryGetProperty("error", out var errProp) ? errProp.GetString() : null;
                 return (false, string.IsNullOrWhiteSpace(err) ? "操作失败" : err);
             }
             catch (Exception ex) { return (false, "无法连接主机：" + ex.Message); }
@@ -793,7 +793,7 @@ namespace LanCollab.Desktop.Services
                 var body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 if (!resp.IsSuccessStatusCode) return false;
                 using var doc = JsonDocument.Parse(body);
-                return doc.RootElement.TryGetProperty("Ok", out var ok) && ok.GetBoolean();
+                return doc.RootElement.TryGetProperty("ok", out var ok) && ok.GetBoolean();
             }
             catch { return false; }
         }
@@ -837,8 +837,8 @@ namespace LanCollab.Desktop.Services
                 var body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 if (!resp.IsSuccessStatusCode) return null;
                 using var doc = JsonDocument.Parse(body);
-                if (doc.RootElement.TryGetProperty("Ok", out var okProp) && okProp.GetBoolean() &&
-                    doc.RootElement.TryGetProperty("Base64", out var b64Prop) && b64Prop.ValueKind == JsonValueKind.String)
+                if (doc.RootElement.TryGetProperty("ok", out var okProp) && okProp.GetBoolean() &&
+                    doc.RootElement.TryGetProperty("imageBase64", out var b64Prop) && b64Prop.ValueKind == JsonValueKind.String)
                     return b64Prop.GetString();
                 return null;
             }
@@ -902,9 +902,9 @@ namespace LanCollab.Desktop.Services
                 if (!resp.IsSuccessStatusCode)
                     return (false, $"HTTP {(int)resp.StatusCode}: {Truncate(body)}");
                 using var doc = JsonDocument.Parse(body);
-                if (doc.RootElement.TryGetProperty("Ok", out var okProp) && okProp.GetBoolean())
+                if (doc.RootElement.TryGetProperty("ok", out var okProp) && okProp.GetBoolean())
                     return (true, null);
-                var err = doc.RootElement.TryGetProperty("Error", out var errProp) ? errProp.GetString() : null;
+                var err = doc.RootElement.TryGetProperty("error", out var errProp) ? errProp.GetString() : null;
                 return (false, string.IsNullOrWhiteSpace(err) ? "操作失败" : err);
             }
             catch (Exception ex) { return (false, "无法连接主机：" + ex.Message); }
@@ -1004,7 +1004,7 @@ namespace LanCollab.Desktop.Services
                 var body = await resp.Content.ReadAsStringAsync();
                 if (!resp.IsSuccessStatusCode) return false;
                 using var doc = JsonDocument.Parse(body);
-                return doc.RootElement.TryGetProperty("Ok", out var ok) && ok.GetBoolean();
+                return doc.RootElement.TryGetProperty("ok", out var ok) && ok.GetBoolean();
             }
             catch { return false; }
         }
@@ -1046,8 +1046,8 @@ namespace LanCollab.Desktop.Services
                 var body = await resp.Content.ReadAsStringAsync();
                 if (!resp.IsSuccessStatusCode) return null;
                 using var doc = JsonDocument.Parse(body);
-                if (doc.RootElement.TryGetProperty("Ok", out var okProp) && okProp.GetBoolean() &&
-                    doc.RootElement.TryGetProperty("Base64", out var b64Prop) && b64Prop.ValueKind == JsonValueKind.String)
+                if (doc.RootElement.TryGetProperty("ok", out var okProp) && okProp.GetBoolean() &&
+                    doc.RootElement.TryGetProperty("imageBase64", out var b64Prop) && b64Prop.ValueKind == JsonValueKind.String)
                     return b64Prop.GetString();
                 return null;
             }

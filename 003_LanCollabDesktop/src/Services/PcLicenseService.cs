@@ -21,8 +21,8 @@ public class PcLicenseService
 {
     /// <summary>
     /// 用「主机地址」读取的授权归属（scope）与所属企业名称：
-    /// 调主机匿名接口 /api/cloudinfo，返回其 scopeAccount/company/siteBaseUrl。
-    /// 主机若尚未登录授权，返回的 scopeAccount 为空，此时给出明确提示让管理员先在主机侧完成登录。
+    /// 调主机匿名接口 /api/cloudinfo，读取其 LicenseAccount/LicenseCompany/SiteBaseUrl。
+    /// 主机若尚未登录授权，返回的 LicenseAccount 为空，此时给出明确提示让管理员先在主机侧完成登录。
     /// </summary>
     public sealed record HostScopeResult(
         bool Ok,
@@ -147,12 +147,12 @@ public class PcLicenseService
                 return new HostScopeResult(false, "", "", "", false, "", $"主机 {host} 无法访问（HTTP {(int)resp.StatusCode}）");
             using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
             var r = doc.RootElement;
-            var ok = r.TryGetProperty("ok", out var o) && o.GetBoolean();
-            var acct = r.TryGetProperty("scopeAccount", out var a) ? a.GetString() ?? "" : "";
-            var company = r.TryGetProperty("company", out var c) ? c.GetString() ?? "" : "";
-            var site = r.TryGetProperty("siteBaseUrl", out var s2) ? s2.GetString() ?? "" : "";
-            var locked = r.TryGetProperty("licenseLocked", out var ll) && ll.GetBoolean();
-            var hostExpires = r.TryGetProperty("hostExpiresAt", out var he) ? he.GetString() ?? "" : "";
+            var ok = r.TryGetProperty("Ok", out var o) && o.GetBoolean();
+            var acct = r.TryGetProperty("LicenseAccount", out var a) ? a.GetString() ?? "" : "";
+            var company = r.TryGetProperty("LicenseCompany", out var c) ? c.GetString() ?? "" : "";
+            var site = r.TryGetProperty("SiteBaseUrl", out var s2) ? s2.GetString() ?? "" : "";
+            var locked = r.TryGetProperty("LicenseLocked", out var ll) && ll.GetBoolean();
+            var hostExpires = r.TryGetProperty("HostExpiresAt", out var he) ? he.GetString() ?? "" : "";
             return new HostScopeResult(ok, acct, company, site, locked, hostExpires,
                 ok && acct.Length == 0 ? "该主机尚未用官网账号登录授权，无法获取所属企业" : (ok ? "读取成功" : "主机返回异常"));
         }

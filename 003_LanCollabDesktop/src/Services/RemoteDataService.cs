@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using LanCollab.Desktop.Models;
 
 namespace LanCollab.Desktop.Services;
@@ -20,9 +21,12 @@ public class OvertimeStatsResponse
     public bool Ok { get; set; }
     public string Account { get; set; } = "";
     public string Month { get; set; } = "";
+    [JsonPropertyName("overtimeStart")]
     public string OvertimeStartTime { get; set; } = "";
     public bool CountWeekendOvertime { get; set; }
+    [JsonPropertyName("details")]
     public List<OvertimeDayItem> Days { get; set; }
+    [JsonPropertyName("validDays")]
     public int TotalDays { get; set; }
     public int TotalMinutes { get; set; }
     /// <summary>
@@ -35,7 +39,9 @@ public class OvertimeStatsResponse
 public class OvertimeDayItem
 {
     public string Date { get; set; } = "";
+    [JsonPropertyName("workEnd")]
     public string EndTime { get; set; } = "";
+    [JsonPropertyName("isWeekend")]
     public bool Weekend { get; set; }
     public int Minutes { get; set; }
     public double Hours { get; set; }
@@ -79,12 +85,14 @@ public class RemoteDataAll
 public class BindListResponse
 {
     public bool Ok { get; set; }
+    [JsonPropertyName("bindings")]
     public List<PcBindingDto> Items { get; set; }
 }
 
 public class OnlineDevicesResponse
 {
     public bool Ok { get; set; }
+    [JsonPropertyName("devices")]
     public List<OnlineDeviceDto> Items { get; set; }
 }
 
@@ -129,4 +137,14 @@ public class OnlineDeviceDto
     public string Version { get; set; } = "";
     public string Ip { get; set; } = "";
     public DateTime LastSeen { get; set; }
+}
+
+/// <summary>主机考勤设置（GET/POST /api/attendance/settings 的回复，时刻为 "HH:mm"）。</summary>
+public class AttendanceSettingsResponse
+{
+    public bool Ok { get; set; }
+    public string WorkStartTime { get; set; } = "";
+    public string WorkEndTime { get; set; } = "";
+    public string OvertimeStartTime { get; set; } = "";
+    public bool CountWeekendOvertime { get; set; }
 }

@@ -632,6 +632,9 @@ public partial class AttendanceView : UserControl
         if (IsLoaded) RefreshRecords();
     }
 
+    private void OvertimeStatsBtn_Click(object sender, RoutedEventArgs e)
+        => new OvertimeStatsWindow { Owner = Window.GetWindow(this) }.ShowDialog();
+
     public void ShowOvertime(bool onlyMine = false)
     {
         SetMineMode(onlyMine);
@@ -660,6 +663,8 @@ public partial class AttendanceView : UserControl
         }
         RecordsMineTip.Visibility = onlyMine ? Visibility.Visible : Visibility.Collapsed;
         OvertimeMineTip.Visibility = onlyMine ? Visibility.Visible : Visibility.Collapsed;
+        // 统计窗口列出全员，仅查看全部加班的权限可用
+        OvertimeStatsBtn.Visibility = onlyMine ? Visibility.Collapsed : Visibility.Visible;
         DeptFilter.Visibility = onlyMine ? Visibility.Collapsed : Visibility.Visible;
         MemberFilter.Visibility = onlyMine ? Visibility.Collapsed : Visibility.Visible;
     }

@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using LanCollab.Core.Network;
-using LanCollab.Core.Protocol;
 using LanCollab.Desktop.Models;
 using LanCollab.Desktop.Services;
 using LanCollab.Desktop.Services.ScreenCapture;

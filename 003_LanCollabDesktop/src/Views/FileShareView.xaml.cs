@@ -742,6 +742,13 @@ namespace LanCollab.Desktop.Views
             }
         }
 
+        private async void Recycle_Click(object sender, RoutedEventArgs e)
+        {
+            new RecycleDialog { Owner = Window.GetWindow(this) }.ShowDialog();
+            // 恢复的文件回到原位置：关闭回收站后刷新当前目录
+            await NavigateToAsync(_currentDiskRoot, _currentRelative);
+        }
+
         private bool CheckFilePermission(FileItem item)
         {
             // 未选中项不做校验

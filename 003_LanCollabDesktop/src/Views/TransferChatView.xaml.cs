@@ -42,6 +42,14 @@ namespace LanCollab.Desktop.Views
         /// </summary>
         private readonly Dictionary<string, DispatcherTimer> _throttles = new();
 
+        /// <summary>会话 Id：默认是文件传输助手（transfer）；MessageView 用本视图承载任一会话。</summary>
+        public string ConversationId { get; set; } = "transfer";
+
+        public string Title { get => TitleText.Text; set => TitleText.Text = value; }
+
+        /// <summary>本视图发出一条消息（已写入 AppDataService）后触发。</summary>
+        public event Action<ChatMessage>? MessageSent;
+
         public TransferChatView()
         {
             InitializeComponent();
@@ -51,6 +59,15 @@ namespace LanCollab.Desktop.Views
         }
 
         private string MyName => AuthService.Instance?.CurrentUser?.Name ?? "";
+
+        // 文件传输助手里全是自己的消息，显示「我」；其他会话里对方看到的是名字首字
+        private string MyAvatarText => ConversationId == "transfer" || MyName.Length == 0 ? "我" : MyName.Substring(0, 1);
+
+        private void Post(ChatMessage msg)
+        {
+            _db.AddChatMessage(msg, ConversationId);
+            MessageSent?.Invoke(msg);
+        }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
@@ -87,7 +104,7 @@ namespace LanCollab.Desktop.Views
         private void Reload()
         {
             _history.Clear();
-            foreach (var m in _db.ChatMessages.Where(m => m.ConversationId == "transfer").OrderBy(m => m.Time))
+            foreach (var m in _db.ChatMessages.Where(m => m.ConversationId == ConversationId).OrderBy(m => m.Time))
             {
                 Prepare(m);
                 _history.Add(m);
@@ -279,16 +296,16 @@ namespace LanCollab.Desktop.Views
 
             var msg = new ChatMessage
             {
-                ConversationId = "transfer",
+                ConversationId = ConversationId,
                 Sender = MyName,
                 Text = txt,
                 Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                 IsMine = true,
                 AvatarColor = "#2F6BFF",
-                AvatarText = "我"
+                AvatarText = MyAvatarText
             };
 
-            _db.AddChatMessage(msg, "transfer");
+            Post(msg);
             MessageInput.Clear();
             MessageInput.Focus();
         }
@@ -353,7 +370,7 @@ namespace LanCollab.Desktop.Views
                 }
                 var msg = new ChatMessage
                 {
-                    ConversationId = "transfer",
+                    ConversationId = ConversationId,
                     Sender = MyName,
                     Text = "[文件] " + fi.Name,
                     FileName = fi.Name,
@@ -361,9 +378,9 @@ namespace LanCollab.Desktop.Views
                     Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                     IsMine = true,
                     AvatarColor = "#2F6BFF",
-                    AvatarText = "我"
+                    AvatarText = MyAvatarText
                 };
-                _db.AddChatMessage(msg, "transfer");
+                Post(msg);
             }
             catch (Exception ex)
             {
@@ -375,7 +392,7 @@ namespace LanCollab.Desktop.Views
         {
             var msg = new ChatMessage
             {
-                ConversationId = "transfer",
+                ConversationId = ConversationId,
                 Sender = MyName,
                 Text = "",
                 ImageBase64 = Convert.ToBase64String(bytes),
@@ -383,9 +400,9 @@ namespace LanCollab.Desktop.Views
                 Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                 IsMine = true,
                 AvatarColor = "#2F6BFF",
-                AvatarText = "我"
+                AvatarText = MyAvatarText
             };
-            _db.AddChatMessage(msg, "transfer");
+            Post(msg);
         }
 
         private void Input_Pasting(object sender, DataObjectPastingEventArgs e)
@@ -659,6 +676,9 @@ namespace LanCollab.Desktop.Views
         {
             // Prefers the full image and falls back to the thumbnail. Returns null when neither is
             // present or the text is not valid Base64.
+            // 主机下发的消息只带缩略图，原图按需向主机取一次
+            if (string.IsNullOrEmpty(msg.ImageBase64) && !string.IsNullOrEmpty(msg.ImageThumbBase64))
+                msg.ImageBase64 = NorvalorApiClient.Instance.GetChatImageBase64(msg.Id) ?? "";
             var b64 = !string.IsNullOrEmpty(msg.ImageBase64) ? msg.ImageBase64 : msg.ImageThumbBase64;
             if (string.IsNullOrEmpty(b64)) return null;
             try { return Convert.FromBase64String(b64); }

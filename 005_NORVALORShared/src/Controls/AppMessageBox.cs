@@ -28,7 +28,7 @@ public static class AppMessageBox
             GetDefaultResult(button));
 
     public static MessageBoxResult Show(string messageBoxText, string caption,
-        MessageBoxButton button, MessageBoxImage icon)
+        MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
         => ShowCore(null, messageBoxText, caption, button, icon,
             GetDefaultResult(button));
 

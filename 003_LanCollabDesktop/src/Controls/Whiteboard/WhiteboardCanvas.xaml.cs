@@ -1,8 +1,5 @@
-using LanCollab.Core.Network;
-using LanCollab.Core.Protocol;
 using LanCollab.Desktop.Models;
 using LanCollab.Desktop.Services;
-using LanCollab.Desktop.Services.Whiteboard;
 using Microsoft.Web.WebView2.Core;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -49,6 +49,35 @@ public sealed class DxgiScreenCapturer : IScreenCapturer
         return o;
     }
 
+    /// <summary>创建 D3D11 设备、桌面复制与 CPU 可读的 staging 纹理（只调一次；失败时抛出，IsReady 仍为 false）。</summary>
+    public void Initialize()
+    {
+        if (_duplication != null) return;
+        _factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
+        using var adapter = EnumFirstAdapter(_factory);
+        using var output = EnumOutput(adapter, _outputIndex);
+        using var output1 = output.QueryInterface<IDXGIOutput1>();
+        // An explicit adapter requires DriverType.Unknown.
+        D3D11.D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport, null, out _device, out _context).CheckError();
+        _duplication = output1.DuplicateOutput(_device);
+        var mode = _duplication.Description.ModeDescription;
+        Width = (int)mode.Width;
+        Height = (int)mode.Height;
+        _stagingDesc = new Texture2DDescription
+        {
+            Width = mode.Width,
+            Height = mode.Height,
+            MipLevels = 1,
+            ArraySize = 1,
+            Format = Format.B8G8R8A8_UNorm,
+            SampleDescription = new SampleDescription(1, 0),
+            Usage = ResourceUsage.Staging,
+            BindFlags = BindFlags.None,
+            CPUAccessFlags = CpuAccessFlags.Read,
+        };
+        _staging = _device!.CreateTexture2D(_stagingDesc);
+    }
+
     /// <summary>获取下一帧：返回的 <see cref="CapturedFrame"/> 里 Bgra 是拷贝好的 BGRA 字节图，
     /// Stride 是原始像素行跨度。DXGI frame 在返回前即已归还。返回 null 表示该轮无新帧。
     /// 任何 COM/设备异常都被吞掉（返回 null）。</summary>
@@ -65,7 +94,7 @@ public sealed class DxgiScreenCapturer : IScreenCapturer
                 // The duplicated texture is not CPU-readable, so it is copied into the reused
                 // staging texture before mapping.
                 _context.CopyResource(_staging, tex);
-                var mapped = _context.Map(_staging, 0, MapMode.Read, MapFlags.None);
+                var mapped = _context.Map(_staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
                 // RowPitch comes from the driver and is the stride, not the image width in bytes.
                 var bytesPerRow = (int)mapped.RowPitch;
                 var totalHeight = (int)_stagingDesc.Height;

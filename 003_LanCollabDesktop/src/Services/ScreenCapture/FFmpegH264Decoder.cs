@@ -187,7 +187,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         [DllImport("swscale-10.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void sws_freeContext(IntPtr c);
 
-        private static void EnsureLibsLoaded()
+        internal static void EnsureLibsLoaded()
         {
             // Double-checked locking: the outer check skips the lock after success; the inner
             // check stops a second thread from loading again after waiting.

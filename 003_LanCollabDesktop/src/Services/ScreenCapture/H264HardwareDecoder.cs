@@ -106,8 +106,8 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                 {
                     // These messages are sent once, before the first input; _messagesSent guards
                     // against repeating them.
-                    _decoder.ProcessMessage(TMessageType.NotifyBeginStreaming, UIntPtr.Zero);
-                    _decoder.ProcessMessage(TMessageType.NotifyStartOfStream, UIntPtr.Zero);
+                    _decoder.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, UIntPtr.Zero);
+                    _decoder.ProcessMessage(TMessageType.MessageNotifyStartOfStream, UIntPtr.Zero);
                     _messagesSent = true;
                 }
                 // 跳过同步点 (IDR/SPS/PPS) 之前的帧，等待过久则直接放行
@@ -401,7 +401,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                         {
                             var t = activate.ActivateObject<IMFTransform>();
                             int inputStreams = 0, outputStreams = 0;
-                            t.GetStreamCount(ref inputStreams, ref outputStreams);
+                            t.GetStreamCount(out inputStreams, out outputStreams);
                             // A transform without at least one input and one output stream cannot
                             // be driven by the code here.
                             if (inputStreams < 1 || outputStreams < 1) { t.Dispose(); continue; }

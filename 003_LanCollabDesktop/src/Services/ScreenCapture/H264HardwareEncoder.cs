@@ -1173,7 +1173,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
             catch { return null; }
         }
 
-        private static bool IsH264KeyFrameAvcc(byte[] frame)
+        internal static bool IsH264KeyFrameAvcc(byte[] frame)
         {
             int pos = 0;
             while (pos + 5 <= frame.Length)
@@ -1197,7 +1197,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         /// <summary>
         /// 提取 AVCC 格式帧中的 SPS(NAL 7) + PPS(NAL 8)，返回保留 4 字节长度头的 NAL 序列。
         /// </summary>
-        private static byte[] ExtractSequenceHeader(byte[] frame)
+        internal static byte[] ExtractSequenceHeader(byte[] frame)
         {
             try
             {

@@ -1,0 +1,159 @@
+extern alias client;
+using System.Net.Http.Json;
+using System.Text.Json;
+using client::LanCollab.Desktop.Models;
+using client::LanCollab.Desktop.Services;
+
+namespace NORVALOR.Tests;
+
+/// <summary>
+/// The client's own service classes (NORVALOR.Client's files, compiled into NORVALOR.ClientLink)
+/// against a real NORVALOR.Cloud on 127.0.0.1, as the client uses them after login.
+/// </summary>
+public sealed class ClientContractTests : IClassFixture<ClientContractTests.Host>
+{
+    private const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
+
+    /// <summary>One server; the client logs in as the seeded admin, a second device has its own token.</summary>
+    public sealed class Host : IDisposable
+    {
+        public CloudServer Cloud { get; } = new(prepare: d =>
+        {
+            CloudServer.SeedAdmin(d);
+            // The host's record of its cloud link, which /api/cloudinfo reports.
+            File.WriteAllText(Path.Combine(d, "hostinfo.json"),
+                """{"cloudUrl":"http://127.0.0.1:9","publicHostUrl":"http://127.0.0.1:7","cloudConnected":true}""");
+        });
+
+        public HttpClient Other { get; } = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+        public Host()
+        {
+            var login = NorvalorApiClient.Instance.LoginAsync(Cloud.BaseUrl, "admin", "admin123").GetAwaiter().GetResult();
+            Assert.True(login.Ok, login.Error);
+            Other.DefaultRequestHeaders.Add("X-Auth-Token", Cloud.LoginAsync().GetAwaiter().GetResult());
+            // As app.cs starts the client: no local database, every table lives on the host.
+            DatabaseService.DisableLocalDb = true;
+            AppDataService.Instance.UseRemoteStore = true;
+            AppDataService.Instance.Initialize();
+        }
+
+        public async Task<List<JsonElement>> Table(string table)
+            => (await Other.GetFromJsonAsync<List<JsonElement>>(Cloud.BaseUrl + "/api/data/" + table))!;
+
+        public async Task Post(string path, object body)
+            => (await Other.PostAsJsonAsync(Cloud.BaseUrl + path, body)).EnsureSuccessStatusCode();
+
+        public void Dispose()
+        {
+            DataSyncClient.Instance.Dispose();
+            Cloud.Dispose();
+            Other.Dispose();
+        }
+    }
+
+    private readonly Host _host;
+
+    public ClientContractTests(Host host) => _host = host;
+
+    private static Task PushOf(string table)
+    {
+        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<string>? handler = null;
+        handler = t =>
+        {
+            if (t != table) return;
+            AppDataService.Instance.RemoteTableChanged -= handler;
+            tcs.TrySetResult();
+        };
+        AppDataService.Instance.RemoteTableChanged += handler;
+        return tcs.Task.WaitAsync(TimeSpan.FromSeconds(20));
+    }
+
+    [Fact]
+    public async Task Remote_store_loads_all_data_sends_saves_and_takes_the_hosts_pushes()
+    {
+        var data = AppDataService.Instance;
+        var api = NorvalorApiClient.Instance;
+
+        // Load: what another device saved is in GET /api/data/all.
+        await _host.Post("/api/data/departments", new[] { new { Id = "d1", Name = "研发部", SortOrder = 1 } });
+        data.ApplyRemoteData(await api.GetDataAllAsync());
+        Assert.Contains(data.Departments, d => d.Name == "研发部");
+
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        DataSyncClient.Instance.Connected += () => connected.TrySetResult();
+        DataSyncClient.Instance.Start(api.BaseHttpUrl);
+        data.InitRemotePush();
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+        // A whole-table save goes to POST /api/data/meetings; the host pushes the table back.
+        var meetingsPushed = PushOf("meetings");
+        data.Meetings.Add(new MeetingItem { Id = "m1", Title = "周会" });
+        data.SaveMeetings();
+        await meetingsPushed;
+        Assert.Contains(await _host.Table("meetings"), m => m.GetProperty("Title").GetString() == "周会");
+        Assert.Contains(data.Meetings, m => m.Id == "m1");
+        // The meeting page's fallback merge: nothing new gives false; an edit the host never got is undone.
+        Assert.False(data.MergeMeetingsFromRemote());
+        data.Meetings.Single(m => m.Id == "m1").Title = "改";
+        Assert.True(data.MergeMeetingsFromRemote());
+        Assert.Equal("周会", data.Meetings.Single(m => m.Id == "m1").Title);
+
+        // A single message goes to POST /api/chat/message.
+        var chatPushed = PushOf("chatmessages");
+        data.AddChatMessage(new ChatMessage { Id = "c-own", Sender = "系统管理员", Text = "收到" }, "conv1");
+        await chatPushed;
+        Assert.Contains(await _host.Table("chatmessages"), m => m.GetProperty("Id").GetString() == "c-own");
+
+        // A message from another device arrives by push, is announced as new, and its image is
+        // fetched on demand.
+        var arrived = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        data.NewRemoteMessage += m => arrived.TrySetResult(m);
+        await _host.Post("/api/chat/message", new { Id = "c-other", ConversationId = "conv1", Sender = "李四", Text = "你好", ImageBase64 = Png });
+        var message = await arrived.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal("c-other", message.Id);
+        Assert.Contains(data.ChatMessages, m => m.Id == "c-own");
+        Assert.Equal(Png, api.GetChatImageBase64("c-other"));
+    }
+
+    [Fact]
+    public async Task Client_reads_the_replies_under_the_names_the_server_sends()
+    {
+        var api = NorvalorApiClient.Instance;
+
+        // /api/cloudinfo, as LoginWindow and PcLicenseService read it.
+        var (connected, cloudUrl, _) = await api.FetchCloudInfoAsync(_host.Cloud.BaseUrl);
+        Assert.True(connected);
+        Assert.Equal("http://127.0.0.1:9", cloudUrl);
+        Assert.Equal("http://127.0.0.1:7", api.HostPublicUrl);
+        var scope = await PcLicenseService.Instance.FetchHostScopeAsync(_host.Cloud.BaseUrl);
+        Assert.True(scope.Ok, scope.Message);
+
+        // Attendance settings and overtime statistics.
+        Assert.True(api.PushAttendanceSettings("08:30", "17:30", "18:30", false));
+        Assert.Equal("08:30", api.GetAttendanceSettings()!.WorkStartTime);
+        var overtime = api.GetOvertimeStats("admin", "");
+        Assert.True(overtime!.Ok);
+        Assert.NotNull(overtime.Days);
+
+        // Phone binding and the online device list.
+        Assert.Equal((true, (string?)null), api.BindPrepare("pc-1", "PC-1", "00-11-22-33-44-55", "tok-1", "admin"));
+        Assert.Contains(api.GetBindings(null)!.Items, b => b.PcId == "pc-1");
+        Assert.NotNull(api.GetOnlineDevices());
+
+        // Approval: the approver's name reaches the host's record.
+        await _host.Post("/api/data/vouchers", new[] { new { Id = "v1", Title = "报销", State = "待审核", Auditor = "admin", Applicant = "admin" } });
+        AuthService.Instance.CurrentUser = new UserSession { Account = "admin", Name = "系统管理员" };
+        Assert.Equal((true, (string?)null), api.ApproveVoucher("v1", "已通过"));
+        var voucher = (await _host.Table("vouchers")).Single(v => v.GetProperty("Id").GetString() == "v1");
+        Assert.Equal("系统管理员", voucher.GetProperty("ActualAuditor").GetString());
+
+        // Avatar upload: the host's reply names the stored file.
+        var image = Path.Combine(_host.Cloud.DataRoot, "me.png");
+        File.WriteAllBytes(image, Convert.FromBase64String(Png));
+        var (ok, error, file) = await AvatarService.Instance.UploadAsync(new PersonItem { Account = "admin" }, image);
+        Assert.True(ok, error);
+        Assert.StartsWith("custom_admin_", file);
+    }
+}
