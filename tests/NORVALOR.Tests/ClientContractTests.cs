@@ -10,6 +10,7 @@ namespace NORVALOR.Tests;
 /// The client's own service classes (NORVALOR.Client's files, compiled into NORVALOR.ClientLink)
 /// against a real NORVALOR.Cloud on 127.0.0.1, as the client uses them after login.
 /// </summary>
+[Collection("client")] // shares the client singletons with MeetingTests
 public sealed class ClientContractTests : IClassFixture<ClientContractTests.Host>
 {
     private const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";

@@ -291,22 +291,8 @@ namespace LanCollab.Desktop.Services
             }
         }
 
-        private void RaiseOnline(LanDevice d)
-        {
-            var app = Application.Current;
-            if (app != null && !app.Dispatcher.CheckAccess())
-                app.Dispatcher.BeginInvoke(new Action(() => DeviceOnline?.Invoke(d)));
-            else
-                DeviceOnline?.Invoke(d);
-        }
-        private void RaiseOffline(LanDevice d)
-        {
-            var app = Application.Current;
-            if (app != null && !app.Dispatcher.CheckAccess())
-                app.Dispatcher.BeginInvoke(new Action(() => DeviceOffline?.Invoke(d)));
-            else
-                DeviceOffline?.Invoke(d);
-        }
+        private void RaiseOnline(LanDevice d) => RaiseOnUi(() => DeviceOnline?.Invoke(d));
+        private void RaiseOffline(LanDevice d) => RaiseOnUi(() => DeviceOffline?.Invoke(d));
 
         // ---------------- TCP 接收 ----------------
         private async Task AcceptLoopAsync(CancellationToken ct)
@@ -456,11 +442,17 @@ namespace LanCollab.Desktop.Services
 
         private void RaiseOnUi(Action act)
         {
+            if (!OperatingSystem.IsWindows() || !PostToUi(act)) act();
+        }
+
+        /// <summary>有 WPF Application 且不在 UI 线程时投递到 UI 线程；WPF 类型只在此方法中，非 Windows 上不编译它（按无 Application 处理）。</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool PostToUi(Action act)
+        {
             var app = Application.Current;
-            if (app != null && !app.Dispatcher.CheckAccess())
-                app.Dispatcher.BeginInvoke(act);
-            else
-                act();
+            if (app == null || app.Dispatcher.CheckAccess()) return false;
+            app.Dispatcher.BeginInvoke(act);
+            return true;
         }
 
         // ---------------- 发送器 ----------------
