@@ -29,11 +29,13 @@ public partial class App : System.Windows.Application
                 ev.Set();
             }
             catch { }
-            Shutdown();
-            return;
+            // Shutdown() would still let WPF build the StartupUri MainWindow (and its services) first.
+            Environment.Exit(0);
         }
 
         string appDir = AppContext.BaseDirectory;
+        // The saved install hour is needed before MainWindow loads the config.
+        Services.ConfigService.Current = Services.ConfigService.Load();
         int installHour = Services.ConfigService.Current.InstallHour;
         bool silentBoot = Array.IndexOf(e.Args, "--auto-update-silent") >= 0;
         if (Shared.Updates.AppUpdater.ApplyPendingAtStartup(appDir, "NORVALOR.Host.exe", installHour, silentBoot)) return;

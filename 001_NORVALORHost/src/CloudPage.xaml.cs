@@ -37,7 +37,7 @@ namespace NORVALOR.Host
             // The SSH password is never reloaded from config and must be re-entered for each
             // deploy, while the firewall secret key is restored if it was saved.
             DSshPwdBox.Password = "";
-            _localDbPath = System.IO.Path.Combine(cfg.DataRoot, "data", "lancollab.db");
+            _localDbPath = LanCollab.Desktop.Services.DatabaseService.Instance.DbPath;
 
             // Maps the saved provider string to the ComboBox index. Any unknown or empty value
             // falls back to index 0, "不自动放行". Deploy_Click uses the reverse mapping.

@@ -360,7 +360,8 @@ public partial class MainWindow
             // server begins handling requests.
             _server.LoadAttendance(cfg.DataRoot); // 恢复考勤数据
             _server.LoadBindings(cfg.DataRoot);  // 恢复报表中心个人绑定
-            await Task.Run(() => _server.Start(roots, port));
+            try { await Task.Run(() => _server.Start(roots, port)); }
+            catch (Exception ex) { Log("服务启动失败：" + ex.Message); UpdateStatusCards(); return; }
             // Reset from config because SaveUptime on the last stop already added that session
             // into TotalRunSeconds.
             _baseTotalSeconds = cfg.TotalRunSeconds;

@@ -371,6 +371,9 @@ public partial class SettingsPage : UserControl
             }
         }
 
+        // The ListBox has no item template, so each row shows ToString().
+        public override string ToString() => DisplayText;
+
         public SharedDiskEntry(string path, string name, bool hasPassword)
         {
             // A null name becomes "" so DisplayText can read Name.Length without a null check.

@@ -107,11 +107,13 @@ public sealed class ClientContractTests : IClassFixture<ClientContractTests.Host
         await chatPushed;
         Assert.Contains(await _host.Table("chatmessages"), m => m.GetProperty("Id").GetString() == "c-own");
 
-        // A message from another device arrives by push, is announced as new, and its image is
-        // fetched on demand.
+        // A message to this user from another device arrives by push, is announced as new, and its
+        // image is fetched on demand; one between two other people is not announced.
+        AuthService.Instance.CurrentUser = new UserSession { Account = "admin", Name = "系统管理员" };
         var arrived = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
         data.NewRemoteMessage += m => arrived.TrySetResult(m);
-        await _host.Post("/api/chat/message", new { Id = "c-other", ConversationId = "conv1", Sender = "李四", Text = "你好", ImageBase64 = Png });
+        await _host.Post("/api/chat/message", new { Id = "c-else", ConversationId = "cbob~carol", Sender = "bob", Text = "私聊" });
+        await _host.Post("/api/chat/message", new { Id = "c-other", ConversationId = "cadmin~lisi", Sender = "李四", Text = "你好", ImageBase64 = Png });
         var message = await arrived.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal("c-other", message.Id);
         Assert.Contains(data.ChatMessages, m => m.Id == "c-own");
@@ -150,11 +152,25 @@ public sealed class ClientContractTests : IClassFixture<ClientContractTests.Host
         var voucher = (await _host.Table("vouchers")).Single(v => v.GetProperty("Id").GetString() == "v1");
         Assert.Equal("系统管理员", voucher.GetProperty("ActualAuditor").GetString());
 
+        // Diagnostics: a client log line reaches the host under this account, and the local log
+        // files are uploaded with the session token.
+        ClientDiagnostics.Log("WARN", "contract-line");
+        var logs = Path.Combine(_host.Cloud.DataRoot, "logs");
+        for (var i = 0; i < 50 && !Directory.GetFiles(logs, "clientlog-*").Any(f => File.ReadAllText(f).Contains("[admin] [WARN] contract-line")); i++)
+            await Task.Delay(200);
+        Assert.Contains(Directory.GetFiles(logs, "clientlog-*"), f => File.ReadAllText(f).Contains("[admin] [WARN] contract-line"));
+        await LogAutoUploader.UploadAllAsync();
+        Assert.Contains("contract-line", File.ReadAllText(Path.Combine(logs, "upload", Environment.MachineName, $"clientlog-{DateTime.Now:yyyy-MM-dd}.txt")));
+
         // Avatar upload: the host's reply names the stored file.
         var image = Path.Combine(_host.Cloud.DataRoot, "me.png");
         File.WriteAllBytes(image, Convert.FromBase64String(Png));
         var (ok, error, file) = await AvatarService.Instance.UploadAsync(new PersonItem { Account = "admin" }, image);
         Assert.True(ok, error);
         Assert.StartsWith("custom_admin_", file);
+
+        // Share link: the host gives a short code for a file the client put on the shared disk.
+        Assert.True((await api.Files.UploadAsync("", image)).ok);
+        Assert.NotNull(await api.Files.ShortenShareAsync("me.png", "all", 0));
     }
 }

@@ -97,8 +97,23 @@ public partial class AppDataService
         HandleRemotePush(table, data);
         RemoteTableChanged?.Invoke(table);
         if (known == null) return;
-        foreach (var m in ChatMessages.Where(m => !known.Contains(m.Id)).ToList())
+        foreach (var m in ChatMessages.Where(m => !known.Contains(m.Id) && ConcernsCurrentUser(m.ConversationId)).ToList())
             NewRemoteMessage?.Invoke(m);
+    }
+
+    /// <summary>
+    /// 主机推送全部会话的消息；只有与当前登录账号有关的会话才算新消息提醒：
+    /// 与本人的私聊、本人所在的群、文件传输助手、系统消息。
+    /// </summary>
+    private bool ConcernsCurrentUser(string? conversationId)
+    {
+        var me = AuthService.Instance.CurrentUser?.Account ?? "";
+        var id = conversationId ?? "";
+        bool Me(string? a) => string.Equals(a?.Trim(), me, StringComparison.OrdinalIgnoreCase);
+        if (DirectConversationIds.TrySplit(id, out var a, out var b)) return Me(a) || Me(b);
+        var group = GroupChats.FirstOrDefault(g => g.Id == id);
+        if (group != null) return Me(group.CreatorId) || (group.MemberIds ?? "").Split(',').Any(Me);
+        return id == "transfer" || id == "system" || id == "system_" + me;
     }
 
     /// <summary>

@@ -87,11 +87,12 @@ namespace LanCollab.Desktop.Services
                 string url = $"{NorvalorApiClient.Instance.BaseHttpUrl}/api/clientlog";
                 // Nothing is sent when no host is configured; the local log still holds the entry.
                 if (string.IsNullOrWhiteSpace(NorvalorApiClient.Instance.Files.Host)) return;
-                string json = JsonSerializer.Serialize(new { DeviceName, Account, Level = level, Message = message });
-                var content = new StringContent(json, Encoding.UTF8, "application/json");
+                string json = JsonSerializer.Serialize(new { Device = DeviceName, User = Account, Level = level, Message = message });
+                var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+                req.Headers.TryAddWithoutValidation("X-Auth-Token", NorvalorApiClient.Instance.AuthToken);
                 _ = Task.Run(async () =>
                 {
-                    try { using var _ = await _http.PostAsync(url, content); } catch { }
+                    try { using var _ = await _http.SendAsync(req); } catch { }
                 });
             }
             catch

@@ -51,7 +51,12 @@ public sealed class DataSyncClient : IDisposable
             // caller.
             _ = System.Threading.Tasks.Task.Run(async () =>
             {
-                try { using var content = new StringContent(line, Encoding.UTF8); await _logHttp.PostAsync(url, content); }
+                try
+                {
+                    using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(line, Encoding.UTF8) };
+                    req.Headers.TryAddWithoutValidation("X-Auth-Token", NorvalorApiClient.Instance.AuthToken);
+                    await _logHttp.SendAsync(req);
+                }
                 catch { /* 就算发失败也不影响主流程；本机已兜底 */ }
             });
         }

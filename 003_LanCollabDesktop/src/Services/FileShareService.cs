@@ -292,7 +292,8 @@ namespace LanCollab.Desktop.Services
       if (!ok && err?.Contains("访问密码", StringComparison.Ordinal) == true) ClearCachedDiskPassword(disk);
       // On success the remote restore returns the literal "ok", while the local restore returns
       // the restored path.
-      return ok ? "ok" : err ?? "恢复失败";
+      // Failures carry the 恢复失败 prefix that RecycleDialog tests for, as the local restore's do.
+      return ok ? "ok" : "恢复失败：" + err;
     }
 
     public void EmptyRecycle()

@@ -123,7 +123,9 @@ public static class LogAutoUploader
             };
             var json = JsonSerializer.Serialize(dto);
             using var httpContent = new StringContent(json, Encoding.UTF8, "application/json");
-            using var resp = await _http.PostAsync(baseUrl + "/api/logupload", httpContent);
+            using var req = new HttpRequestMessage(HttpMethod.Post, baseUrl + "/api/logupload") { Content = httpContent };
+            req.Headers.TryAddWithoutValidation("X-Auth-Token", NorvalorApiClient.Instance.AuthToken);
+            using var resp = await _http.SendAsync(req);
             // On failure the loop stops and pos keeps only acknowledged chunks, so the next run
             // resumes there.
             if (!resp.IsSuccessStatusCode) break;
@@ -195,7 +197,7 @@ public static class LogAutoUploader
         try
         {
             using var doc = JsonDocument.Parse(body);
-            if (doc.RootElement.TryGetProperty("length", out var el) && el.TryGetInt64(out var v)) return v;
+            if (doc.RootElement.TryGetProperty("size", out var el) && el.TryGetInt64(out var v)) return v;
         }
         catch { }
         return -1;

@@ -27,8 +27,12 @@ namespace LanCollab.Desktop.Services
             PlayUri(MsgSoundUri);
         }
 
-        /// <summary>播放系统通知提示音。</summary>
-        public static void PlaySystem() => PlayUri(SysSoundUri);
+        /// <summary>播放系统通知提示音（同样受 SettingsService.NotificationSoundEnabled 控制）。</summary>
+        public static void PlaySystem()
+        {
+            if (!SettingsService.Instance.NotificationSoundEnabled) return;
+            PlayUri(SysSoundUri);
+        }
 
         private static void PlayUri(string packUri)
         {

@@ -202,6 +202,7 @@ namespace LanCollab.Desktop.Views
                 path = CurrentProject.RootFolderPath;
             }
             if (string.IsNullOrWhiteSpace(path)) { NORVALOR.Shared.Controls.AppMessageBox.Show("未配置绑定文件夹。", "提示", MessageBoxButton.OK, MessageBoxImage.Information); return; }
+            if (FileShareService.Instance.IsRemoteMode) { NORVALOR.Shared.Controls.AppMessageBox.Show("远程模式下请在主机端打开该文件夹。", "提示", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             try
             {
                 // The folder is created before opening it, so a configured but missing folder
@@ -233,7 +234,10 @@ namespace LanCollab.Desktop.Views
             }
             try
             {
-                if (!string.IsNullOrWhiteSpace(targetFolder))
+                // 远程模式：任务文件夹是主机共享盘上的路径，经主机上传（同项目文件页）
+                if (FileShareService.Instance.IsRemoteMode && FileShareService.Instance.TrySplitRemotePath(targetFolder, out var diskRoot, out var rel))
+                    FileShareService.Instance.Upload(diskRoot, rel, new[] { src });
+                else if (!string.IsNullOrWhiteSpace(targetFolder))
                 {
                     Directory.CreateDirectory(targetFolder);
                     var destPath = Path.Combine(targetFolder, fi.Name);

@@ -62,7 +62,7 @@ namespace LanCollab.Desktop.Views
                 // The scheduled task is pointed at the client executable in the application base
                 // directory, not at the current process path.
                 var exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NORVALOR.Client.exe");
-                NORVALOR.Shared.Updates.AppUpdater.EnsureScheduledTask(hour, "pc", exe);
+                NORVALOR.Shared.Updates.AppUpdater.EnsureScheduledTask(hour, "client", exe);
             }
             catch (Exception ex) { ClientDiagnostics.Swallow(ex); }
         }

@@ -263,7 +263,7 @@ public class HostClient
     {
         try
         {
-            string body = JsonSerializer.Serialize(new { relPath, visibility, expireSeconds });
+            string body = JsonSerializer.Serialize(new { Path = relPath, Visibility = visibility, ExpireSeconds = expireSeconds });
             using var content = new StringContent(body, Encoding.UTF8, "application/json");
             // No ?pwd= is added; only the X-Auth-Token header, if set, goes with this request.
             using var resp = await _http.PostAsync($"{BaseUrl}/api/share/shorten", content);
