@@ -90,11 +90,11 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr avcodec_find_decoder(int id);
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern IntPtr avcodec_alloc_context3(IntPtr codec);
+        internal static extern IntPtr avcodec_alloc_context3(IntPtr codec);
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void avcodec_free_context(ref IntPtr avctx);
+        internal static extern void avcodec_free_context(ref IntPtr avctx);
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int avcodec_open2(IntPtr avctx, IntPtr codec, IntPtr options);
+        internal static extern int avcodec_open2(IntPtr avctx, IntPtr codec, IntPtr options);
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int avcodec_send_packet(IntPtr avctx, IntPtr pkt);
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -103,18 +103,18 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         private static extern void avcodec_flush_buffers(IntPtr avctx);
 
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern IntPtr av_packet_alloc();
+        internal static extern IntPtr av_packet_alloc();
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void av_packet_free(ref IntPtr pkt);
+        internal static extern void av_packet_free(ref IntPtr pkt);
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int av_new_packet(IntPtr pkt, int size);
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void av_packet_unref(IntPtr pkt);
+        internal static extern void av_packet_unref(IntPtr pkt);
 
         [DllImport("avutil-61.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern IntPtr av_frame_alloc();
+        internal static extern IntPtr av_frame_alloc();
         [DllImport("avutil-61.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void av_frame_free(ref IntPtr frame);
+        internal static extern void av_frame_free(ref IntPtr frame);
         [DllImport("avutil-61.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void av_frame_unref(IntPtr frame);
         [DllImport("avutil-61.dll", CallingConvention = CallingConvention.Cdecl)]

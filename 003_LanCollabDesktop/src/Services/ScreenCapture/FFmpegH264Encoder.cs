@@ -42,26 +42,10 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
         private static extern IntPtr avcodec_find_encoder_by_name(string name);
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern IntPtr avcodec_alloc_context3(IntPtr codec);
-        [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void avcodec_free_context(ref IntPtr avctx);
-        [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int avcodec_open2(IntPtr avctx, IntPtr codec, IntPtr options);
-        [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int avcodec_send_frame(IntPtr avctx, IntPtr frame);
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int avcodec_receive_packet(IntPtr avctx, IntPtr pkt);
-        [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern IntPtr av_packet_alloc();
-        [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void av_packet_free(ref IntPtr pkt);
-        [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void av_packet_unref(IntPtr pkt);
 
-        [DllImport("avutil-61.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern IntPtr av_frame_alloc();
-        [DllImport("avutil-61.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void av_frame_free(ref IntPtr frame);
         [DllImport("avutil-61.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int av_frame_get_buffer(IntPtr frame, int align);
         [DllImport("avutil-61.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -127,14 +111,14 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         {
             var codec = avcodec_find_encoder_by_name(name);
             if (codec == IntPtr.Zero) return int.MinValue;
-            var ctx = avcodec_alloc_context3(codec);
+            var ctx = FFmpegH264Decoder.avcodec_alloc_context3(codec);
             if (ctx == IntPtr.Zero) return -1;
             try
             {
                 Configure(ctx, name, 640, 360, 30, 2_000_000);
-                return Math.Min(0, avcodec_open2(ctx, codec, IntPtr.Zero));
+                return Math.Min(0, FFmpegH264Decoder.avcodec_open2(ctx, codec, IntPtr.Zero));
             }
-            finally { avcodec_free_context(ref ctx); }
+            finally { FFmpegH264Decoder.avcodec_free_context(ref ctx); }
         }
 
         /// <summary>设置尺寸、像素格式、时间基、码率与低延迟选项（私有选项不存在时忽略）。</summary>
@@ -197,18 +181,18 @@ namespace LanCollab.Desktop.Services.ScreenCapture
             if (string.IsNullOrEmpty(_codecName))
                 throw new NotSupportedException("[FFmpegEnc] 没有可用的 H.264 编码器");
             var codec = avcodec_find_encoder_by_name(_codecName);
-            _codecCtx = avcodec_alloc_context3(codec);
+            _codecCtx = FFmpegH264Decoder.avcodec_alloc_context3(codec);
             if (_codecCtx == IntPtr.Zero) throw new NotSupportedException("[FFmpegEnc] avcodec_alloc_context3 失败");
             Configure(_codecCtx, _codecName, Width, Height, Fps, _bitrate);
-            var rc = avcodec_open2(_codecCtx, codec, IntPtr.Zero);
+            var rc = FFmpegH264Decoder.avcodec_open2(_codecCtx, codec, IntPtr.Zero);
             if (rc < 0)
             {
-                avcodec_free_context(ref _codecCtx);
+                FFmpegH264Decoder.avcodec_free_context(ref _codecCtx);
                 throw new NotSupportedException($"[FFmpegEnc] avcodec_open2({_codecName}) 失败 rc={rc}");
             }
 
-            _frame = av_frame_alloc();
-            _packet = av_packet_alloc();
+            _frame = FFmpegH264Decoder.av_frame_alloc();
+            _packet = FFmpegH264Decoder.av_packet_alloc();
             if (_frame == IntPtr.Zero || _packet == IntPtr.Zero)
                 throw new NotSupportedException("[FFmpegEnc] av_frame/packet 分配失败");
             Marshal.WriteInt32(_frame + FRAME_WIDTH, Width);
@@ -255,7 +239,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                     Marshal.Copy(Marshal.ReadIntPtr(_packet + PKT_DATA), buf, 0, size);
                     annexB.Write(buf, 0, size);
                     key |= (Marshal.ReadInt32(_packet + PKT_FLAGS) & AV_PKT_FLAG_KEY) != 0;
-                    av_packet_unref(_packet);
+                    FFmpegH264Decoder.av_packet_unref(_packet);
                 }
                 if (annexB.Length == 0) return null;
 
@@ -290,9 +274,9 @@ namespace LanCollab.Desktop.Services.ScreenCapture
 
         private void Release()
         {
-            if (_packet != IntPtr.Zero) av_packet_free(ref _packet);
-            if (_frame != IntPtr.Zero) av_frame_free(ref _frame);
-            if (_codecCtx != IntPtr.Zero) avcodec_free_context(ref _codecCtx);
+            if (_packet != IntPtr.Zero) FFmpegH264Decoder.av_packet_free(ref _packet);
+            if (_frame != IntPtr.Zero) FFmpegH264Decoder.av_frame_free(ref _frame);
+            if (_codecCtx != IntPtr.Zero) FFmpegH264Decoder.avcodec_free_context(ref _codecCtx);
         }
 
         public void Dispose() => Release();
