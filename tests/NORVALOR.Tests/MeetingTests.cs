@@ -95,6 +95,8 @@ public class MeetingTests
         relay.SignalReceived += (from, s) => signal.TrySetResult((from, s));
 
         var q = $"ws://127.0.0.1:{cloud.Port}/ws/meeting?token={token}&meetingId=m9&deviceId=";
+        await Assert.ThrowsAsync<WebSocketException>(() => new ClientWebSocket().ConnectAsync(
+            new Uri($"ws://127.0.0.1:{cloud.Port}/ws/meeting?meetingId=m9&deviceId=x"), CancellationToken.None));
         using var b = new ClientWebSocket();
         await b.ConnectAsync(new Uri(q + "dev-b"), CancellationToken.None);
         relay.Connect("m9");

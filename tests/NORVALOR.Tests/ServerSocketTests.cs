@@ -13,7 +13,8 @@ public sealed class SocketCloud : IAsyncLifetime
     public Task DisposeAsync() { Cloud.Dispose(); return Task.CompletedTask; }
 }
 
-/// <summary>The three WebSockets: data sync push, whiteboard rooms, meeting signalling.</summary>
+/// <summary>The data sync socket. The whiteboard and meeting sockets are tested through their clients
+/// (SharedPagesTests, MeetingTests).</summary>
 public class ServerSocketTests(SocketCloud sc) : IClassFixture<SocketCloud>
 {
     private async Task<ClientWebSocket> ConnectAsync(string pathAndQuery)
@@ -57,46 +58,5 @@ public class ServerSocketTests(SocketCloud sc) : IClassFixture<SocketCloud>
         var mkdir = await ServerApi.SendAsync(sc.Cloud, HttpMethod.Post, "/api/files/mkdir?path=/&name=ws-dir", sc.Token);
         Assert.Equal(200, mkdir.Status);
         await ReceiveUntilAsync(ws, m => m.Str("type") == "file-changed");
-    }
-
-    [Fact]
-    public async Task Whiteboard_relays_a_message_to_the_other_sockets_of_its_room_only()
-    {
-        using var a = await ConnectAsync("/ws/whiteboard?room=r1");
-        using var b = await ConnectAsync("/ws/whiteboard?room=r1");
-        using var other = await ConnectAsync("/ws/whiteboard?room=r2");
-        await Task.Delay(300);
-
-        await SendAsync(a, new { Type = "draw", Room = "r1", From = "a", Data = "{\"Kind\":\"line\"}" });
-        var got = await ReceiveAsync(b);
-        Assert.Equal(("draw", "a"), (got.Str("Type"), got.Str("From")));
-        await SendAsync(b, new { Type = "clear", Room = "r1", From = "b" });
-        Assert.Equal("clear", (await ReceiveAsync(a)).Str("Type")); // a never got its own "draw" back
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ReceiveAsync(other, 500));
-    }
-
-    [Fact]
-    public async Task Meeting_socket_sends_the_roster_announces_joins_and_leaves_and_relays_signals()
-    {
-        var q = $"/ws/meeting?token={sc.Token}&meetingId=m1&deviceId=";
-        await Assert.ThrowsAsync<WebSocketException>(() => ConnectAsync("/ws/meeting?meetingId=m1&deviceId=x"));
-        using var a = await ConnectAsync(q + "dev-a");
-        Assert.Empty((await ReceiveAsync(a)).GetProperty("peerIds").EnumerateArray());
-
-        using var b = await ConnectAsync(q + "dev-b");
-        var roster = await ReceiveAsync(b);
-        Assert.Equal(("roster", "dev-a"), (roster.Str("type"), roster.GetProperty("peerIds")[0].GetString()));
-        var join = await ReceiveAsync(a);
-        Assert.Equal(("peer-join", "dev-b"), (join.Str("type"), join.Str("id")));
-
-        await SendAsync(a, new { type = "signal", to = "dev-b", data = new { sdp = "offer-1" } });
-        // b may also hear a's own late peer-join, since a's join broadcast can reach b after b joined.
-        var signal = await ReceiveUntilAsync(b, m => m.Str("type") == "signal");
-        Assert.Equal(("signal", "dev-a", "m1", "offer-1"),
-            (signal.Str("type"), signal.Str("from"), signal.Str("meetingId"), signal.GetProperty("data").Str("sdp")));
-
-        await b.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
-        var leave = await ReceiveAsync(a);
-        Assert.Equal(("peer-leave", "dev-b"), (leave.Str("type"), leave.Str("id")));
     }
 }

@@ -32,21 +32,29 @@ public class SharedPagesTests
     }
 
     [Fact]
-    public async Task Whiteboard_draw_reaches_the_other_client_of_the_room()
+    public async Task Whiteboard_draw_reaches_the_other_clients_of_the_room_only()
     {
         using var cloud = new CloudServer();
         var a = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r1", DeviceId = "A" };
         var b = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r1", DeviceId = "B" };
+        var other = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r2", DeviceId = "C" };
         var got = new TaskCompletionSource<WsMessage>();
+        var strays = new List<string>();
         b.OnMessage += m => { if (m.Type == "wb-draw") got.TrySetResult(m); };
+        a.OnMessage += m => { if (m.Type == "wb-draw") lock (strays) strays.Add("A"); };
+        other.OnMessage += m => { lock (strays) strays.Add("C:" + m.Type); };
         await a.ConnectAsync();
         await b.ConnectAsync();
+        await other.ConnectAsync();
         await a.SendAsync(new WsMessage { Type = "wb-draw", Data = JsonSerializer.Serialize(new WbShape { Id = "s1", Kind = "rect", W = 10, H = 5 }) });
 
         var msg = await got.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("A", msg.From);
         Assert.Equal("s1", msg.GetData<WbShape>()!.Id);
+        await Task.Delay(500);
+        Assert.Empty(strays); // neither the sender nor another room gets it
         await a.DisconnectAsync();
         await b.DisconnectAsync();
+        await other.DisconnectAsync();
     }
 }

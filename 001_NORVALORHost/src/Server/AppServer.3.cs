@@ -1455,11 +1455,12 @@ public partial class AppServer
                 var newUser = auth.GetUserInfo(body.Account);
                 if (newUser != null)
                 {
+                    var secrets = UserSecretsOf(body.Account);
                     RecordCloudWrite("account_register", "accounts", JsonSerializer.Serialize(new
                     {
                         account = body.Account, name = body.Name ?? body.Account, role = body.Role ?? "成员",
                         phone = newUser.Value.Phone, dept = newUser.Value.Dept,
-                        salt = UserSecretsOf(body.Account).salt, passwordHash = UserSecretsOf(body.Account).pwdHash
+                        salt = secrets.salt, passwordHash = secrets.pwdHash
                     }));
                 }
                 var resp = new RemoteAuthResponse { Ok = true };
@@ -1518,6 +1519,7 @@ public partial class AppServer
                     auth.UpdateRole(accountToUpdate, body.Role);
                 }
                 var updatedUsr = auth.GetUserInfo(accountToUpdate);
+                var updatedSecrets = UserSecretsOf(accountToUpdate);
                 RecordCloudWrite("account_update", "accounts", JsonSerializer.Serialize(new
                 {
                     account = body.Account,
@@ -1525,7 +1527,7 @@ public partial class AppServer
                     role = body.Role != null ? body.Role : updatedUsr?.Role,
                     phone = updatedUsr?.Phone,
                     dept = updatedUsr?.Dept,
-                    salt = UserSecretsOf(accountToUpdate).salt, passwordHash = UserSecretsOf(accountToUpdate).pwdHash
+                    salt = updatedSecrets.salt, passwordHash = updatedSecrets.pwdHash
                 }));
                 Log?.Invoke("账号已更新  " + accountToUpdate);
                 string okResp = Json(new RemoteAuthResponse { Ok = true });

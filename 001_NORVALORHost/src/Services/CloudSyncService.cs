@@ -22,7 +22,7 @@ namespace NORVALOR.Host.Services
         private static CancellationTokenSource? _cts;
 
         /// <summary>同步周期。</summary>
-        public static TimeSpan Interval { get; set; } = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan Interval = TimeSpan.FromSeconds(10);
 
         public static void Start(AppServer server, Action<string> log)
         {

@@ -163,11 +163,7 @@ public partial class AppDataService
     public void UpsertConversation(ChatMessage msg)
     {
         if (string.IsNullOrEmpty(msg.ConversationId)) return;
-        var summary = msg.IsRecalled ? "[消息已撤回]"
-            : !string.IsNullOrEmpty(msg.ImageBase64) || !string.IsNullOrEmpty(msg.ImageThumbBase64) ? "[图片]"
-            : !string.IsNullOrEmpty(msg.FileName) ? "[文件] " + msg.FileName
-            : !string.IsNullOrEmpty(msg.VoiceBase64) ? "[语音]"
-            : msg.Text ?? "";
+        var summary = SummaryOf(msg);
         var conv = Conversations.FirstOrDefault(x => x.Id == msg.ConversationId);
         if (conv == null)
         {
@@ -185,6 +181,14 @@ public partial class AppDataService
         conv.LastMsg = summary;
         if (!string.IsNullOrEmpty(msg.Time)) conv.Time = msg.Time;
     }
+
+    /// <summary>会话列表里显示的一条消息摘要。</summary>
+    public static string SummaryOf(ChatMessage msg)
+        => msg.IsRecalled ? "[消息已撤回]"
+            : msg.IsImage ? "[图片]"
+            : msg.IsFile ? "[文件] " + msg.FileName
+            : msg.IsVoice ? "[语音]"
+            : msg.Text ?? "";
 
     /// <summary>保存单条消息（新增或更新）并更新会话摘要。</summary>
     public void SaveChatMessage(ChatMessage m)

@@ -165,7 +165,7 @@ public partial class MessageView : UserControl
         {
             // 还没有会话摘要（新会话或主机未下发）：取最后一条消息
             var last = _db.ChatMessages.Where(m => m.ConversationId == id).OrderBy(m => m.Time, StringComparer.Ordinal).LastOrDefault();
-            if (last != null) { entry.LastMsg = last.IsImage ? "[图片]" : last.IsFile ? "[文件] " + last.FileName : last.Text; entry.Time = last.Time; }
+            if (last != null) { entry.LastMsg = AppDataService.SummaryOf(last); entry.Time = last.Time; }
         }
         return entry;
     }

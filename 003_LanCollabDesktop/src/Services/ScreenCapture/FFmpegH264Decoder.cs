@@ -41,41 +41,41 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         // ---- FFmpeg 枚举/常量 ----
         private const int AV_CODEC_ID_H264 = 27;
         private const int AV_PIX_FMT_YUV420P = 0;
-        private const int AV_PIX_FMT_NV12 = 23;
+        internal const int AV_PIX_FMT_NV12 = 23;
         private const int AV_PIX_FMT_BGRA = 28;
         /// <summary>AV_PIX_FMT_D3D11VA_VLD —— 旧式 D3D11VA 硬解表面格式。</summary>
         private const int AV_PIX_FMT_D3D11VA_VLD = 116;
         /// <summary>AV_PIX_FMT_D3D11 —— 新式 D3D11 硬解表面格式。</summary>
         private const int AV_PIX_FMT_D3D11 = 171;
         private const int AV_HWDEVICE_TYPE_D3D11VA = 7;
-        private const int AV_PKT_FLAG_KEY = 1;
-        private const int AVERROR_EAGAIN = -11; // AVERROR(EAGAIN) = -EAGAIN
-        private const int AVERROR_EOF = -541478725;
+        internal const int AV_PKT_FLAG_KEY = 1;
+        internal const int AVERROR_EAGAIN = -11; // AVERROR(EAGAIN) = -EAGAIN
+        internal const int AVERROR_EOF = -541478725;
         private const int AV_LOG_ERROR = 16;
         private const int AV_LOG_DEBUG = 48;
         /// <summary>SWS_FAST_BILINEAR（FFmpeg 枚举值 1）—— NV12→BGRA 转换最快的算法。</summary>
         private const int SWS_FAST_BILINEAR = 1;
 
         // ---- AVCodecContext 字段偏移（x86_64）----
-        private const int AVCC_WIDTH = 112;
-        private const int AVCC_HEIGHT = 116;
-        private const int AVCC_PIX_FMT = 136;
+        internal const int AVCC_WIDTH = 112;
+        internal const int AVCC_HEIGHT = 116;
+        internal const int AVCC_PIX_FMT = 136;
         private const int AVCC_HW_FRAMES_CTX = 552;
         private const int AVCC_HW_DEVICE_CTX = 560;
         private const int AVCC_THREAD_COUNT = 656;
 
         // ---- AVPacket 字段偏移 ----
-        private const int PKT_DATA = 24;
-        private const int PKT_SIZE = 32;
+        internal const int PKT_DATA = 24;
+        internal const int PKT_SIZE = 32;
         private const int PKT_PTS = 8;
-        private const int PKT_FLAGS = 40;
+        internal const int PKT_FLAGS = 40;
 
         // ---- AVFrame 字段偏移 ----
-        private const int FRAME_DATA = 0;
-        private const int FRAME_LINESIZE = 64;
-        private const int FRAME_WIDTH = 104;
-        private const int FRAME_HEIGHT = 108;
-        private const int FRAME_FORMAT = 116;
+        internal const int FRAME_DATA = 0;
+        internal const int FRAME_LINESIZE = 64;
+        internal const int FRAME_WIDTH = 104;
+        internal const int FRAME_HEIGHT = 108;
+        internal const int FRAME_FORMAT = 116;
 
         // ---- 静态库加载 ----
         private static bool _libsLoaded;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using static LanCollab.Desktop.Services.ScreenCapture.FFmpegH264Decoder;
 
 namespace LanCollab.Desktop.Services.ScreenCapture
 {
@@ -19,24 +20,9 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         /// <summary>依次尝试的编码器：三种显卡硬件编码器，最后是 CPU 软件编码。</summary>
         private static readonly string[] Candidates = { "h264_nvenc", "h264_qsv", "h264_amf", "libx264" };
 
-        private const int AV_PIX_FMT_NV12 = 23;
-        private const int AV_PKT_FLAG_KEY = 1;
-        private const int AVERROR_EAGAIN = -11;
-        private const int AVERROR_EOF = -541478725;
         private const int AV_OPT_SEARCH_CHILDREN = 1;
 
-        // 结构体偏移与 FFmpegH264Decoder 相同（同一套运行库，x86_64）。
-        private const int AVCC_WIDTH = 112;
-        private const int AVCC_HEIGHT = 116;
-        private const int AVCC_PIX_FMT = 136;
-        private const int PKT_DATA = 24;
-        private const int PKT_SIZE = 32;
-        private const int PKT_FLAGS = 40;
-        private const int FRAME_DATA = 0;
-        private const int FRAME_LINESIZE = 64;
-        private const int FRAME_WIDTH = 104;
-        private const int FRAME_HEIGHT = 108;
-        private const int FRAME_FORMAT = 116;
+        // 其余常量与结构体偏移用 FFmpegH264Decoder 的（同一套运行库，x86_64）。
         private const int FRAME_PTS = 136;
 
         [DllImport("avcodec-63.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
@@ -111,14 +97,14 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         {
             var codec = avcodec_find_encoder_by_name(name);
             if (codec == IntPtr.Zero) return int.MinValue;
-            var ctx = FFmpegH264Decoder.avcodec_alloc_context3(codec);
+            var ctx = avcodec_alloc_context3(codec);
             if (ctx == IntPtr.Zero) return -1;
             try
             {
                 Configure(ctx, name, 640, 360, 30, 2_000_000);
-                return Math.Min(0, FFmpegH264Decoder.avcodec_open2(ctx, codec, IntPtr.Zero));
+                return Math.Min(0, avcodec_open2(ctx, codec, IntPtr.Zero));
             }
-            finally { FFmpegH264Decoder.avcodec_free_context(ref ctx); }
+            finally { avcodec_free_context(ref ctx); }
         }
 
         /// <summary>设置尺寸、像素格式、时间基、码率与低延迟选项（私有选项不存在时忽略）。</summary>
@@ -181,18 +167,18 @@ namespace LanCollab.Desktop.Services.ScreenCapture
             if (string.IsNullOrEmpty(_codecName))
                 throw new NotSupportedException("[FFmpegEnc] 没有可用的 H.264 编码器");
             var codec = avcodec_find_encoder_by_name(_codecName);
-            _codecCtx = FFmpegH264Decoder.avcodec_alloc_context3(codec);
+            _codecCtx = avcodec_alloc_context3(codec);
             if (_codecCtx == IntPtr.Zero) throw new NotSupportedException("[FFmpegEnc] avcodec_alloc_context3 失败");
             Configure(_codecCtx, _codecName, Width, Height, Fps, _bitrate);
-            var rc = FFmpegH264Decoder.avcodec_open2(_codecCtx, codec, IntPtr.Zero);
+            var rc = avcodec_open2(_codecCtx, codec, IntPtr.Zero);
             if (rc < 0)
             {
-                FFmpegH264Decoder.avcodec_free_context(ref _codecCtx);
+                avcodec_free_context(ref _codecCtx);
                 throw new NotSupportedException($"[FFmpegEnc] avcodec_open2({_codecName}) 失败 rc={rc}");
             }
 
-            _frame = FFmpegH264Decoder.av_frame_alloc();
-            _packet = FFmpegH264Decoder.av_packet_alloc();
+            _frame = av_frame_alloc();
+            _packet = av_packet_alloc();
             if (_frame == IntPtr.Zero || _packet == IntPtr.Zero)
                 throw new NotSupportedException("[FFmpegEnc] av_frame/packet 分配失败");
             Marshal.WriteInt32(_frame + FRAME_WIDTH, Width);
@@ -239,7 +225,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                     Marshal.Copy(Marshal.ReadIntPtr(_packet + PKT_DATA), buf, 0, size);
                     annexB.Write(buf, 0, size);
                     key |= (Marshal.ReadInt32(_packet + PKT_FLAGS) & AV_PKT_FLAG_KEY) != 0;
-                    FFmpegH264Decoder.av_packet_unref(_packet);
+                    av_packet_unref(_packet);
                 }
                 if (annexB.Length == 0) return null;
 
@@ -274,9 +260,9 @@ namespace LanCollab.Desktop.Services.ScreenCapture
 
         private void Release()
         {
-            if (_packet != IntPtr.Zero) FFmpegH264Decoder.av_packet_free(ref _packet);
-            if (_frame != IntPtr.Zero) FFmpegH264Decoder.av_frame_free(ref _frame);
-            if (_codecCtx != IntPtr.Zero) FFmpegH264Decoder.avcodec_free_context(ref _codecCtx);
+            if (_packet != IntPtr.Zero) av_packet_free(ref _packet);
+            if (_frame != IntPtr.Zero) av_frame_free(ref _frame);
+            if (_codecCtx != IntPtr.Zero) avcodec_free_context(ref _codecCtx);
         }
 
         public void Dispose() => Release();
