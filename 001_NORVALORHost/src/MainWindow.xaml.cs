@@ -576,6 +576,7 @@ public partial class MainWindow
 
             // 账号认证服务（LAN）—— 供 Client/Server 端登录校验
             const int AuthPort = 8123;
+            LanCollab.Desktop.Services.AccountServerService.LockedHint = () => ActivationStore.BusinessOpen ? null : ActivationStore.StatusHint;
             LanCollab.Desktop.Services.AccountServerService.Instance.Start(AuthPort);
             Log($"协同账号认证服务已启动，端口 {AuthPort}");
 

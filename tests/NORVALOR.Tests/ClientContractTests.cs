@@ -136,14 +136,18 @@ public sealed class ClientContractTests : IClassFixture<ClientContractTests.Host
         // Attendance settings and overtime statistics.
         Assert.True(api.PushAttendanceSettings("08:30", "17:30", "18:30", false));
         Assert.Equal("08:30", api.GetAttendanceSettings()!.WorkStartTime);
-        var overtime = api.GetOvertimeStats("admin", "");
+        await _host.Post("/api/attendance/checkin", new { Account = "admin", Name = "系统管理员", Time = "2025-04-01 08:55:00", Type = "上班" });
+        await _host.Post("/api/attendance/checkin", new { Account = "admin", Name = "系统管理员", Time = "2025-04-01 20:30:00", Type = "下班" });
+        var overtime = api.GetOvertimeStats("admin", "2025-04");
         Assert.True(overtime!.Ok);
-        Assert.NotNull(overtime.Days);
+        var day = Assert.Single(overtime.Days);
+        Assert.Equal(("2025-04-01", "20:30", 120), (day.Date, day.EndTime, day.Minutes));
 
         // Phone binding and the online device list.
         Assert.Equal((true, (string?)null), api.BindPrepare("pc-1", "PC-1", "00-11-22-33-44-55", "tok-1", "admin"));
         Assert.Contains(api.GetBindings(null)!.Items, b => b.PcId == "pc-1");
-        Assert.NotNull(api.GetOnlineDevices());
+        await _host.Other.GetAsync(_host.Cloud.BaseUrl + "/api/health?device=pc-1&user=admin&version=1.0");   // a device's heartbeat
+        Assert.Contains(api.GetOnlineDevices()!, d => d.Device == "pc-1" && d.User == "admin");
 
         // Approval: the approver's name reaches the host's record.
         await _host.Post("/api/data/vouchers", new[] { new { Id = "v1", Title = "报销", State = "待审核", Auditor = "admin", Applicant = "admin" } });

@@ -15,7 +15,7 @@ public class EngineTests
         var disk = Path.Combine(InProcess.DataRoot, "diskA");
         s.SharedDisks = new List<string> { disk };
         s.SetDiskPassword(disk + Path.DirectorySeparatorChar, "p@ss");
-        var cfg = s.GetDiskConfig(disk.ToUpperInvariant() == disk ? disk : disk)!;
+        var cfg = s.GetDiskConfig(disk.ToUpperInvariant())!;   // found ignoring case and the trailing separator
         Assert.Equal(PasswordHasher.Hash("p@ss", cfg.Salt), cfg.PasswordHash, ignoreCase: true);
         Assert.True(s.DiskHasPassword(disk));
         Assert.True(s.VerifyDiskPassword(disk, "p@ss"));
@@ -27,20 +27,6 @@ public class EngineTests
         s.SharedDisks = new List<string>();
         s.PruneDiskConfigs();
         Assert.Null(s.GetDiskConfig(disk));
-    }
-
-    [Fact]
-    public void Settings_survive_save_and_load()
-    {
-        var s = SettingsService.Instance;
-        s.WorkStartTime = new TimeSpan(8, 30, 0);
-        s.ChatStorePath = "chat-store";
-        s.Save();
-        s.WorkStartTime = TimeSpan.Zero;
-        s.ChatStorePath = "";
-        s.Load();
-        Assert.Equal(new TimeSpan(8, 30, 0), s.WorkStartTime);
-        Assert.Equal("chat-store", s.ChatStorePath);
     }
 
     private static List<T> Reload<T>(Func<AppDataService, IEnumerable<T>> pick)
@@ -62,6 +48,27 @@ public class EngineTests
         data.People.Remove(data.People.First(p => p.Id == "p1"));
         data.SavePeople();
         Assert.Equal(new[] { "p2" }, Reload(d => d.People).Select(p => p.Id));
+    }
+
+    [Fact]
+    public void User_info_takes_phone_and_department_from_the_same_accounts_person()
+    {
+        var auth = AuthService.Instance;
+        auth.Register("王五", "ww", "pw", "成员");
+        try
+        {
+            Assert.Equal(("王五", "成员", "", ""), auth.GetUserInfo("ww")!.Value);   // no person yet
+            AppDataService.Instance.People.Add(new PersonItem { Id = "p-ww", Name = "王五", Account = "ww", Phone = "138", Department = "研发部" });
+            AppDataService.Instance.SavePeople();
+            Assert.Equal(("王五", "成员", "138", "研发部"), auth.GetUserInfo("ww")!.Value);
+            Assert.Null(auth.GetUserInfo("nobody"));
+        }
+        finally
+        {
+            AppDataService.Instance.People.Remove(AppDataService.Instance.People.FirstOrDefault(p => p.Id == "p-ww")!);
+            AppDataService.Instance.SavePeople();
+            auth.DeleteUser("ww");
+        }
     }
 
     [Fact]

@@ -65,6 +65,10 @@ public class HostRulesTests
             Assert.True(ActivationStore.BusinessOpen);
             SetLicence(true, "acc", "paid", "tok", DaysAgo(30.1), graceDays: 0);   // 0 falls back to 30 days
             Assert.False(ActivationStore.BusinessOpen);
+            SetLicence(true, "acc", "paid", "tok", DaysAgo(-1));   // later than now: a clock set back
+            Assert.Equal(HostLicenseStatus.GraceExpired, ActivationStore.Status);
+            SetLicence(true, "acc", "paid", "tok", "garbage");
+            Assert.Equal(HostLicenseStatus.GraceExpired, ActivationStore.Status);
         }
         finally { SetLicence(gate: false); }
     }
@@ -174,12 +178,26 @@ public class HostRulesTests
         AuthService.Instance.Register("同步用户", "sync-user", "sync-pw", "成员");
         var port = CloudServer.FreePort();
         var addr = $"127.0.0.1:{port}";
+        AccountServerService.LockedHint = () => ActivationStore.BusinessOpen ? null : ActivationStore.StatusHint;   // as the host sets it
         AccountServerService.Instance.Start(port);
+        var person = new PersonItem { Id = "p-sync", Name = "同步人", Account = "sync-user", PasswordHash = "HASH", Salt = "SALT" };
+        AppDataService.Instance.People.Add(person);
         try
         {
+            SetLicence(true);   // licence gate closed: 8123 refuses with the 451 hint
+            var locked = AccountServerService.RequestSyncPull(addr, "sync-user", "sync-pw", new());
+            Assert.False(locked.Ok);
+            Assert.Equal(ActivationStore.StatusHint, locked.Error);
+            Assert.Empty(locked.Tables);
+            Assert.False(AccountServerService.RequestSyncPush(addr, "sync-user", "sync-pw", SyncTables.Departments, "upsert", "[]").Ok);
+            SetLicensed();
+
             var first = AccountServerService.RequestSyncPull(addr, "sync-user", "sync-pw", new());
             Assert.True(first.Ok, first.Error);
             Assert.Equal(SyncTables.All.OrderBy(t => t), first.Tables.Keys.OrderBy(t => t));
+            var pulled = JsonSerializer.Deserialize<List<PersonItem>>(first.Tables[SyncTables.People])!.Single(p => p.Id == "p-sync");
+            Assert.Equal(("同步人", "", ""), (pulled.Name, pulled.PasswordHash, pulled.Salt));   // no hash or salt leaves 8123
+            Assert.Equal("HASH", person.PasswordHash);
             Assert.Empty(AccountServerService.RequestSyncPull(addr, "sync-user", "sync-pw", first.Versions).Tables);
 
             var dept = new DepartmentItem { Id = "d-sync", Name = "同步部" };
@@ -201,6 +219,9 @@ public class HostRulesTests
         finally
         {
             AccountServerService.Instance.Stop();
+            AccountServerService.LockedHint = null;
+            SetLicence(gate: false);
+            AppDataService.Instance.People.Remove(person);
             AuthService.Instance.DeleteUser("sync-user");
         }
         Assert.False(AccountServerService.RequestSyncPull(addr, "sync-user", "sync-pw", new()).Ok);   // stopped: an error, not a throw

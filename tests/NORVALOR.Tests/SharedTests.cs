@@ -14,13 +14,4 @@ public class SharedTests
         Assert.Equal("wb-draw", msg!.Type);
         Assert.Equal(new double[] { 1, 2, 3, 4 }, msg.GetData<WbShape>()!.Pts);
     }
-
-    [Fact]
-    public void LicenseClock_counts_blank_or_broken_time_as_expired()
-    {
-        // ActivationStore treats !(hours <= grace) as expired, so these must not be a small number.
-        Assert.True(double.IsPositiveInfinity(LicenseClock.HoursSinceUtc("")));
-        Assert.True(double.IsPositiveInfinity(LicenseClock.HoursSinceUtc("garbage")));
-        Assert.InRange(LicenseClock.HoursSinceUtc(LicenseClock.NowUtc()), 0, 0.1);
-    }
 }

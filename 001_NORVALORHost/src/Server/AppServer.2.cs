@@ -245,7 +245,15 @@ public partial class AppServer
                     var pcId = ParseDocProp(doc!, "pcId");
                     var account = ParseDocProp(doc!, "account");
                     if (string.IsNullOrEmpty(pcId) || string.IsNullOrEmpty(account)) return false;
-                    OnUi(() => { lock (_bindingsLock) { if (_bindings.RemoveAll(x => string.Equals(x.PcId, pcId, StringComparison.OrdinalIgnoreCase) && string.Equals(x.PhoneAccount, account, StringComparison.OrdinalIgnoreCase)) > 0) SaveBindings(); } });
+                    OnUi(() =>
+                    {
+                        lock (_bindingsLock)
+                        {
+                            var removed = _bindings.RemoveAll(x => string.Equals(x.PcId, pcId, StringComparison.OrdinalIgnoreCase)
+                                && string.Equals(x.PhoneAccount, account, StringComparison.OrdinalIgnoreCase));
+                            if (removed > 0) SaveBindings();
+                        }
+                    });
                     BroadcastSyncAsync(SyncJsonForTable("pcbindings"));
                     return true;
                 }

@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using LanCollab.Desktop.Models;
 
 namespace LanCollab.Desktop.Services;
 
@@ -30,6 +31,9 @@ public class AccountServerService
 
     private readonly object _lock = new();
     private TcpListener? _listener;
+
+    /// <summary>主机授权门控：返回非空（锁定提示）时拒绝拉取与推送，与 HTTP 端的 451 一致。由主机设置。</summary>
+    public static Func<string?>? LockedHint { get; set; }
 
     private AccountServerService() { }
 
@@ -89,6 +93,7 @@ public class AccountServerService
     private RemoteSyncResponse Handle(RemoteSyncRequest? req)
     {
         if (req == null) return new RemoteSyncResponse { Error = "请求无效" };
+        if (LockedHint?.Invoke() is { } hint) return new RemoteSyncResponse { Error = hint };
         if (!AuthService.Instance.VerifyOnly(req.Account, req.Password))
             return new RemoteSyncResponse { Error = "账号或密码错误" };
         try
@@ -173,7 +178,7 @@ public class AccountServerService
         return table switch
         {
             SyncTables.Files => JsonSerializer.Serialize(d.Files),
-            SyncTables.People => JsonSerializer.Serialize(d.People),
+            SyncTables.People => PeopleJson(d),
             SyncTables.Departments => JsonSerializer.Serialize(d.Departments),
             SyncTables.Positions => JsonSerializer.Serialize(d.Positions),
             SyncTables.Vouchers => JsonSerializer.Serialize(d.Vouchers),
@@ -181,6 +186,14 @@ public class AccountServerService
             SyncTables.Projects => JsonSerializer.Serialize(d.Projects),
             _ => null,
         };
+    }
+
+    /// <summary>拉取用的 People：不含密码哈希与盐（与 HTTP 端的 PeopleSyncView 一致）。</summary>
+    private static string PeopleJson(AppDataService d)
+    {
+        var copies = JsonSerializer.Deserialize<List<PersonItem>>(JsonSerializer.Serialize(d.People)) ?? new();
+        foreach (var p in copies) { p.PasswordHash = ""; p.Salt = ""; }
+        return JsonSerializer.Serialize(copies);
     }
 
     /// <summary>整表内容的版本号（SHA-256 前 8 字节，正数）。</summary>

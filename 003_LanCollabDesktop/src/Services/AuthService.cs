@@ -370,11 +370,18 @@ VALUES (@id, @name, @account, @hash, @salt, @role, @created)";
         if (string.IsNullOrWhiteSpace(account)) return null;
         using var conn = DatabaseService.Instance.CreateConnection();
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT u.Name, u.Role, COALESCE(p.Phone, ''), COALESCE(p.Department, '') FROM Users u LEFT JOIN People p ON p.Account = u.Account WHERE u.Account = @a LIMIT 1";
+        cmd.CommandText = "SELECT Name, Role, PasswordHash, Salt FROM Users WHERE Account = @a";
         cmd.Parameters.AddWithValue("@a", account.Trim());
         using var reader = cmd.ExecuteReader();
         if (!reader.Read()) return null;
-        return (reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetString(3));
+        // 电话与部门在人员表里（同一账号）
+        using var peopleCmd = conn.CreateCommand();
+        peopleCmd.CommandText = "SELECT COALESCE(Phone, ''), COALESCE(Department, '') FROM People WHERE Account = @a LIMIT 1";
+        peopleCmd.Parameters.AddWithValue("@a", account.Trim());
+        using var person = peopleCmd.ExecuteReader();
+        return person.Read()
+            ? (reader.GetString(0), reader.GetString(1), person.GetString(0), person.GetString(1))
+            : (reader.GetString(0), reader.GetString(1), "", "");
     }
 
     public bool ImportUser(string account, string name, string role, string passwordHash, string salt)

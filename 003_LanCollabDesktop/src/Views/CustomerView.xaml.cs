@@ -91,7 +91,7 @@ public partial class CustomerView : UserControl
         // Group match is ordinal and case-sensitive, while the search is case-insensitive over
         // four fields; null fields never match, and a blank query matches everything.
         _visible = _app.Contacts
-            .Where(c =>
+            .Where(c => c.IsVisibleTo(AuthService.Instance.CurrentUser?.Account ?? "") &&
                 (_currentGroup == AllGroup || string.Equals(c.Tag, _currentGroup, System.StringComparison.Ordinal)) &&
                 (q.Length == 0
                     || (c.Name?.Contains(q, System.StringComparison.OrdinalIgnoreCase) ?? false)

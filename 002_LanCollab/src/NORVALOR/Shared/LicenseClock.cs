@@ -18,9 +18,9 @@ namespace NORVALOR.Shared
             return ok;
         }
 
-        /// <summary>距该时间已过去的小时数；空或无法解析时返回 +∞（视为已过期）。</summary>
+        /// <summary>距该时间已过去的小时数；空、无法解析或晚于现在（时钟回拨）时返回 +∞（视为已过期）。</summary>
         public static double HoursSinceUtc(string? s)
-            => TryParseUtc(s, out var utc) ? (DateTime.UtcNow - utc).TotalHours : double.PositiveInfinity;
+            => TryParseUtc(s, out var utc) && utc <= DateTime.UtcNow ? (DateTime.UtcNow - utc).TotalHours : double.PositiveInfinity;
     }
 
     /// <summary>
