@@ -56,8 +56,10 @@ public class ServerDeviceTests(DeviceCloud dc) : IClassFixture<DeviceCloud>
     [Fact]
     public async Task Power_off_reaches_a_bound_pc_only_while_online_and_the_pc_polls_and_acks()
     {
-        Assert.True((await BindAsync("pc-2", "PC-TWO", "pw")).Ok());
+        Assert.True((await BindAsync("pc-2", "PC-TWO", "admin")).Ok());
+        Assert.True((await BindAsync("pc-3", "PC-THREE", "pw")).Ok());
         Assert.Contains("离线", (await Post("/api/power/off", new { PcId = "pc-2" })).Str("error"));
+        Assert.Contains("未找到", (await Post("/api/power/off", new { PcId = "pc-3" })).Str("error"));
 
         await dc.Cloud.Http.GetStringAsync(dc.Cloud.BaseUrl + "/api/health?device=PC-TWO&user=pw&version=0.2.0");
         Assert.Contains((await Get("/api/devices/online")).GetProperty("devices").EnumerateArray(), d => d.Str("Device") == "PC-TWO");

@@ -948,7 +948,8 @@ public partial class AppServer
                 if (req == null || string.IsNullOrWhiteSpace(req.PcId))
                     return Results.Json(new { ok = false, error = "参数不完整" });
                 PcBindingItem? item = null;
-                OnUi(() => { item = _bindings.FirstOrDefault(b => string.Equals(b.PcId, req.PcId, StringComparison.OrdinalIgnoreCase) && b.Status == "Bound"); });
+                var opAccount = AuthedAccountOf(ctx) ?? "";
+                OnUi(() => { item = _bindings.FirstOrDefault(b => string.Equals(b.PcId, req.PcId, StringComparison.OrdinalIgnoreCase) && b.Status == "Bound" && !string.IsNullOrWhiteSpace(opAccount) && string.Equals(b.PhoneAccount, opAccount, StringComparison.OrdinalIgnoreCase)); });
                 if (item == null) return Results.Json(new { ok = false, error = "未找到该电脑的绑定信息" });
                 // 只有电脑在线时才下发指令
                 if (!IsDeviceOnline(item.PcName))
