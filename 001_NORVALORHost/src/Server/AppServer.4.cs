@@ -672,7 +672,7 @@ namespace NORVALOR.Host.Server
 
             // The restore target is the recycled path with the ".recycle" segment removed, e.g.
             // ".recycle/docs/a.txt" goes back to "docs/a.txt" under the same root.
-            var targetRel = relInRecycle.Substring(".recycle".Length).TrimStart('\\', '/');
+            var targetRel = Path.GetRelativePath(recycleRoot, full);
             var target = Path.Combine(shareRoot, targetRel);
             // Parent folders are recreated first, because the original folders may have been
             // deleted since.
