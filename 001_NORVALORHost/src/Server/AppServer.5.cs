@@ -372,19 +372,19 @@ namespace NORVALOR.Host.Server
         // [持久化] 进程启动后首次访问时，从 share_links.json 恢复分享链接
         private static void EnsureShareLinksLoaded()
         {
-            // This uses double-checked locking. The flag is set before the read, so a missing or
-            // corrupt file is never retried for the life of the process. The existing in-memory
+            // This uses double-checked locking. The flag is set only once the file is read or found
+            // missing, so a failed read is retried on the next call. The existing in-memory
             // entries are replaced only when the file parses to a non-null dictionary.
             if (_shareLinksLoaded) return;
             lock (ShareLinkStoreLock)
             {
                 if (_shareLinksLoaded) return;
-                _shareLinksLoaded = true;
                 try
                 {
                     string p = ShareLinksFilePath();
-                    if (!File.Exists(p)) return;
+                    if (!File.Exists(p)) { _shareLinksLoaded = true; return; }
                     var loaded = JsonSerializer.Deserialize<Dictionary<string, ShareLinkEntry>>(File.ReadAllText(p));
+                    _shareLinksLoaded = true;
                     if (loaded == null) return;
                     ShareLinkStore.Clear();
                     foreach (var kv in loaded) ShareLinkStore[kv.Key] = kv.Value;
@@ -403,6 +403,7 @@ namespace NORVALOR.Host.Server
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 lock (ShareLinkStoreLock)
                 {
+                    if (!_shareLinksLoaded) return;
                     // The snapshot and the write both happen under the store lock, so two persists
                     // cannot interleave writes to the file. Changes made through the concurrent
                     // dictionary outside the lock may still land in either snapshot.
