@@ -207,6 +207,17 @@ public partial class AppServer
     public void NotifyConfigChanged()
         => _ = BroadcastSyncAsync(SyncJson("config-changed", "share"));
 
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<WebSocket, SemaphoreSlim> _wsSendGates = new();
+
+    /// <summary>同一 WebSocket 上的发送逐个进行。</summary>
+    private static async Task SendTextSerializedAsync(WebSocket ws, byte[] bytes, CancellationToken ct)
+    {
+        var gate = _wsSendGates.GetValue(ws, _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync(ct);
+        try { await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, ct); }
+        finally { gate.Release(); }
+    }
+
     private async Task BroadcastSyncAsync(string json)
     {
         List<WebSocket> targets;
@@ -229,7 +240,7 @@ public partial class AppServer
             {
                 if (t.State != WebSocketState.Open) return;
                 using var sendCts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                await t.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, sendCts.Token);
+                await SendTextSerializedAsync(t, bytes, sendCts.Token);
             }
             catch
             {
@@ -290,7 +301,7 @@ public partial class AppServer
                         if (text.IndexOf("\"ping\"", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             var pong = Encoding.UTF8.GetBytes("{\"type\":\"pong\"}");
-                            await ws.SendAsync(new ArraySegment<byte>(pong), WebSocketMessageType.Text, true, CancellationToken.None);
+                            await SendTextSerializedAsync(ws, pong, CancellationToken.None);
                         }
                     }
                     catch { }
@@ -404,7 +415,7 @@ public partial class AppServer
             try
             {
                 if (t.State == WebSocketState.Open)
-                    await t.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                    await SendTextSerializedAsync(t, bytes, CancellationToken.None);
             }
             catch { }
         }
@@ -462,7 +473,7 @@ public partial class AppServer
         {
             if (ws.State != WebSocketState.Open) return;
             var bytes = Encoding.UTF8.GetBytes(Json(obj));
-            await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+            await SendTextSerializedAsync(ws, bytes, CancellationToken.None);
         }
         catch { }
     }
@@ -473,7 +484,7 @@ public partial class AppServer
         {
             if (ws.State != WebSocketState.Open) return;
             var bytes = Encoding.UTF8.GetBytes(json);
-            await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+            await SendTextSerializedAsync(ws, bytes, CancellationToken.None);
         }
         catch { }
     }
@@ -502,7 +513,7 @@ public partial class AppServer
             try
             {
                 if (t.State == WebSocketState.Open)
-                    await t.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                    await SendTextSerializedAsync(t, bytes, CancellationToken.None);
             }
             catch { }
         }
