@@ -244,12 +244,19 @@ public partial class AppServer
                     var entryOffset = wire.Count;
 
                     // 局部文件头（CRC/大小留空，数据写入后由数据描述符给出）
+                    var zip64Local = new FileInfo(fullPath).Length >= 0xFFFFFFFFL;
                     var lf = new byte[30];
-                    W32(lf, 0, 0x04034b50); W16(lf, 4, 20); W16(lf, 6, FLAG_UTF8_DD);
+                    W32(lf, 0, 0x04034b50); W16(lf, 4, zip64Local ? 45 : 20); W16(lf, 6, FLAG_UTF8_DD);
                     W16(lf, 8, METHOD_DEFLATE); W16(lf, 10, dosTime); W16(lf, 12, dosDate);
-                    W16(lf, 26, (ushort)nameBytes.Length);
+                    W16(lf, 26, (ushort)nameBytes.Length); W16(lf, 28, zip64Local ? 20 : 0);
                     await wire.WriteAsync(lf, ct);
                     await wire.WriteAsync(nameBytes, ct);
+                    if (zip64Local)
+                    {
+                        var lx = new byte[20];
+                        W16(lx, 0, 1); W16(lx, 2, 16);
+                        await wire.WriteAsync(lx, ct);
+                    }
 
                     // CRC-32 starts at all ones and is inverted after the last byte; it is
                     // computed over the raw file bytes, not the deflated output.
@@ -285,21 +292,36 @@ public partial class AppServer
                     }
                     crc = (~crc);
 
-                    var dd = new byte[16];
-                    // Sizes are cast to 32 bits with no ZIP64 records, so files or offsets at or
-                    // above 4 GiB wrap; for example a 5 GiB file is recorded as 1 GiB raw.
-                    W32(dd, 0, 0x08074b50); W32(dd, 4, crc); W32(dd, 8, (uint)compSize); W32(dd, 12, (uint)rawSize);
+                    var dd = new byte[zip64Local ? 24 : 16];
+                    // Entries flagged as ZIP64 in the local header carry 8-byte sizes in the
+                    // descriptor; the central directory holds the full sizes in any case.
+                    W32(dd, 0, 0x08074b50); W32(dd, 4, crc);
+                    if (zip64Local) { W64(dd, 8, (ulong)compSize); W64(dd, 16, (ulong)rawSize); }
+                    else { W32(dd, 8, (uint)compSize); W32(dd, 12, (uint)rawSize); }
                     await wire.WriteAsync(dd, ct);
 
-                    var cen = new byte[46 + nameBytes.Length];
-                    W32(cen, 0, 0x02014b50); W16(cen, 4, 20); W16(cen, 6, 20); W16(cen, 8, FLAG_UTF8_DD);
+                    var bigRaw = rawSize >= 0xFFFFFFFFL;
+                    var bigComp = compSize >= 0xFFFFFFFFL;
+                    var bigOff = entryOffset >= 0xFFFFFFFFL;
+                    var x64Len = (bigRaw ? 8 : 0) + (bigComp ? 8 : 0) + (bigOff ? 8 : 0);
+                    var cenExtra = x64Len > 0 ? x64Len + 4 : 0;
+                    var cenVer = cenExtra > 0 || zip64Local ? 45 : 20;
+                    var cen = new byte[46 + nameBytes.Length + cenExtra];
+                    W32(cen, 0, 0x02014b50); W16(cen, 4, cenVer); W16(cen, 6, cenVer); W16(cen, 8, FLAG_UTF8_DD);
                     W16(cen, 10, METHOD_DEFLATE); W16(cen, 12, dosTime); W16(cen, 14, dosDate);
-                    W32(cen, 16, crc); W32(cen, 20, (uint)compSize); W32(cen, 24, (uint)rawSize);
-                    W16(cen, 28, (ushort)nameBytes.Length);
-                    // Offset is cast to 32 bits as well; an archive past 4 GiB gives later entries
-                    // wrapped offsets.
-                    W32(cen, 42, (uint)entryOffset);
+                    W32(cen, 16, crc); W32(cen, 20, bigComp ? 0xFFFFFFFFu : (uint)compSize); W32(cen, 24, bigRaw ? 0xFFFFFFFFu : (uint)rawSize);
+                    W16(cen, 28, (ushort)nameBytes.Length); W16(cen, 30, cenExtra);
+                    // Sizes and offsets at or above 4 GiB are stored in the ZIP64 extra field.
+                    W32(cen, 42, bigOff ? 0xFFFFFFFFu : (uint)entryOffset);
                     nameBytes.CopyTo(cen, 46);
+                    if (x64Len > 0)
+                    {
+                        var p = 46 + nameBytes.Length;
+                        W16(cen, p, 1); W16(cen, p + 2, x64Len); p += 4;
+                        if (bigRaw) { W64(cen, p, (ulong)rawSize); p += 8; }
+                        if (bigComp) { W64(cen, p, (ulong)compSize); p += 8; }
+                        if (bigOff) W64(cen, p, (ulong)entryOffset);
+                    }
                     await cd.WriteAsync(cen, ct);
                     entryCount++;
                 }
@@ -312,12 +334,24 @@ public partial class AppServer
             var cdBytes = cd.ToArray();
             long cdStart = wire.Count;
             if (cdBytes.Length > 0) await wire.WriteAsync(cdBytes, ct);
+            var bigCount = entryCount >= 0xFFFF;
+            var bigCdStart = cdStart >= 0xFFFFFFFFL;
+            if (bigCount || bigCdStart)
+            {
+                var z64Offset = wire.Count;
+                var z = new byte[76];
+                W32(z, 0, 0x06064b50); W64(z, 4, 44); W16(z, 12, 45); W16(z, 14, 45);
+                W64(z, 24, (ulong)entryCount); W64(z, 32, (ulong)entryCount);
+                W64(z, 40, (ulong)cdBytes.Length); W64(z, 48, (ulong)cdStart);
+                W32(z, 56, 0x07064b50); W64(z, 64, (ulong)z64Offset); W32(z, 72, 1);
+                await wire.WriteAsync(z, ct);
+            }
             var eocd = new byte[22];
-            // Entry counts are 16-bit; more than 65535 files wrap the count.
-            W32(eocd, 0, 0x06054b50); W16(eocd, 8, (ushort)entryCount); W16(eocd, 10, (ushort)entryCount);
+            // Entry counts are 16-bit; larger counts are carried in the ZIP64 end record.
+            W32(eocd, 0, 0x06054b50); W16(eocd, 8, bigCount ? 0xFFFF : entryCount); W16(eocd, 10, bigCount ? 0xFFFF : entryCount);
             // With no entries the central directory offset is written as zero, so the result is a
             // 22-byte empty archive.
-            W32(eocd, 12, (uint)cdBytes.Length); W32(eocd, 16, (uint)(cdBytes.Length > 0 ? cdStart : 0));
+            W32(eocd, 12, (uint)cdBytes.Length); W32(eocd, 16, bigCdStart ? 0xFFFFFFFFu : (uint)(cdBytes.Length > 0 ? cdStart : 0));
             await wire.WriteAsync(eocd, ct);
         }
 
@@ -329,6 +363,7 @@ public partial class AppServer
         private static ushort DosDate(DateTime dt) => (ushort)(((dt.Year - 1980) << 9) | (dt.Month << 5) | dt.Day);
         private static void W16(byte[] b, int o, int v) { b[o] = (byte)v; b[o + 1] = (byte)(v >> 8); }
         private static void W32(byte[] b, int o, uint v) { b[o] = (byte)v; b[o + 1] = (byte)(v >> 8); b[o + 2] = (byte)(v >> 16); b[o + 3] = (byte)(v >> 24); }
+        private static void W64(byte[] b, int o, ulong v) { W32(b, o, (uint)v); W32(b, o + 4, (uint)(v >> 32)); }
 
         private static readonly uint[] CrcTable = BuildCrcTable();
         private static uint[] BuildCrcTable()
