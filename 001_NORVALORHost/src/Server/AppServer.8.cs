@@ -16,7 +16,8 @@ public partial class AppServer
 {
     /// <summary>
     /// Accepts one meeting signalling socket per device, registers it in the meeting roster, relays
-    /// its text messages and always announces its departure on exit. Non-WebSocket requests get
+    /// its text messages and announces its departure on exit unless a newer connection for the
+    /// same device has replaced it. Non-WebSocket requests get
     /// 400, a missing or unknown token 401, and an empty deviceId or meetingId 400, all before the
     /// upgrade.
     /// </summary>
@@ -113,6 +114,7 @@ public partial class AppServer
             // The socket-to-meeting map is the source of truth here; if the entry is already gone,
             // the request values are used so peer-leave is still sent.
             string meetingId0, deviceId0;
+            bool replaced = false;
             lock (_lock)
             {
                 if (_meetingSockets.TryGetValue(ws, out var reg))
@@ -120,6 +122,7 @@ public partial class AppServer
                     meetingId0 = reg.MeetingId;
                     deviceId0 = reg.DeviceId;
                     _meetingSockets.Remove(ws);
+                    replaced = _meetingRosters.TryGetValue(meetingId0, out var live) && live.TryGetValue(deviceId0, out var liveWs) && liveWs != ws;
                     // The roster entry is removed only while it still points at this socket, so a
                     // replaced connection cannot evict its successor. An empty meeting is dropped
                     // from the map.
@@ -139,7 +142,8 @@ public partial class AppServer
             }
             // This is broadcast outside the lock, and to everyone, since this socket is no longer
             // in the roster.
-            await MeetingBroadcastAsync(meetingId0, new { type = "peer-leave", meetingId = meetingId0, id = deviceId0 }, null);
+            if (!replaced)
+                await MeetingBroadcastAsync(meetingId0, new { type = "peer-leave", meetingId = meetingId0, id = deviceId0 }, null);
             Log?.Invoke($"会议信令 [{meetingId0}] {deviceId0} 离开");
         }
     }
