@@ -28,11 +28,6 @@ namespace NORVALOR.Host.Server
         private const int AuthTokenValidDays = 30;
 
         /// <summary>
-        /// 固定的回退盐，仅在本机密钥文件不可用时使用。
-        /// </summary>
-        private const string LegacyShareSigSecret = "REPLACE_WITH_SHARE_HMAC_SECRET";
-
-        /// <summary>
         /// 分享链接签名盐（按安装实例自动生成 128 字符 hex 值）。
         /// 比硬编码盐更安全：同款源码也不能伪造别的实例的分享链接。
         /// </summary>
@@ -87,7 +82,7 @@ namespace NORVALOR.Host.Server
                 File.WriteAllText(path, hex);
                 return hex;
             }
-            catch { return LegacyShareSigSecret; }
+            catch { return Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(64)).ToLowerInvariant(); }
         }
 
         /// <summary>
@@ -369,7 +364,7 @@ namespace NORVALOR.Host.Server
                 File.WriteAllText(path, hex);
                 return hex;
             }
-            catch { return ""; }
+            catch { return Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).ToLowerInvariant(); }
         }
 
         /// <summary>
