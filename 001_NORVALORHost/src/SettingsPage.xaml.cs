@@ -287,34 +287,37 @@ public partial class SettingsPage : UserControl
         // The saved share list comes from the ListBox items, not from settings. Paths are trimmed,
         // made absolute and deduplicated case-insensitively, so "D:\A" and "d:\a\" collapse to one
         // entry.
-        cfg.ShareRoots = ShareRootsList.Items.OfType<SharedDiskEntry>().Select(i => i.Path)
+        var shareRoots = ShareRootsList.Items.OfType<SharedDiskEntry>().Select(i => i.Path)
             .Where(r => !string.IsNullOrWhiteSpace(r))
             .Select(r => System.IO.Path.GetFullPath(r.Trim()))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
-        // The first share root doubles as the single legacy ShareRoot. It is empty only when the
-        // list is empty, which the check below rejects.
-        cfg.ShareRoot = cfg.ShareRoots.FirstOrDefault() ?? "";
-        cfg.DataRoot = DataRootBox.Text.Trim();
-        cfg.AutoLaunch = cfg.AutoStart = AutoLaunchCheck.IsChecked == true;
-        // Convert.ToInt32 turns a null SelectedValue into 0, so no selection schedules the install
-        // at 00:00.
-        cfg.InstallHour = Convert.ToInt32(InstallHourCombo.SelectedValue);
+        var dataRoot = DataRootBox.Text.Trim();
 
-        if (cfg.ShareRoots.Count == 0)
+        if (shareRoots.Count == 0)
         {
             _owner.Log("设置保存失败：未添加任何共享目录");
             AppMessageBox.Show("请至少添加一个共享目录。", "提示",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        if (cfg.DataRoot.Length == 0)
+        if (dataRoot.Length == 0)
         {
             _owner.Log("设置保存失败：数据存储路径为空");
             AppMessageBox.Show("数据存储路径不能为空。", "提示",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
+
+        cfg.ShareRoots = shareRoots;
+        // The first share root doubles as the single legacy ShareRoot. It is empty only when the
+        // list is empty, which the check above rejects.
+        cfg.ShareRoot = cfg.ShareRoots.FirstOrDefault() ?? "";
+        cfg.DataRoot = dataRoot;
+        cfg.AutoLaunch = cfg.AutoStart = AutoLaunchCheck.IsChecked == true;
+        // Convert.ToInt32 turns a null SelectedValue into 0, so no selection schedules the install
+        // at 00:00.
+        cfg.InstallHour = Convert.ToInt32(InstallHourCombo.SelectedValue);
 
         // Directory creation failures are swallowed. Saving continues even if a share root or the
         // data root could not be created.
