@@ -153,7 +153,7 @@ namespace LanCollab.Desktop.Models
             CanViewAttendance = true, CanViewOwnAttendance = true, CanViewOvertime = true, CanViewOwnOvertime = true, CanManageAttendance = true,
             CanManagePeople = true, CanCreateDepartments = true, CanEditPeople = true, CanManageExternalGroups = true,
             CanCreateProjects = true, CanDefineProjectPaths = true, CanDeleteProjects = true,
-            CanCreateMeetings = true, CanJoinMeetings = true, CanManageFolders = true, CanEditFiles = true, CanManageProjectMembers = true, CanManageProjectFiles = true, CanManageRecycle = true,
+            CanCreateMeetings = true, CanJoinMeetings = true, CanBrowseFiles = true, CanManageFolders = true, CanEditFiles = true, CanManageProjectMembers = true, CanManageProjectFiles = true, CanManageRecycle = true,
             CanUseCollabTools = true, CanManageSharedDisks = true, CanChangeHostSettings = true, CanManageGlobalSettings = true
         };
 
