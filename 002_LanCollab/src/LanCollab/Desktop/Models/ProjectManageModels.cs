@@ -130,7 +130,22 @@ namespace LanCollab.Desktop.Models
         }
         public string FolderPath { get; set; } = "";
         public string Description { get; set; } = ""; // 阶段备注
-        public ObservableCollection<ProjectTask> Tasks { get; set; } = new();
+        private ObservableCollection<ProjectTask> _tasks = new();
+        public ObservableCollection<ProjectTask> Tasks
+        {
+            get => _tasks;
+            set
+            {
+                if (ReferenceEquals(_tasks, value)) return;
+                _tasks.CollectionChanged -= Tasks_CollectionChanged;
+                foreach (var task in _tasks)
+                    task.PropertyChanged -= TaskPropertyChanged;
+                _tasks = value;
+                _tasks.CollectionChanged += Tasks_CollectionChanged;
+                Tasks_CollectionChanged(null, null);
+                OnPropertyChanged(nameof(Tasks));
+            }
+        }
 
         public int Count => Tasks.Count;
         public int CompletedCount => Tasks.Count(t => t.IsCompleted);
@@ -143,18 +158,20 @@ namespace LanCollab.Desktop.Models
 
         public ProjectStage()
         {
-            Tasks.CollectionChanged += (_, _) =>
+            Tasks.CollectionChanged += Tasks_CollectionChanged;
+        }
+
+        private void Tasks_CollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs? e)
+        {
+            OnPropertyChanged(nameof(Count));
+            OnPropertyChanged(nameof(CompletedCount));
+            OnPropertyChanged(nameof(Progress));
+            OnPropertyChanged(nameof(IsEmpty));
+            foreach (var task in Tasks)
             {
-                OnPropertyChanged(nameof(Count));
-                OnPropertyChanged(nameof(CompletedCount));
-                OnPropertyChanged(nameof(Progress));
-                OnPropertyChanged(nameof(IsEmpty));
-                foreach (var task in Tasks)
-                {
-                    task.PropertyChanged -= TaskPropertyChanged;
-                    task.PropertyChanged += TaskPropertyChanged;
-                }
-            };
+                task.PropertyChanged -= TaskPropertyChanged;
+                task.PropertyChanged += TaskPropertyChanged;
+            }
         }
 
         private void TaskPropertyChanged(object? sender, PropertyChangedEventArgs e)
