@@ -21,7 +21,11 @@ namespace NORVALOR.Host.Services
                         _data = JsonSerializer.Deserialize<DbData>(json) ?? new DbData();
                     }
                 }
-                catch { _data = new DbData(); }
+                catch
+                {
+                    _data = new DbData();
+                    try { File.Copy(_dbPath, _dbPath + ".corrupt", true); } catch { _dbPath = ""; }
+                }
             }
         }
 
