@@ -64,6 +64,8 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
 
     private readonly Stack<string> _undoStack = new();
     private readonly Stack<string> _redoStack = new();
+    private string _inkBefore = "";
+    private string? _inkForSnapshot;
 
     private Canvas _tfCanvas;
     private System.Windows.Shapes.Rectangle _tfRect;
@@ -341,20 +343,24 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
     {
         // The whole stroke collection is sent on every change, not a delta. Receivers replace all
         // their ink with it.
-        PushUndo();
+        PushInkUndo();
         BroadcastAction("stroke_snapshot", StrokesToBase64(), 0, 0);
     }
 
     private void CanvasWB_StrokesChanged(object sender, StrokeCollectionChangedEventArgs e)
     {
         // 橡皮擦擦除后同步
-        if (_applyingRemote) return;
+        if (_applyingRemote)
+        {
+            _inkBefore = StrokesToBase64();
+            return;
+        }
         // Only removals are handled here; these come from the eraser. New pen strokes arrive
         // through StrokeCollected, so handling additions here would push and broadcast each stroke
         // twice.
         if (e.Removed.Count > 0)
         {
-            PushUndo();
+            PushInkUndo();
             BroadcastAction("stroke_snapshot", StrokesToBase64(), 0, 0);
         }
     }
@@ -393,6 +399,7 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         // loaded collection go undetected.
         CanvasWB.Strokes.StrokesChanged -= CanvasWB_StrokesChanged;
         CanvasWB.Strokes.StrokesChanged += CanvasWB_StrokesChanged;
+        _inkBefore = StrokesToBase64();
     }
 
     // ---------- 图形元素 ----------
@@ -781,7 +788,11 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
             fe.MouseMove -= Element_MouseMove;
             fe.MouseLeftButtonUp -= Element_MouseLeftButtonUp;
             _dragMode = "";
+            // The undo entry holds the position from before the drag.
+            var (movedX, movedY) = (_selElement.X, _selElement.Y);
+            (_selElement.X, _selElement.Y) = (_origX, _origY);
             PushUndo();
+            (_selElement.X, _selElement.Y) = (movedX, movedY);
             BroadcastAction("element_update", System.Text.Json.JsonSerializer.Serialize(_selElement), _selElement.X, _selElement.Y);
             SyncPropertyPanel();
         }
@@ -1005,7 +1016,11 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
             {
                 ((Border)s).ReleaseMouseCapture();
                 _dragMode = "";
+                // The undo entry holds the geometry from before the drag.
+                var cur = (_selElement.X, _selElement.Y, _selElement.Width, _selElement.Height, _selElement.Rotation);
+                (_selElement.X, _selElement.Y, _selElement.Width, _selElement.Height, _selElement.Rotation) = (_origX, _origY, _origW, _origH, _origRot);
                 PushUndo();
+                (_selElement.X, _selElement.Y, _selElement.Width, _selElement.Height, _selElement.Rotation) = cur;
                 BroadcastAction("element_update", System.Text.Json.JsonSerializer.Serialize(_selElement), _selElement.X, _selElement.Y);
             }
         };
@@ -1152,6 +1167,7 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
             SyncPropertyPanel();
             return;
         }
+        PushUndo();
         _selElement.X = x;
         _selElement.Y = y;
         // The minimum of 8 matches the smallest size a handle drag allows.
@@ -1160,7 +1176,6 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         _selElement.Rotation = r;
         UpdateElementVisual(_selElement);
         ShowTransform(_selElement);
-        PushUndo();
         BroadcastAction("element_update", System.Text.Json.JsonSerializer.Serialize(_selElement), x, y);
     }
 
@@ -1569,9 +1584,9 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
     {
         try
         {
-            // 不是 BGR32 就转换一次，避免默认 Indexed/比特每像素 的 PNG 编码
-            BitmapSource conv = src.Format == System.Windows.Media.PixelFormats.Bgr32
-                ? src : new FormatConvertedBitmap(src, System.Windows.Media.PixelFormats.Bgr32, null, 0);
+            // 不是 BGRA32 就转换一次，避免默认 Indexed/比特每像素 的 PNG 编码，并保留透明通道
+            BitmapSource conv = src.Format == System.Windows.Media.PixelFormats.Bgra32
+                ? src : new FormatConvertedBitmap(src, System.Windows.Media.PixelFormats.Bgra32, null, 0);
             if (!ReferenceEquals(conv, src)) conv.Freeze();
 
             var enc = new PngBitmapEncoder();
@@ -1970,9 +1985,9 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         _elements.Insert(idx + 1, _selElement);
         var fe = _elementUIs[_selElement.Id];
         ElementLayer.Children.Remove(fe);
-        // Moving the visual to the end of the children puts it on top of the drawing order.
-        ElementLayer.Children.Add(fe);
-        BroadcastAction("element_update", System.Text.Json.JsonSerializer.Serialize(_selElement), _selElement.X, _selElement.Y);
+        // The visual goes just above the element it now sits over, matching the list order.
+        ElementLayer.Children.Insert(ElementLayer.Children.IndexOf(_elementUIs[_elements[idx].Id]) + 1, fe);
+        BroadcastAction("snapshot", BuildSnapshotJson(), 0, 0);
     }
 
     private void LayerDown_Click(object sender, RoutedEventArgs e)
@@ -1986,7 +2001,7 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         var fe = _elementUIs[_selElement.Id];
         ElementLayer.Children.Remove(fe);
         ElementLayer.Children.Insert(idx - 1, fe);
-        BroadcastAction("element_update", System.Text.Json.JsonSerializer.Serialize(_selElement), _selElement.X, _selElement.Y);
+        BroadcastAction("snapshot", BuildSnapshotJson(), 0, 0);
     }
 
     private void DeleteElement_Click(object sender, RoutedEventArgs e)
@@ -2040,6 +2055,16 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         _redoStack.Clear();
     }
 
+    private void PushInkUndo()
+    {
+        // The undo entry keeps the ink as it was before the change that just happened.
+        var current = StrokesToBase64();
+        _inkForSnapshot = _inkBefore;
+        try { PushUndo(); }
+        finally { _inkForSnapshot = null; }
+        _inkBefore = current;
+    }
+
     private void Undo()
     {
         if (_undoStack.Count == 0) return;
@@ -2090,7 +2115,7 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         return System.Text.Json.JsonSerializer.Serialize(new WbSnapshot
         {
             elements = _elements.ToList(),
-            strokes = StrokesToBase64(),
+            strokes = _inkForSnapshot ?? StrokesToBase64(),
             bg = ToHex(_bgColor),
         });
     }
@@ -2212,6 +2237,7 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
                     {
                         var idx = _elements.IndexOf(exist);
                         _elements[idx] = elU;
+                        if (_elementUIs.TryGetValue(elU.Id, out var feT)) feT.Tag = elU;
                         UpdateElementVisual(elU);
                         if (_selElement != null && _selElement.Id == elU.Id)
                         {
