@@ -863,6 +863,8 @@ public partial class MainWindow : Window
         {
             LoadCurrentUserInfo();
             ApplyRolePermissions();
+            if (_currentNavButton != null && _currentNavButton.Visibility != Visibility.Visible)
+                Navigate("Dashboard");
             StartCollaborationServices();
             Show();
         }
