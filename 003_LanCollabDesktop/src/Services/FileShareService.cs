@@ -333,7 +333,8 @@ namespace LanCollab.Desktop.Services
       // '/' is turned into '\' before combining, and GetFullPath folds any "..". A result that
       // does not start with the root falls back to the root.
       var full = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, relativePath.Replace('/', '\\')));
-      if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+      if (!full.TrimEnd('\\').Equals(root.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
+          && !full.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
         return root;
       return full;
     }
@@ -740,8 +741,25 @@ namespace LanCollab.Desktop.Services
       }
       var dest = System.IO.Path.Combine(RecycleRoot, baseName);
 
-      if (isDir) Directory.Move(fullPath, dest);
+      if (isDir)
+      {
+        if (string.Equals(System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(fullPath)),
+              System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(dest)), StringComparison.OrdinalIgnoreCase))
+          Directory.Move(fullPath, dest);
+        else
+          MoveDirectoryAcrossVolumes(fullPath, dest);
+      }
       else File.Move(fullPath, dest);
+    }
+
+    private static void MoveDirectoryAcrossVolumes(string src, string dst)
+    {
+      Directory.CreateDirectory(dst);
+      foreach (var f in Directory.GetFiles(src))
+        File.Copy(f, System.IO.Path.Combine(dst, System.IO.Path.GetFileName(f)));
+      foreach (var d in Directory.GetDirectories(src))
+        MoveDirectoryAcrossVolumes(d, System.IO.Path.Combine(dst, System.IO.Path.GetFileName(d)));
+      Directory.Delete(src, recursive: true);
     }
 
     public void Rename(FileItem item, string newName)
