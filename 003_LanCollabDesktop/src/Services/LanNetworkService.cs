@@ -583,10 +583,14 @@ namespace LanCollab.Desktop.Services
                 try
                 {
                     var bytes = Convert.FromBase64String(chunk.Base64);
+                    state.Stream.Position = (long)chunk.Index * ChunkSize;
                     state.Stream.Write(bytes, 0, bytes.Length);
                     state.ExpectedChunk = chunk.Index + 1;
+                    state.ReceivedChunks++;
                     var task = Transfers.FirstOrDefault(t => t.FileId == chunk.FileId);
-                    if (task != null) RaiseOnUi(() => { task.DoneBytes = state.Stream.Length; });
+                    var done = state.Stream.Length;
+                    if (task != null) RaiseOnUi(() => { task.DoneBytes = done; });
+                    if (state.EndPacket != null && state.ReceivedChunks >= state.Meta.TotalChunks) HandleFileEnd(state.EndPacket);
                 }
                 catch { }
             }
@@ -599,6 +603,7 @@ namespace LanCollab.Desktop.Services
             lock (_fileLock)
             {
                 if (!_fileReceives.TryGetValue(end.FileId, out var state)) return;
+                if (state.ReceivedChunks < state.Meta.TotalChunks) { state.EndPacket = pkt; return; }
                 string savedPath = state.Stream.Name;
                 try { state.Stream.Dispose(); } catch { }
                 _fileReceives.Remove(end.FileId);
@@ -734,6 +739,8 @@ namespace LanCollab.Desktop.Services
         {
             public FileStream Stream { get; set; } = null!;
             public int ExpectedChunk { get; set; }
+            public int ReceivedChunks { get; set; }
+            public NetPacket? EndPacket { get; set; }
             public FileMetaData Meta { get; set; } = new FileMetaData();
         }
     }
