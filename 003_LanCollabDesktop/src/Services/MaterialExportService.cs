@@ -167,19 +167,20 @@ namespace LanCollab.Desktop.Services
                 double imgY = ImageStartY(cur);
                 double totalH = cur.ImageRows.Sum(r => r.Height) + (cur.ImageRows.Count - 1) * ImageGap;
 
-                // 超出 A4 可用区域（1123-60=1063）且还有剩余图片 → 最后一行移到新页
-                if (imgY + totalH > PageH - 60 && cur.ImageRows.Count > 1 && i < paths.Count)
+                // 超出 A4 可用区域（1123-60=1063） → 最后一行移到新页
+                if (imgY + totalH > PageH - 60 && cur.ImageRows.Count > 1)
                 {
                     var lastRow = cur.ImageRows[^1];
                     cur.ImageRows.RemoveAt(cur.ImageRows.Count - 1);
 
-                    // A continuation page starts at TableY 80 with no text rows. The moved row
+                    // A continuation page starts at the same TableY as the first page, below the
+                    // title area, with no text rows. The moved row
                     // becomes its first image row, and the loop keeps filling it.
                     var cont = new VoucherPageLayout
                     {
                         Title = "附件图片（续）",
                         IsContinuation = true,
-                        TableX = Margin, TableY = 80, TableW = PageW - Margin * 2
+                        TableX = Margin, TableY = 50 + 85, TableW = PageW - Margin * 2
                     };
                     cont.ImageRows.Add(lastRow);
                     pages.Add(cont);
@@ -305,9 +306,10 @@ namespace LanCollab.Desktop.Services
                         g.DrawString(cell.Label + "：", labelFont, textBrush, labelRect, labelSf);
 
                         // 值
+                        bool wrapValue = cell.MultiLine && rowH > RowH;
                         var valueRect = new RectangleF(
-                            (float)(cx + LabelW) * s, labelY,
-                            (float)(colW - LabelW - PadX) * s, 15.6f * s);
+                            (float)(cx + LabelW) * s, wrapValue ? (float)((rowY + PadY) * s) : labelY,
+                            (float)(colW - LabelW - PadX) * s, wrapValue ? (float)((rowH - PadY * 2) * s) : 15.6f * s);
                         var valueSf = new StringFormat
                         {
                             LineAlignment = StringAlignment.Near,
@@ -478,14 +480,14 @@ namespace LanCollab.Desktop.Services
                         gfx.DrawString(cell.Label + "：", labelFont, textBrush,
                             new PdfSharpCore.Drawing.XPoint(cx + PadX, rowY + PadY + 13));
                         // Unlike the PNG path, the PDF value box covers the full row height, and
-                        // multi-line cells align to the top. DrawString with an XRect does not
-                        // wrap, so long text still runs on a single line.
-                        gfx.DrawString(cell.Value ?? "", valueFont, textBrush,
-                            new PdfSharpCore.Drawing.XRect(cx + LabelW, rowY + PadY,
-                                colW - LabelW - PadX, rowH - PadY * 2),
-                            cell.MultiLine
-                                ? PdfSharpCore.Drawing.XStringFormats.TopLeft
-                                : PdfSharpCore.Drawing.XStringFormats.CenterLeft);
+                        // multi-line cells align to the top and are wrapped to the box width.
+                        var valueBox = new PdfSharpCore.Drawing.XRect(cx + LabelW, rowY + PadY,
+                                colW - LabelW - PadX, rowH - PadY * 2);
+                        if (cell.MultiLine)
+                            DrawWrappedPdf(gfx, cell.Value ?? "", valueFont, textBrush, valueBox);
+                        else
+                            gfx.DrawString(cell.Value ?? "", valueFont, textBrush, valueBox,
+                                PdfSharpCore.Drawing.XStringFormats.CenterLeft);
 
                         cx += colW;
                     }
@@ -546,6 +548,31 @@ namespace LanCollab.Desktop.Services
                     }
                     curY += imgRow.Height + ImageGap;
                 }
+            }
+        }
+
+        private static void DrawWrappedPdf(PdfSharpCore.Drawing.XGraphics gfx, string text,
+            PdfSharpCore.Drawing.XFont font, PdfSharpCore.Drawing.XBrush brush, PdfSharpCore.Drawing.XRect rect)
+        {
+            double lineH = gfx.MeasureString("国", font).Height;
+            double y = rect.Top;
+            foreach (var para in text.Replace("\r\n", "\n").Split('\n'))
+            {
+                string line = "";
+                foreach (char ch in para)
+                {
+                    if (line.Length > 0 && gfx.MeasureString(line + ch, font).Width > rect.Width)
+                    {
+                        gfx.DrawString(line, font, brush, new PdfSharpCore.Drawing.XRect(rect.Left, y, rect.Width, lineH),
+                            PdfSharpCore.Drawing.XStringFormats.TopLeft);
+                        y += lineH;
+                        line = "";
+                    }
+                    line += ch;
+                }
+                gfx.DrawString(line, font, brush, new PdfSharpCore.Drawing.XRect(rect.Left, y, rect.Width, lineH),
+                    PdfSharpCore.Drawing.XStringFormats.TopLeft);
+                y += lineH;
             }
         }
 
