@@ -24,6 +24,7 @@ namespace LanCollab.Desktop.Services
         private CancellationTokenSource _cts;
         private volatile bool _disposed;
         private string _meetingId = "";
+        private readonly object _sendLock = new();
 
         /// <summary>是否已与 signal-relay 建立连接。</summary>
         public bool IsConnected => _ws?.State == WebSocketState.Open;
@@ -84,10 +85,12 @@ namespace LanCollab.Desktop.Services
                 string outer = "{\"type\":\"signal\",\"to\":" + JsonString(peerId) + ",\"meetingId\":" + JsonString(_meetingId) + ",\"data\":" + dataJson + "}";
                 byte[] bytes = Encoding.UTF8.GetBytes(outer);
                 // This blocks the calling thread until the send completes. ClientWebSocket allows
-                // only one send at a time, so concurrent callers can fault, and that failure is
-                // swallowed.
-                ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None)
-                  .GetAwaiter().GetResult();
+                // only one send at a time, so concurrent callers take turns under _sendLock.
+                lock (_sendLock)
+                {
+                    ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None)
+                      .GetAwaiter().GetResult();
+                }
             }
             catch
             {
