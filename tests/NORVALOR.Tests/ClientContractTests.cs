@@ -125,6 +125,9 @@ public sealed class ClientContractTests : IClassFixture<ClientContractTests.Host
     {
         var api = NorvalorApiClient.Instance;
 
+        // A plain IP:port address, as typed at login, is where the login goes.
+        Assert.True((await api.LoginAsync($"127.0.0.1:{_host.Cloud.Port}", "admin", "admin123")).Ok);
+
         // /api/cloudinfo, as LoginWindow and PcLicenseService read it.
         var (connected, cloudUrl, _) = await api.FetchCloudInfoAsync(_host.Cloud.BaseUrl);
         Assert.True(connected);

@@ -426,6 +426,8 @@ namespace LanCollab.Desktop.Services
         public async Task<RemoteAuthResponse> LoginAsync(string address, string account, string password)
         {
             // 把登录指向 address（可以是 IP:端口 或 http://域名:端口 或 http://IP:端口）
+            Files.Host     = ExtractHost(address);
+            Files.Port     = ExtractPort(address);
             Files.FullBase = DetectFullBase(address);
             var url = BaseUrl + "/api/auth/login";
             var payload = JsonSerializer.Serialize(new { Account = account, Password = password });
@@ -726,7 +728,8 @@ namespace LanCollab.Desktop.Services
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(4) };
-                using var resp = http.GetAsync($"http://{host}:{port}/api/health").GetAwaiter().GetResult();
+                var testBase = DetectFullBase(address) ?? $"http://{host}:{port}";
+                using var resp = http.GetAsync(testBase + "/api/health").GetAwaiter().GetResult();
                 sw.Stop();
                 return resp.IsSuccessStatusCode ? (true, (int)sw.ElapsedMilliseconds, null) : (false, (int)sw.ElapsedMilliseconds, $"HTTP {(int)resp.StatusCode}");
             }
@@ -942,7 +945,8 @@ namespace LanCollab.Desktop.Services
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(4) };
-                using var resp = await http.GetAsync($"http://{host}:{port}/api/health");
+                var testBase = DetectFullBase(address) ?? $"http://{host}:{port}";
+                using var resp = await http.GetAsync(testBase + "/api/health");
                 sw.Stop();
                 return resp.IsSuccessStatusCode ? (true, (int)sw.ElapsedMilliseconds, null) : (false, (int)sw.ElapsedMilliseconds, $"HTTP {(int)resp.StatusCode}");
             }
