@@ -22,11 +22,13 @@ namespace LanCollab.Desktop.Services
                 if (user == null) return null!;
                 var dataSvc = AppDataService.Instance;
                 if (dataSvc == null) return null!;
-                // A person matches on account or on name, and the first match in the list is
-                // taken, so two people sharing a name resolve to whichever comes first.
+                // A person matching on account is taken first; only without one does a name match
+                // apply, and then two people sharing a name resolve to whichever comes first.
+                var byAccount = dataSvc.People.FirstOrDefault(p =>
+                    p.Account != null && p.Account == user.Account);
+                if (byAccount != null) return byAccount;
                 return dataSvc.People.FirstOrDefault(p =>
-                    (p.Account != null && p.Account == user.Account) ||
-                    (p.Name != null && p.Name == user.Name))!;
+                    p.Name != null && p.Name == user.Name)!;
             }
         }
 
