@@ -164,7 +164,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
 
                             if (hr.Success && buffer.Sample != null)
                             {
-                                var out2 = buffer.Sample!.GetBufferByIndex(0);
+                                using var out2 = buffer.Sample!.GetBufferByIndex(0);
                                 var outLen = out2.CurrentLength;
                                 if (outLen > 0)
                                 {
@@ -342,8 +342,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                     mt.Dispose();
                 }
 
-                // 流重配后需要等下一个关键帧
-                _gotSync = false;
+                // 流重配后保持已获得的同步状态，已送入的关键帧继续有效
                 _syncWaitFrames = 0;
             }
             catch (Exception ex) { ClientDiagnostics.Swallow(ex); }
