@@ -25,6 +25,8 @@ public partial class AddTaskDialog : Window
     /// selected.
     /// </summary>
     private readonly List<string> _allPeople;
+    /// <summary>True once the user has chosen a folder through the picker or file dialog.</summary>
+    private bool _folderPicked;
 
     public ProjectTask? CreatedTask { get; private set; }
     /// <summary>true = edit mode (editing existing _existing), false = create new</summary>
@@ -128,7 +130,7 @@ public partial class AddTaskDialog : Window
         {
             var picker = new ProjectFolderPickerDialog(_stage.FolderPath ?? "") { Owner = this };
             if (picker.ShowDialog() == true && !string.IsNullOrWhiteSpace(picker.SelectedPath))
-                TaskFolderBox.Text = picker.SelectedPath;
+            { TaskFolderBox.Text = picker.SelectedPath; _folderPicked = true; }
             return;
         }
 
@@ -138,7 +140,7 @@ public partial class AddTaskDialog : Window
         if (dlg.ShowDialog() == true)
         {
             var dir = System.IO.Path.GetDirectoryName(dlg.FileName);
-            if (!string.IsNullOrWhiteSpace(dir)) TaskFolderBox.Text = dir;
+            if (!string.IsNullOrWhiteSpace(dir)) { TaskFolderBox.Text = dir; _folderPicked = true; }
         }
     }
 
@@ -147,9 +149,12 @@ public partial class AddTaskDialog : Window
         var name = (TaskNameBox.Text ?? "").Trim();
         if (string.IsNullOrWhiteSpace(name)) { AppMessageBox.Show("请输入小节点名称。", "提示", MessageBoxButton.OK, MessageBoxImage.Information); return; }
         var parent = (_stage.FolderPath ?? "").TrimEnd('\\');
-        // A folder still under the stage folder is rebuilt from the current name, so renaming the
-        // task renames its folder; a path picked elsewhere is kept.
-        if ((TaskFolderBox.Text ?? "").StartsWith(parent, StringComparison.OrdinalIgnoreCase))
+        // A folder left at the stage folder, or at the folder built from the task's stored name, is
+        // rebuilt from the current name, so renaming the task renames its folder; a picked or
+        // other path is kept.
+        var folder = (TaskFolderBox.Text ?? "").Trim().TrimEnd('\\');
+        if (!_folderPicked && (string.Equals(folder, parent, StringComparison.OrdinalIgnoreCase)
+            || (IsEditMode && string.Equals(folder, parent + "\\" + (_existing!.Title ?? "").Trim(), StringComparison.OrdinalIgnoreCase))))
             RefreshTaskFolder();
         var ownerName = (OwnerCombo.Text ?? "").Trim();
         // The owner may be typed freely; the avatar is updated only when the name matches a known
