@@ -305,8 +305,8 @@ public partial class AttendanceSettingsView : UserControl
                 info ??= "";
                 var msg = TranslateAmapError(info) + (string.IsNullOrEmpty(infocode) ? "" : $"（{infocode}）");
                 // applySearchResult takes (ok, name, lat, lng, error). On a service error, the
-                // translated message goes in the name slot and the error slot is left empty.
-                resultJs = $"applySearchResult(false,'{EscapeJs(msg)}',0,0,'')";
+                // translated message goes in the error slot and the name slot is left empty.
+                resultJs = $"applySearchResult(false,'',0,0,'{EscapeJs(msg)}')";
             }
             else
             {
