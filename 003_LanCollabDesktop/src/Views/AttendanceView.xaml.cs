@@ -195,9 +195,9 @@ public partial class AttendanceView : UserControl
         if (to.HasValue) filtered = filtered.Where(r => DateTime.TryParse(r.Time, out var t) && t < to.Value);
 
         // ComboBox 选择的筛选值，「全部部门/全部成员」表示不按该维度过滤
-        if (dept is { } && dept != "全部部门") filtered = filtered.Where(r => GetDept(r) == dept);
+        if (!_onlyMine && dept is { } && dept != "全部部门") filtered = filtered.Where(r => GetDept(r) == dept);
 
-        if (member is { } && member != "全部成员")
+        if (!_onlyMine && member is { } && member != "全部成员")
         {
             // The name part before " (" is matched against Name. The whole entry is matched
             // against Account, which covers entries that are a bare account.
@@ -644,8 +644,8 @@ public partial class AttendanceView : UserControl
     }
 
     /// <summary>
-    /// Own-only mode hides the department and member filters. Their current selections still apply
-    /// in ApplyFilters.
+    /// Own-only mode hides the department and member filters. Their current selections are kept
+    /// but not applied in ApplyFilters.
     /// </summary>
     private void SetMineMode(bool onlyMine)
     {
