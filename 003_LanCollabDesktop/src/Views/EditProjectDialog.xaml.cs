@@ -56,8 +56,8 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
     }
 
     /// <summary>
-    /// Rebuilds each stage folder as root\project\stage. Task folders under root\project\stageName
-    /// get the same prefix and keep their own tail.
+    /// Rebuilds each stage folder as root\project\stage. Task folders under the stage's previous
+    /// folder get the new prefix and keep their own tail.
     /// </summary>
     private void RefreshPaths()
     {
@@ -70,6 +70,7 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
         foreach (var s in EditableStages)
         {
             string oldName = s.Name;
+            string oldFolder = s.FolderPath;
             s.FolderPath = base_ + "\\" + (s.Name ?? "").Trim();
             // A stage with a blank name still gets a path of base_ plus "\", but its tasks are
             // left untouched.
@@ -78,7 +79,9 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
             foreach (var t in s.Tasks)
             {
                 if (string.IsNullOrWhiteSpace(t.FolderPath)) continue;
-                string oldBase = $"{root}\\{pname}\\{oldName}";
+                string oldBase = string.IsNullOrWhiteSpace(oldFolder)
+                    ? $"{root}\\{pname}\\{oldName}"
+                    : oldFolder.TrimEnd('\\');
                 // A task outside this stage's prefix keeps its path. The prefix match ignores
                 // case.
                 if (!t.FolderPath.StartsWith(oldBase, StringComparison.OrdinalIgnoreCase)) continue;
