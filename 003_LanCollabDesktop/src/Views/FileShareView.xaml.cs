@@ -991,9 +991,13 @@ namespace LanCollab.Desktop.Views
             {
                 if (string.IsNullOrWhiteSpace(d)) continue;
                 var root = Path.GetFullPath(d);
-                // Plain prefix match: the first listed root whose text starts the path wins, and
-                // shared roots that are prefixes of each other depend on list order.
-                if (full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                // Prefix match on a path boundary: the first listed root that contains the path
+                // wins, and nested shared roots depend on list order.
+                if (full.StartsWith(root, StringComparison.OrdinalIgnoreCase)
+                    && (full.Length == root.Length
+                        || Path.EndsInDirectorySeparator(root)
+                        || full[root.Length] == Path.DirectorySeparatorChar
+                        || full[root.Length] == Path.AltDirectorySeparatorChar))
                     return root;
             }
             return _svc.SharedRoot;
