@@ -33,9 +33,18 @@ public partial class MeetingView : UserControl, INotifyPropertyChanged
 
         _fallbackSyncTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
         _fallbackSyncTimer.Tick += FallbackSyncTimer_Tick;
-        Loaded += (_, _) => _fallbackSyncTimer.Start();
+        Loaded += (_, _) =>
+        {
+            _fallbackSyncTimer.Start();
+            AppDataService.Instance.MeetingsChanged -= OnLocalMeetingsChanged;
+            AppDataService.Instance.MeetingsChanged += OnLocalMeetingsChanged;
+            LanNetworkService.Instance.MeetingInviteReceived -= OnMeetingInvite;
+            LanNetworkService.Instance.MeetingInviteReceived += OnMeetingInvite;
+            LanNetworkService.Instance.MeetingAccepted -= OnMeetingAccepted;
+            LanNetworkService.Instance.MeetingAccepted += OnMeetingAccepted;
+        };
         // Stopping the timer and dropping MeetingsChanged on unload stops the shared singletons
-        // from refreshing this view after it leaves. Loaded starts the timer again.
+        // from refreshing this view after it leaves. Loaded starts the timer and subscribes again.
         Unloaded += (_, _) =>
         {
             _fallbackSyncTimer.Stop();
