@@ -292,6 +292,8 @@ namespace LanCollab.Desktop.Views
 
         private void AddPos_Click(object sender, RoutedEventArgs e)
         {
+            if (!PermissionService.Current.CanCreateDepartments && !PermissionService.Current.CanEditPeople && !PermissionService.IsAdmin)
+            { AppMessageBox.Show(this, "你没有管理职位的权限，请联系管理员授权。", "提示", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             var dialog = new PositionDialog(this, null);
             if (dialog.ShowDialog() == true)
             {
@@ -305,6 +307,8 @@ namespace LanCollab.Desktop.Views
 
         private void EditPos_Click(object sender, MouseButtonEventArgs e)
         {
+            if (!PermissionService.Current.CanCreateDepartments && !PermissionService.Current.CanEditPeople && !PermissionService.IsAdmin)
+            { AppMessageBox.Show(this, "你没有管理职位的权限，请联系管理员授权。", "提示", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             var pos = GetPosRow(sender);
             if (pos == null) return;
             var dialog = new PositionDialog(this, pos);
@@ -317,11 +321,15 @@ namespace LanCollab.Desktop.Views
 
         private void DeletePos_Click(object sender, MouseButtonEventArgs e)
         {
+            if (!PermissionService.Current.CanCreateDepartments && !PermissionService.Current.CanEditPeople && !PermissionService.IsAdmin)
+            { AppMessageBox.Show(this, "你没有管理职位的权限，请联系管理员授权。", "提示", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             var pos = GetPosRow(sender);
             if (pos == null) return;
             // Positions are linked to people by name. Affected people get an empty Role rather
             // than null.
             int usedCount = _allPeople.Count(p => p.Role == pos.Name);
+            if (usedCount > 0 && !PermissionService.Current.CanEditPeople && !PermissionService.IsAdmin)
+            { AppMessageBox.Show(this, "你没有“人员的增删查改”权限，请联系管理员授权。", "提示", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             string msg = usedCount > 0
                 ? $"职位“{pos.Name}”正在被 {usedCount} 名成员使用，删除后这些成员的职位将置空。确定删除吗？"
                 : $"确定删除职位“{pos.Name}”吗？";
