@@ -21,7 +21,14 @@ public partial class PeopleView : System.Windows.Controls.UserControl
         // Devices collection changes also refresh the members list
         LanNetworkService.Instance.Devices.CollectionChanged += (_, _) => ApplyFilter();
         AvatarService.Instance.Downloaded += OnAvatarDownloaded;
-        Loaded += (_, _) => _ = PrefetchAvatarsAsync();
+        Loaded += (_, _) =>
+        {
+            LanNetworkService.Instance.DeviceOnline -= OnDeviceOnline;
+            LanNetworkService.Instance.DeviceOnline += OnDeviceOnline;
+            LanNetworkService.Instance.DeviceOffline -= OnDeviceOffline;
+            LanNetworkService.Instance.DeviceOffline += OnDeviceOffline;
+            _ = PrefetchAvatarsAsync();
+        };
     }
 
     void OnAvatarDownloaded()
