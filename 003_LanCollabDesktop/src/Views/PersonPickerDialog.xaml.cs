@@ -177,7 +177,9 @@ public partial class PersonPickerDialog : DialogWindowBase
             return;
         }
 
-        var members = _byDept.TryGetValue(dept, out var grp) ? grp : new List<MemberRow>();
+        var members = (DepartmentList.SelectedItem as DepartmentRow)?.IsAllMembers == true
+            ? _allMembers
+            : _byDept.TryGetValue(dept, out var grp) ? grp : new List<MemberRow>();
         MemberList.ItemsSource = members;
         EmptyHint.Visibility = members.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -279,7 +281,8 @@ public partial class PersonPickerDialog : DialogWindowBase
 
     private void RefreshAfterToggle()
     {
-        var dept = (DepartmentList.SelectedItem as DepartmentRow)?.Name;
+        var selectedRow = DepartmentList.SelectedItem;
+        var dept = (selectedRow as DepartmentRow)?.Name;
         // When the selected row has no group (for example "全部成员"), the member pane is left as it
         // is.
         if (dept != null && _byDept.TryGetValue(dept, out var grp))
@@ -290,6 +293,7 @@ public partial class PersonPickerDialog : DialogWindowBase
         RecalcDeptMeta();
         DepartmentList.ItemsSource = null;
         DepartmentList.ItemsSource = _departments;
+        DepartmentList.SelectedItem = selectedRow;
         UpdateSummary();
     }
 
