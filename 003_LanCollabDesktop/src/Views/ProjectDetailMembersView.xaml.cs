@@ -18,9 +18,9 @@ public partial class ProjectDetailMembersView : UserControl
     }
     /// <summary>
     /// The property is get-only, so the binding in XAML reads it once during InitializeComponent;
-    /// the project overload sets it afterwards.
+    /// the project overload sets it before that call.
     /// </summary>
-    public ProjectDetailMembersView(ProjectItem project) : this() { CurrentProject = project; }
+    public ProjectDetailMembersView(ProjectItem project) { CurrentProject = project; InitializeComponent(); }
 
     private bool CanManageMembers()
     {
