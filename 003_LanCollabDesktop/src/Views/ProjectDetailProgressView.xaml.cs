@@ -129,8 +129,8 @@ namespace LanCollab.Desktop.Views
             foreach (var stage in CurrentProject.Stages)
             {
                 // Owners are grouped per stage. The HashSet stops a person who owns tasks in
-                // several stages from being added twice, but TaskCount then only counts their
-                // tasks in the first such stage.
+                // several stages from being added twice, and TaskCount counts their tasks
+                // across all stages.
                 foreach (var g in stage.Tasks.Where(t => !string.IsNullOrWhiteSpace(t.Owner)).GroupBy(t => t.Owner.Trim()))
                 {
                     // Grouping here is case-sensitive while the set is not. If "Bob" and "bob"
@@ -147,7 +147,7 @@ namespace LanCollab.Desktop.Views
                         AvatarColor = p?.AvatarColor ?? "#2F6BFF",
                         Department = string.IsNullOrWhiteSpace(p?.Department) ? (first.Department ?? "") : p.Department,
                         Role = p?.Position ?? "",
-                        TaskCount = g.Count()
+                        TaskCount = CurrentProject.Stages.SelectMany(s => s.Tasks).Count(t => !string.IsNullOrWhiteSpace(t.Owner) && t.Owner.Trim() == g.Key)
                     });
                 }
             }
