@@ -25,7 +25,7 @@ namespace LanCollab.Desktop.Views
         public ProjectFolderPickerDialog(string? initialPath = null)
         {
             InitializeComponent();
-            // When no shared disks exist, LoadDisks closes the window. The navigation below still
+            // When no shared disks exist, LoadDisks has the window close once it loads. The navigation below still
             // runs against an empty combo, and RefreshList then just clears the list.
             LoadDisks();
             if (!string.IsNullOrWhiteSpace(initialPath))
@@ -44,7 +44,7 @@ namespace LanCollab.Desktop.Views
             if (disks.Count == 0)
             {
                 NORVALOR.Shared.Controls.AppMessageBox.Show(this, "未获取到主机共享磁盘，请先同步数据或检查主机设置。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
-                Close();
+                Loaded += (_, __) => Close();
                 return;
             }
             DiskCombo.ItemsSource = disks;
