@@ -223,6 +223,11 @@ namespace LanCollab.Desktop.Views
         private async Task AddRemoteSharedDiskAsync()
         {
             var host = await NorvalorApiClient.Instance.GetShareConfigAsync();
+            if (host == null || !host.Ok)
+            {
+                SharedDiskHint.Text = "读取主机配置失败";
+                return;
+            }
             var hostPaths = host?.HostPaths ?? new List<string>();
             // The cache is only overwritten when the host returned paths. An empty or failed reply
             // keeps the list from an earlier read.
@@ -234,9 +239,11 @@ namespace LanCollab.Desktop.Views
             if (dlg.ShowDialog() != true) return;
             string path = dlg.ResultPath;
 
-            // The current list comes from the entries last shown in the UI, which in remote mode
-            // are the host's disks, not the local SharedDisks.
-            var settings = GetLocalDiskList();
+            // The current list comes from the host's reply just read, not the local SharedDisks.
+            var settings = new List<string>(host.SharedDisks ?? new List<string>());
+            if (string.IsNullOrWhiteSpace(ChatStoreBox.Text)) ChatStoreBox.Text = host.ChatStorePath ?? "";
+            if (string.IsNullOrWhiteSpace(ApprovalStoreBox.Text)) ApprovalStoreBox.Text = host.ApprovalStorePath ?? "";
+            if (string.IsNullOrWhiteSpace(OtherDataBox.Text)) OtherDataBox.Text = host.OtherDataPath ?? "";
             // The duplicate check ignores case here too, matching the local-mode add.
             if (settings.Contains(path, StringComparer.OrdinalIgnoreCase))
             {
@@ -278,7 +285,6 @@ namespace LanCollab.Desktop.Views
                 }
                 var settings = GetLocalDiskList();
                 settings.Remove(path);
-                SettingsService.Instance.RemoveDiskConfig(path);
                 var payload = BuildRemotePayload(settings);
                 var (ok, msg) = await NorvalorApiClient.Instance.SaveShareConfigAsync(session.Account, session.Password, payload);
                 if (!ok)
@@ -286,6 +292,7 @@ namespace LanCollab.Desktop.Views
                     AppMessageBox.Show($"保存到主机失败：{msg}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
+                SettingsService.Instance.RemoveDiskConfig(path);
                 SyncLocalSharedDisks(payload);
                 RefreshSharedDisks();
                 SharedDiskHint.Text = "已移除并保存到主机";
