@@ -233,12 +233,13 @@ namespace LanCollab.Desktop.Views
                 .Where(n => !_settings.SharedDevices.Contains(n, StringComparer.OrdinalIgnoreCase))
                 .ToList();
 
-            // With nothing new to offer, no picker opens; manual entry is reachable only from
-            // inside the picker, so it is not available in this case.
+            // With nothing new to offer, no picker opens; the manual entry dialog opens directly
+            // instead.
             if (candidates.Count == 0)
             {
                 NORVALOR.Shared.Controls.AppMessageBox.Show("未发现新的局域网设备或打印机。", "添加设备",
                     MessageBoxButton.OK, MessageBoxImage.Information);
+                ShowDeviceDialog(null);
                 return;
             }
 
