@@ -578,10 +578,11 @@ namespace LanCollab.Desktop.Views
             if (msg == null || string.IsNullOrEmpty(msg.FileName)) return null;
             var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LanCollab", "received_files");
             System.IO.Directory.CreateDirectory(dir);
-            // The cache is keyed by file name alone. GetFileName drops any directory part of the
-            // stored name, and an existing file with that name is reused without downloading
+            // The cache is keyed by message id and file name. GetFileName drops any directory part
+            // of the stored name, and an existing file at that path is reused without downloading
             // again.
-            var dst = System.IO.Path.Combine(dir, System.IO.Path.GetFileName(msg.FileName));
+            var dst = System.IO.Path.Combine(dir, msg.Id, System.IO.Path.GetFileName(msg.FileName));
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(dst)!);
             if (!System.IO.File.Exists(dst))
             {
                 // Returns null after showing a warning when the download fails, so callers can
