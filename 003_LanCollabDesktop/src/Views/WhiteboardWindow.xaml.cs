@@ -184,10 +184,9 @@ public partial class WhiteboardWindow : Window
     /// </summary>
     private static BitmapSource? GetClipboardImage()
     {
-        if (!Clipboard.ContainsImage()) return null;
         try
         {
-            var img = Clipboard.GetImage();
+            var img = Clipboard.ContainsImage() ? Clipboard.GetImage() : null;
             if (img != null) return img;
         }
         catch (Exception ex)
