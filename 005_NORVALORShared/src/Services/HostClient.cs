@@ -10,10 +10,13 @@ namespace NORVALOR.Shared.Services;
 public class HostClient
 {
     /// <summary>
-    /// One HttpClient is reused for every call; the 15-second timeout applies to whole requests, so
-    /// long downloads or uploads can be cut off by it too.
+    /// One HttpClient is reused for every call except uploads; the 15-second timeout applies to
+    /// whole requests, so long downloads can be cut off by it too.
     /// </summary>
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
+
+    /// <summary>Used for uploads only, with no overall timeout.</summary>
+    private readonly HttpClient _uploadHttp = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 
     /// <summary>
     /// Used only when FullBase is blank.
@@ -160,7 +163,9 @@ public class HostClient
             string url = Pwd($"{BaseUrl}/api/files/upload?path={Uri.EscapeDataString(dir)}&name={Uri.EscapeDataString(fileName)}");
             await using var fs = File.OpenRead(filePath);
             using var content = new StreamContent(fs);
-            using var resp = await _http.PostAsync(url, content);
+            using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
+            if (AuthToken != null) req.Headers.Add("X-Auth-Token", AuthToken);
+            using var resp = await _uploadHttp.SendAsync(req);
             // Progress is reported once, after the whole body has been sent, so callers see a jump
             // from nothing to done.
             progress?.Report((fi.Length, fi.Length));
