@@ -161,7 +161,7 @@ namespace NORVALOR.Shared.Views
         private async void Up_Click(object sender, RoutedEventArgs e)
         {
             // 返回上一层：截掉当前路径的最后一段
-            int idx = _currentPath.LastIndexOf('/');
+            int idx = _currentPath.LastIndexOfAny(new[] { '/', '\\' });
             // Examples: "a/b/c" becomes "a/b"; "a" (idx -1) and "/a" (idx 0) become the root. At
             // the root this stays "".
             _currentPath = idx <= 0 ? "" : _currentPath.Substring(0, idx);
