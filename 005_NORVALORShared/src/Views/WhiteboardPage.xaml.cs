@@ -215,6 +215,8 @@ namespace NORVALOR.Shared.Views
             DrawCanvas.Children.Clear();
             foreach (WbShape shape in _shapes)
                 DrawShape(shape);
+            if (_current != null && !_shapes.Contains(_current))
+                DrawShape(_current);
             UpdateStatus();
         }
 
