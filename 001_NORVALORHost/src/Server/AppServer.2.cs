@@ -261,7 +261,7 @@ public partial class AppServer
                 {
                     var v = JsonSerializer.Deserialize<VoucherItem>(doc!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (v == null || string.IsNullOrWhiteSpace(v.Id)) return false;
-                    OnUi(() => new lv { v = v }.Apply());
+                    OnUi(() => new VoucherSaveUpdate { voucher = v }.Apply());
                     BroadcastSyncAsync(SyncJsonForTable("vouchers"));
                     return true;
                 }
@@ -295,14 +295,14 @@ public partial class AppServer
                 {
                     var cid = ParseDocProp(doc!, "conversationId");
                     if (string.IsNullOrEmpty(cid)) return false;
-                    OnUi(() => new ConversationReadUpdate { cid = cid }.Apply());
+                    OnUi(() => new ConversationReadUpdate { conversationId = cid }.Apply());
                     return true;
                 }
                 case "conv_upsert":
                 {
                     var c = JsonSerializer.Deserialize<Conversation>(doc!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (c == null || string.IsNullOrWhiteSpace(c.Id)) return false;
-                    OnUi(() => new ConversationUpsertUpdate { c = c }.Apply());
+                    OnUi(() => new ConversationUpsertUpdate { conversation = c }.Apply());
                     return true;
                 }
                 case "replace_table":

@@ -186,9 +186,9 @@ public partial class AppServer
         Log?.Invoke("服务已停止");
     }
 
-    private sealed partial class lv
+    private sealed class VoucherSaveUpdate
     {
-        public VoucherItem v;
+        public VoucherItem voucher;
 
         /// <summary>
         /// Inserts the voucher or replaces the one with the same Id at the same index, so list
@@ -197,21 +197,21 @@ public partial class AppServer
         internal void Apply()
         {
             var data = AppDataService.Instance;
-            var existing = data.Vouchers.FirstOrDefault(x => x.Id == v.Id);
+            var existing = data.Vouchers.FirstOrDefault(x => x.Id == voucher.Id);
             bool isNew = existing == null;
             if (existing == null)
             {
-                data.Vouchers.Add(v);
+                data.Vouchers.Add(voucher);
             }
             else
             {
                 int index = data.Vouchers.IndexOf(existing);
                 data.Vouchers.RemoveAt(index);
-                data.Vouchers.Insert(index, v);
+                data.Vouchers.Insert(index, voucher);
             }
             data.SaveVouchers();
             if (isNew)
-                NoticeService.PostSubmitNotices(data, v);
+                NoticeService.PostSubmitNotices(data, voucher);
         }
     }
 
@@ -276,7 +276,7 @@ public partial class AppServer
 
     private sealed class ConversationReadUpdate
     {
-        public string cid;
+        public string conversationId;
 
         /// <summary>
         /// Saves even when the conversation is not found.
@@ -284,7 +284,7 @@ public partial class AppServer
         internal void Apply()
         {
             var data = AppDataService.Instance;
-            var conv = data.Conversations.FirstOrDefault(x => x.Id == cid);
+            var conv = data.Conversations.FirstOrDefault(x => x.Id == conversationId);
             if (conv != null) conv.Unread = "0";
             data.SaveConversations();
         }
@@ -292,7 +292,7 @@ public partial class AppServer
 
     private sealed class ConversationUpsertUpdate
     {
-        public Conversation c;
+        public Conversation conversation;
 
         /// <summary>
         /// On update, only non-empty incoming fields overwrite existing ones; the avatar color is
@@ -301,17 +301,17 @@ public partial class AppServer
         internal void Apply()
         {
             var data = AppDataService.Instance;
-            var existing = data.Conversations.FirstOrDefault(x => x.Id == c.Id);
+            var existing = data.Conversations.FirstOrDefault(x => x.Id == conversation.Id);
             if (existing == null)
             {
-                data.Conversations.Add(c);
+                data.Conversations.Add(conversation);
             }
             else
             {
-                if (!string.IsNullOrEmpty(c.Name)) existing.Name = c.Name;
-                if (!string.IsNullOrEmpty(c.LastMsg)) existing.LastMsg = c.LastMsg;
-                if (!string.IsNullOrEmpty(c.Time)) existing.Time = c.Time;
-                if (string.IsNullOrWhiteSpace(existing.AvatarColor)) existing.AvatarColor = c.AvatarColor;
+                if (!string.IsNullOrEmpty(conversation.Name)) existing.Name = conversation.Name;
+                if (!string.IsNullOrEmpty(conversation.LastMsg)) existing.LastMsg = conversation.LastMsg;
+                if (!string.IsNullOrEmpty(conversation.Time)) existing.Time = conversation.Time;
+                if (string.IsNullOrWhiteSpace(existing.AvatarColor)) existing.AvatarColor = conversation.AvatarColor;
             }
             data.SaveConversations();
         }
