@@ -95,12 +95,12 @@ namespace LanCollab.Desktop.Services
                 if (t.NeedStartDate) Add("补卡日期", d.StartDate);
                 // Makeup is expected as "kind|time". A missing part becomes empty. An empty kind
                 // skips the type row, and an empty time falls back to the default-shift text.
-                var mp = (d.Makeup ?? "").Split('|');
-                string mikind = mp.Length > 0 ? (mp[0] ?? "").Trim() : "";
-                string mitime = mp.Length > 1 ? (mp[1] ?? "").Trim() : "";
-                if (mikind.Length > 0)
-                    Add("补卡类型", "补" + mikind + "卡");
-                Add("打卡时间", string.IsNullOrWhiteSpace(mitime) ? "按考勤默认班次" : mitime);
+                var makeupParts = (d.Makeup ?? "").Split('|');
+                string makeupKind = makeupParts.Length > 0 ? (makeupParts[0] ?? "").Trim() : "";
+                string makeupTime = makeupParts.Length > 1 ? (makeupParts[1] ?? "").Trim() : "";
+                if (makeupKind.Length > 0)
+                    Add("补卡类型", "补" + makeupKind + "卡");
+                Add("打卡时间", string.IsNullOrWhiteSpace(makeupTime) ? "按考勤默认班次" : makeupTime);
             }
             else if (t.NeedStartDate && t.NeedEndDate)
             {

@@ -148,7 +148,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
 
                 // ---- ProcessOutput (NV12 → BGRA) ----
                 sw = Stopwatch.GetTimestamp();
-                long rb = 0, cv = 0;
+                long readBackMs = 0, convertMs = 0;
                 var results = new List<byte[]>();
                 // Drains up to 16 frames per input; the loop ends early when the decoder asks for
                 // more input or reports any other failure.
@@ -168,7 +168,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                                 var outLen = out2.CurrentLength;
                                 if (outLen > 0)
                                 {
-                                    var rsw = Stopwatch.GetTimestamp();
+                                    var readBackStart = Stopwatch.GetTimestamp();
 
                                     // 合并 NV12 行: 解码器 stride 可能比显示宽度大，
                                     // 直接 Copy 全缓冲会把带填充区的右侧列错位复制，导致原画横线/竖线。
@@ -232,12 +232,12 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                                     // Unlocked only after the diagnostic read, since nv12 is a
                                     // copy and no longer needs outPtr.
                                     out2.Unlock();
-                                    rb += (long)Stopwatch.GetElapsedTime(rsw).TotalMilliseconds;
+                                    readBackMs += (long)Stopwatch.GetElapsedTime(readBackStart).TotalMilliseconds;
 
                                     // ---- NV12 → BGRA ----
-                                    var csw = Stopwatch.GetTimestamp();
+                                    var convertStart = Stopwatch.GetTimestamp();
                                     results.Add(ColorConvert.Nv12ToBgra(nv12, Width, Height));
-                                    cv += (long)Stopwatch.GetElapsedTime(csw).TotalMilliseconds;
+                                    convertMs += (long)Stopwatch.GetElapsedTime(convertStart).TotalMilliseconds;
                                     _frameCount++;
                                 }
                             }
@@ -260,8 +260,8 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                     }
                 }
                 LastProcessOutputMs = (long)Stopwatch.GetElapsedTime(sw).TotalMilliseconds;
-                LastReadBackMs = rb;
-                LastConvertMs = cv;
+                LastReadBackMs = readBackMs;
+                LastConvertMs = convertMs;
                 return results.Count > 0 ? results : null;
             }
             catch { return null; }
