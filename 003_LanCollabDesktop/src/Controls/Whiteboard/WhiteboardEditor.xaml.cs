@@ -2161,7 +2161,7 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         if (dlg.ShowDialog() != true) return;
         // The image is rendered at the canvas's fixed logical size, independent of how far the
         // Viewbox has scaled it on screen.
-        var rt = new RenderTargetBitmap(1600, 1000, 96, 96, PixelFormats.Pbgra32);
+        var rt = new RenderTargetBitmap((int)CanvasW, (int)CanvasH, 96, 96, PixelFormats.Pbgra32);
         rt.Render(CanvasGrid);
         var enc = new PngBitmapEncoder();
         enc.Frames.Add(BitmapFrame.Create(rt));

@@ -23,7 +23,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         /// 默认 AV_LOG_ERROR（16）——FFmpeg H.264 解码在 DEBUG 级别（48）下每帧输出大量日志。
         /// 排查时可设为 48 以额外打印 level≤48 的行。
         /// </summary>
-        public static int LogLevel { get; set; } = 16;
+        public static int LogLevel { get; set; } = AV_LOG_ERROR;
         private static readonly object _libsLock = new();
 
         /// <summary>
