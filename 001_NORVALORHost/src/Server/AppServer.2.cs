@@ -183,8 +183,6 @@ public partial class AppServer
     /// <summary>应用一条「手机/局域网经公司电脑写库」产生的操作（从出站通道拉取到）。</summary>
     public bool ApplyCloudOutboxItem(string action, string table, string docJson)
     {
-        string? tbl = table;
-        string? doc = docJson;
         try
         {
             switch (action)
@@ -194,7 +192,7 @@ public partial class AppServer
                     // Each handler checks its own required key, such as Id or account, and returns
                     // false when it is missing. The action is then treated as not applied, and
                     // nothing is broadcast.
-                    var m = JsonSerializer.Deserialize<ChatMessage>(doc!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    var m = JsonSerializer.Deserialize<ChatMessage>(docJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (m == null || string.IsNullOrWhiteSpace(m.Id)) return false;
                     // Writes go through OnUi so the data service is changed on the UI side.
                     // Broadcasts are sent right after it is queued or run.
@@ -205,21 +203,21 @@ public partial class AppServer
                 }
                 case "chat_msg_delete":
                 {
-                    var id = ParseDocProp(doc!, "id");
+                    var id = ParseDocProp(docJson, "id");
                     if (string.IsNullOrEmpty(id)) return false;
                     OnUi(() => AppDataService.Instance.DeleteChatMessage(id));
                     return true;
                 }
                 case "chat_msg_clear":
                 {
-                    var cid = ParseDocProp(doc!, "conversationId");
+                    var cid = ParseDocProp(docJson, "conversationId");
                     if (string.IsNullOrEmpty(cid)) return false;
                     OnUi(() => AppDataService.Instance.ClearChatMessagesOfConversation(cid));
                     return true;
                 }
                 case "checkin":
                 {
-                    var r = JsonSerializer.Deserialize<AttendanceRecord>(doc!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    var r = JsonSerializer.Deserialize<AttendanceRecord>(docJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (r == null || string.IsNullOrWhiteSpace(r.Account)) return false;
                     // 打卡只落地，不向发起者回广播
                     AddAttendanceRecord(r);
@@ -227,10 +225,10 @@ public partial class AppServer
                 }
                 case "bind_register":
                 {
-                    var pcId = ParseDocProp(doc!, "pcId");
-                    var token = ParseDocProp(doc!, "bindToken");
-                    var account = ParseDocProp(doc!, "account");
-                    var device = ParseDocProp(doc!, "device");
+                    var pcId = ParseDocProp(docJson, "pcId");
+                    var token = ParseDocProp(docJson, "bindToken");
+                    var account = ParseDocProp(docJson, "account");
+                    var device = ParseDocProp(docJson, "device");
                     if (string.IsNullOrEmpty(pcId) || string.IsNullOrEmpty(token) || string.IsNullOrEmpty(account)) return false;
                     try
                     {
@@ -242,8 +240,8 @@ public partial class AppServer
                 }
                 case "bind_unbind":
                 {
-                    var pcId = ParseDocProp(doc!, "pcId");
-                    var account = ParseDocProp(doc!, "account");
+                    var pcId = ParseDocProp(docJson, "pcId");
+                    var account = ParseDocProp(docJson, "account");
                     if (string.IsNullOrEmpty(pcId) || string.IsNullOrEmpty(account)) return false;
                     OnUi(() =>
                     {
@@ -259,7 +257,7 @@ public partial class AppServer
                 }
                 case "voucher_save":
                 {
-                    var v = JsonSerializer.Deserialize<VoucherItem>(doc!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    var v = JsonSerializer.Deserialize<VoucherItem>(docJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (v == null || string.IsNullOrWhiteSpace(v.Id)) return false;
                     OnUi(() => new VoucherSaveUpdate { voucher = v }.Apply());
                     BroadcastSyncAsync(SyncJsonForTable("vouchers"));
@@ -267,20 +265,20 @@ public partial class AppServer
                 }
                 case "voucher_approve":
                 {
-                    var id = ParseDocProp(doc!, "Id");
+                    var id = ParseDocProp(docJson, "Id");
                     if (string.IsNullOrEmpty(id)) return false;
                     // hasFull is a raw text search for the AuditLevel key. When it is present, the
                     // relayed state, level, auditors and history replace the local voucher.
                     // Otherwise only the state goes through ApproveVoucher. Blank auditor,
                     // actual-auditor or history values keep the local ones.
-                    var hasFull = doc!.Contains("\"AuditLevel\"", StringComparison.OrdinalIgnoreCase);
-                    var state = ParseDocProp(doc!, "State");
-                    var auditor = ParseDocProp(doc!, "Auditor");
-                    var actual = ParseDocProp(doc!, "ActualAuditor");
-                    var history = ParseDocProp(doc!, "History");
+                    var hasFull = docJson.Contains("\"AuditLevel\"", StringComparison.OrdinalIgnoreCase);
+                    var state = ParseDocProp(docJson, "State");
+                    var auditor = ParseDocProp(docJson, "Auditor");
+                    var actual = ParseDocProp(docJson, "ActualAuditor");
+                    var history = ParseDocProp(docJson, "History");
                     var level = 0;
                     // A missing or non-numeric AuditLevel leaves level at 0.
-                    int.TryParse(ParseDocProp(doc!, "AuditLevel"), out level);
+                    int.TryParse(ParseDocProp(docJson, "AuditLevel"), out level);
 
                     OnUi(() => new VoucherApprovalUpdate { id = id, hasFull = hasFull, level = level, state = state, auditor = auditor, actual = actual, history = history, outer = this }.Apply());
                     // Approval can post notices and chat messages, so several tables are
@@ -293,31 +291,31 @@ public partial class AppServer
                 }
                 case "conv_read":
                 {
-                    var cid = ParseDocProp(doc!, "conversationId");
+                    var cid = ParseDocProp(docJson, "conversationId");
                     if (string.IsNullOrEmpty(cid)) return false;
                     OnUi(() => new ConversationReadUpdate { conversationId = cid }.Apply());
                     return true;
                 }
                 case "conv_upsert":
                 {
-                    var c = JsonSerializer.Deserialize<Conversation>(doc!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    var c = JsonSerializer.Deserialize<Conversation>(docJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (c == null || string.IsNullOrWhiteSpace(c.Id)) return false;
                     OnUi(() => new ConversationUpsertUpdate { conversation = c }.Apply());
                     return true;
                 }
                 case "replace_table":
                 {
-                    if (string.IsNullOrEmpty(tbl)) return false;
+                    if (string.IsNullOrEmpty(table)) return false;
                     var ok = false;
                     // ok is set inside the OnUi delegate and is read right after it. The broadcast
                     // only happens if the replace reported success.
-                    OnUi(() => ok = ApplyRemoteTable(tbl!, doc!));
-                    if (ok) BroadcastSyncAsync(SyncJsonForTable(tbl!));
+                    OnUi(() => ok = ApplyRemoteTable(table, docJson));
+                    if (ok) BroadcastSyncAsync(SyncJsonForTable(table));
                     return ok;
                 }
                 case "project_save":
                 {
-                    var p = JsonSerializer.Deserialize<ProjectItem>(doc!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    var p = JsonSerializer.Deserialize<ProjectItem>(docJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (p == null || string.IsNullOrWhiteSpace(p.Id)) return false;
                     OnUi(() => AppDataService.Instance.SaveProject(p));
                     BroadcastSyncAsync(SyncJsonForTable("projects"));
@@ -325,14 +323,14 @@ public partial class AppServer
                 }
                 case "project_delete":
                 {
-                    var id = ParseDocProp(doc!, "id");
+                    var id = ParseDocProp(docJson, "id");
                     if (string.IsNullOrEmpty(id)) return false;
                     OnUi(() => AppDataService.Instance.DeleteProject(id));
                     return true;
                 }
                 case "file_mkdir":
                 {
-                    var rel = ParseDocProp(doc!, "relPath");
+                    var rel = ParseDocProp(docJson, "relPath");
                     if (string.IsNullOrWhiteSpace(rel)) return false;
                     var full = ResolvePath(rel);
                     Directory.CreateDirectory(full);
@@ -340,7 +338,7 @@ public partial class AppServer
                 }
                 case "file_delete":
                 {
-                    var rel = ParseDocProp(doc!, "relPath");
+                    var rel = ParseDocProp(docJson, "relPath");
                     if (string.IsNullOrWhiteSpace(rel)) return false;
                     var full = ResolvePath(rel);
                     // Paths are taken relative to the share through ResolvePath. A path that
@@ -351,8 +349,8 @@ public partial class AppServer
                 }
                 case "file_rename":
                 {
-                    var rel = ParseDocProp(doc!, "relPath");
-                    var newRel = ParseDocProp(doc!, "newRelPath");
+                    var rel = ParseDocProp(docJson, "relPath");
+                    var newRel = ParseDocProp(docJson, "newRelPath");
                     if (string.IsNullOrWhiteSpace(rel) || string.IsNullOrWhiteSpace(newRel)) return false;
                     var full = ResolvePath(rel);
                     var newFull = ResolvePath(newRel);
@@ -367,11 +365,11 @@ public partial class AppServer
                 }
                 case "account_register":
                 {
-                    var account = ParseDocProp(doc!, "account");
-                    var name = ParseDocProp(doc!, "name");
-                    var role = ParseDocProp(doc!, "role");
-                    var salt = ParseDocProp(doc!, "salt");
-                    var hash = ParseDocProp(doc!, "passwordHash");
+                    var account = ParseDocProp(docJson, "account");
+                    var name = ParseDocProp(docJson, "name");
+                    var role = ParseDocProp(docJson, "role");
+                    var salt = ParseDocProp(docJson, "salt");
+                    var hash = ParseDocProp(docJson, "passwordHash");
                     if (string.IsNullOrEmpty(account) || string.IsNullOrEmpty(salt) || string.IsNullOrEmpty(hash)) return false;
                     // The relayed hash and salt are imported as given. A blank name falls back to
                     // the account and a blank role to "成员".
@@ -379,9 +377,9 @@ public partial class AppServer
                 }
                 case "account_update":
                 {
-                    var account = ParseDocProp(doc!, "account");
+                    var account = ParseDocProp(docJson, "account");
                     if (string.IsNullOrEmpty(account)) return false;
-                    var newAccount = ParseDocProp(doc!, "newAccount");
+                    var newAccount = ParseDocProp(docJson, "newAccount");
                     // A rename is applied first, and the later role and password updates use the
                     // new account. If the rename fails, nothing else in the document is applied.
                     if (!string.IsNullOrEmpty(newAccount) && !string.Equals(newAccount, account, StringComparison.OrdinalIgnoreCase))
@@ -389,24 +387,24 @@ public partial class AppServer
                         if (!AuthService.Instance.UpdateAccount(account, newAccount)) return false;
                         account = newAccount;
                     }
-                    var role = ParseDocProp(doc!, "role");
+                    var role = ParseDocProp(docJson, "role");
                     if (!string.IsNullOrEmpty(role)) AuthService.Instance.UpdateRole(account, role);
-                    var salt = ParseDocProp(doc!, "salt");
-                    var hash = ParseDocProp(doc!, "passwordHash");
+                    var salt = ParseDocProp(docJson, "salt");
+                    var hash = ParseDocProp(docJson, "passwordHash");
                     if (!string.IsNullOrEmpty(salt) && !string.IsNullOrEmpty(hash)) AuthService.Instance.UpdatePassword(account, hash, salt);
                     return true;
                 }
                 case "account_password":
                 {
-                    var account = ParseDocProp(doc!, "account");
-                    var salt = ParseDocProp(doc!, "salt");
-                    var hash = ParseDocProp(doc!, "passwordHash");
+                    var account = ParseDocProp(docJson, "account");
+                    var salt = ParseDocProp(docJson, "salt");
+                    var hash = ParseDocProp(docJson, "passwordHash");
                     if (string.IsNullOrEmpty(account) || string.IsNullOrEmpty(salt) || string.IsNullOrEmpty(hash)) return false;
                     return AuthService.Instance.UpdatePassword(account, hash, salt);
                 }
                 case "account_delete":
                 {
-                    var account = ParseDocProp(doc!, "account");
+                    var account = ParseDocProp(docJson, "account");
                     if (string.IsNullOrEmpty(account)) return false;
                     return AuthService.Instance.DeleteUser(account);
                 }
