@@ -760,8 +760,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                var code = pending;
-                Dispatcher.BeginInvoke(new Func<Task>(async () => await LocateShareCodeByCodeAsync(code)));
+                Dispatcher.BeginInvoke(new Func<Task>(async () => await LocateShareCodeByCodeAsync(pending)));
             }
         }
     }

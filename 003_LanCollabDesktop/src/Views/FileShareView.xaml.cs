@@ -542,10 +542,7 @@ namespace LanCollab.Desktop.Views
             {
                 AddCrumbSeparator();
                 acc = acc.Length == 0 ? part : acc + "/" + part;
-                // Each button needs its own copy of the accumulated path; acc keeps changing as
-                // the loop continues.
-                string copy = acc;
-                AddCrumbButton(part, copy);
+                AddCrumbButton(part, acc);
             }
         }
 
