@@ -477,7 +477,7 @@ public partial class MainWindow
                     if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                     {
                         latencyMap[d.Ip] = $"{reply.RoundtripTime} ms";
-                        totalMs += (long)reply.RoundtripTime;
+                        totalMs += reply.RoundtripTime;
                         okCount++;
                     }
                     else

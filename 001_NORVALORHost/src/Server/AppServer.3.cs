@@ -1114,7 +1114,7 @@ public partial class AppServer
                 lock (_attendanceLock)
                 {
                     var filtered = string.IsNullOrWhiteSpace(account)
-                        ? (IEnumerable<AttendanceRecord>)_attendance
+                        ? _attendance
                         : _attendance.Where(x => x.Account == account);
                     // 按日期分组取记录
                     var byShiftDay = filtered.Where(x => DateTime.TryParse(x.Time, out _))

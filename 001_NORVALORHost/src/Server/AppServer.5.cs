@@ -31,7 +31,7 @@ namespace NORVALOR.Host.Server
         private string? CheckDiskAccess(HttpContext ctx, string path)
         {
             string pwd = ctx.Request.Query["pwd"].ToString();
-            var (r, rel) = SplitPath(path ?? "");
+            var (r, _) = SplitPath(path ?? "");
             // This can only trip when ShareRoots is empty, because SplitPath returns 0 or an index
             // already in range.
             if (r < 0 || r >= ShareRoots.Count) return "非法路径";

@@ -220,7 +220,7 @@ namespace NORVALOR.Host.Server
             if (string.IsNullOrWhiteSpace(tk))
                 tk = ctx.Request.Query["token"].ToString();   // 分享下载地址用的备用通道
             if (string.IsNullOrWhiteSpace(tk)) return false;
-            if (!AuthTokens.TryGetValue(tk, out var acc)) return false;
+            if (!AuthTokens.TryGetValue(tk, out _)) return false;
             // 30 天过期
             if (AuthTokenIssued.TryGetValue(tk, out var issued) && issued < DateTime.Now.AddDays(-AuthTokenValidDays))
             {

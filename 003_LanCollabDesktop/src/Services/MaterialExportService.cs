@@ -297,7 +297,7 @@ namespace LanCollab.Desktop.Services
                         float labelY = (float)((rowY + (rowH - 15.6) / 2) * s);
                         var labelRect = new RectangleF(
                             (float)(cx + PadX) * s, labelY,
-                            (float)(LabelW - PadX) * s, 15.6f * s);
+                            (LabelW - PadX) * s, 15.6f * s);
                         var labelSf = new StringFormat
                         {
                             LineAlignment = StringAlignment.Near,

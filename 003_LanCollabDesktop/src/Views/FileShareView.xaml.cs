@@ -140,7 +140,7 @@ namespace LanCollab.Desktop.Views
             }
 
             // 全部失败：详细提示（含当前目录实际列出的文件，便于比对名称编码差异）
-            var listed = string.Join("\n  ", ((IEnumerable)FileCards.Items).Cast<FileItem>().Select(f => f.Name));
+            var listed = string.Join("\n  ", FileCards.Items.Cast<FileItem>().Select(f => f.Name));
             AppMessageBox.Show(Window.GetWindow(this),
                 $"已尝试所有共享磁盘根目录（共 {sortedDisks.Count} 个），均未找到「{targetNameFallback}」。\n\n" +
                 $"当前目录实际列出的文件（共 {FileCards.Items.Count} 个）：\n  {listed}\n\n" +

@@ -385,7 +385,7 @@ public static class AppMessageBox
             var hover = new Setter
             {
                 Property = Button.BackgroundProperty,
-                Value = primary ? (Brush)AccentHoverBrush : (Brush)AccentLightHoverBrush,
+                Value = primary ? AccentHoverBrush : AccentLightHoverBrush,
             };
             var hoverTrigger = new Trigger
             {

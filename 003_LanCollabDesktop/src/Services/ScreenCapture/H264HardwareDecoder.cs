@@ -469,7 +469,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
             var ySize = nv12.Length / 3 * 2;
             // Starts no lower than the Y plane size, so this only ever writes 0x80 into the chroma
             // area and never touches luma.
-            for (var i = Math.Max(copied, ySize); i < nv12.Length; i++) nv12[i] = (byte)0x80;
+            for (var i = Math.Max(copied, ySize); i < nv12.Length; i++) nv12[i] = 0x80;
         }
 
         private static bool SupportsH264Input(IMFTransform transform)

@@ -730,12 +730,12 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                         // fallback runs only when QueryInterface fails or an exception is thrown.
                         if (hr != 0)
                         {
-                            LastError = $"SetCodecProperty({guid}, vt={(ushort)vt}) HRESULT=0x{hr:X8}";
-                            Log?.Invoke($"[H264Encoder] SetCodecProperty({guid}, vt={(ushort)vt}) 失败 HRESULT=0x{hr:X8}");
+                            LastError = $"SetCodecProperty({guid}, vt={vt}) HRESULT=0x{hr:X8}";
+                            Log?.Invoke($"[H264Encoder] SetCodecProperty({guid}, vt={vt}) 失败 HRESULT=0x{hr:X8}");
                         }
                         else
                         {
-                            Log?.Invoke($"[H264Encoder] SetCodecProperty({guid}, vt={(ushort)vt}) OK");
+                            Log?.Invoke($"[H264Encoder] SetCodecProperty({guid}, vt={vt}) OK");
                         }
                         Marshal.ReleaseComObject(codecApi);
                         return;

@@ -38,7 +38,7 @@ namespace LanCollab.Desktop.Models
         /// A zero total gives 0, and overshoot is clamped to 100. Example: 512 of 2048 bytes gives
         /// 25, and PercentText shows "25%".
         /// </summary>
-        public double Percent => TotalBytes > 0 ? Math.Min(100, (double)DoneBytes * 100.0 / TotalBytes) : 0;
+        public double Percent => TotalBytes > 0 ? Math.Min(100, DoneBytes * 100.0 / TotalBytes) : 0;
         public string PercentText => $"{Percent:0.#}%";
 
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
