@@ -22,7 +22,7 @@ namespace NORVALOR.Host.Server
     /// <summary>局域网服务器：HTTP 静态资源 + Web API</summary>
     public partial class AppServer
     {
-#if false // 旧版停止流程（_web/_cancel/_running 已不存在），由 AppServer.8.cs 的 StopAsync 取代
+#if false // 旧版停止流程（_web/_cancel/_running 已不存在），由 AppServer.Meeting.cs 的 StopAsync 取代
         /// <summary>异步停止服务：先停 WebSocket 同步，再优雅停止 Kestrel（等当前请求处理完/超时），避免客户端收到突然断开而报“已断开”。</summary>
         public async Task StopAsync()
         {
