@@ -1,12 +1,4 @@
 using LanCollab.Desktop.Models;
-using LanCollab.Desktop.Services;
-using Microsoft.Web.WebView2.Core;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
 
 namespace LanCollab.Desktop.Controls.Whiteboard;
 

@@ -1,10 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using LanCollab.Desktop.Models;
-using LanCollab.Desktop.Services;
-using LanCollab.Desktop.Services.ScreenCapture;
-
 namespace LanCollab.Desktop.Views
 {
 /// <summary>
