@@ -65,7 +65,6 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
     private readonly Stack<string> _undoStack = new();
     private readonly Stack<string> _redoStack = new();
     private string _inkBefore = "";
-    private string? _inkForSnapshot;
 
     private Canvas _tfCanvas;
     private System.Windows.Shapes.Rectangle _tfRect;
@@ -1986,7 +1985,7 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         var fe = _elementUIs[_selElement.Id];
         ElementLayer.Children.Remove(fe);
         // The visual goes just above the element it now sits over, matching the list order.
-        ElementLayer.Children.Insert(ElementLayer.Children.IndexOf(_elementUIs[_elements[idx].Id]) + 1, fe);
+        ElementLayer.Children.Insert(idx + 1, fe);
         BroadcastAction("snapshot", BuildSnapshotJson(), 0, 0);
     }
 
@@ -2037,9 +2036,9 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         Redo();
     }
 
-    private void PushUndo()
+    private void PushUndo(string? strokes = null)
     {
-        _undoStack.Push(BuildSnapshotJson());
+        _undoStack.Push(BuildSnapshotJson(strokes));
         // The stack is capped at 60 entries. Take(60) reads from the top, so it keeps the newest
         // 60 snapshots in newest-first order. Pushing them back in reverse rebuilds the original
         // order. With 61 entries, only the oldest one is dropped.
@@ -2059,9 +2058,7 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
     {
         // The undo entry keeps the ink as it was before the change that just happened.
         var current = StrokesToBase64();
-        _inkForSnapshot = _inkBefore;
-        try { PushUndo(); }
-        finally { _inkForSnapshot = null; }
+        PushUndo(_inkBefore);
         _inkBefore = current;
     }
 
@@ -2108,14 +2105,14 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         BroadcastAction("snapshot", json, 0, 0);
     }
 
-    private string BuildSnapshotJson()
+    private string BuildSnapshotJson(string? strokes = null)
     {
         // The list is serialised at once, so later edits to the elements do not change this
         // snapshot string.
         return System.Text.Json.JsonSerializer.Serialize(new WbSnapshot
         {
             elements = _elements.ToList(),
-            strokes = _inkForSnapshot ?? StrokesToBase64(),
+            strokes = strokes ?? StrokesToBase64(),
             bg = ToHex(_bgColor),
         });
     }
