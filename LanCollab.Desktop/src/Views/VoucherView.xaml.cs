@@ -47,7 +47,13 @@ namespace LanCollab.Desktop.Views
             _serverSyncTimer.Tick += ServerSyncTimer_Tick;
             if (AppDataService.Instance.UseRemoteStore)
                 AppDataService.Instance.Vouchers.CollectionChanged += Vouchers_CollectionChanged;
-            Loaded += (_, _) => _serverSyncTimer.Start();
+            Loaded += (_, _) =>
+            {
+                _serverSyncTimer.Start();
+                if (!AppDataService.Instance.UseRemoteStore) return;
+                AppDataService.Instance.Vouchers.CollectionChanged -= Vouchers_CollectionChanged;
+                AppDataService.Instance.Vouchers.CollectionChanged += Vouchers_CollectionChanged;
+            };
             Unloaded += (_, _) =>
             {
                 _serverSyncTimer.Stop();
