@@ -81,7 +81,7 @@ namespace LanCollab.Desktop.Views
             var session = AuthService.Instance.CurrentUser;
             if (session == null) return false;
             if (session.Role == "管理员") return true;
-            var person = AppDataService.Instance.People.FirstOrDefault(p => p.Name == session.Name || p.Account == session.Account);
+            var person = PermissionService.CurrentPerson;
             return person?.Role == "管理员" || (person?.PermissionsDetail.IsFull ?? false);
         }
 
