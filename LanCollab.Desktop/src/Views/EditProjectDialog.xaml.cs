@@ -82,9 +82,10 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
                 string oldBase = string.IsNullOrWhiteSpace(oldFolder)
                     ? $"{root}\\{pname}\\{oldName}"
                     : oldFolder.TrimEnd('\\');
-                // A task outside this stage's prefix keeps its path. The prefix match ignores
-                // case.
-                if (!t.FolderPath.StartsWith(oldBase, StringComparison.OrdinalIgnoreCase)) continue;
+                // A task outside this stage's folder keeps its path. The match ignores case and
+                // ends on a path boundary, so a sibling folder sharing the prefix is not taken.
+                if (!t.FolderPath.Equals(oldBase, StringComparison.OrdinalIgnoreCase)
+                    && !t.FolderPath.StartsWith(oldBase + "\\", StringComparison.OrdinalIgnoreCase)) continue;
 
                 // Worked example: root "D:\Share", project "Alpha", stage "Design", task
                 // "D:\Share\Alpha\Design\Sketch". The suffix is "Sketch", so the result is the
