@@ -1,7 +1,7 @@
 namespace NORVALOR.Shared
 {
     /// <summary>
-    /// 客户端日志接收 DTO（GS-TCP-P4-26）。
+    /// 客户端日志接收 DTO。
     /// </summary>
     public record ClientLogDto(
         string Device,

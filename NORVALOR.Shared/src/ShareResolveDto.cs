@@ -1,7 +1,7 @@
 namespace NORVALOR.Shared
 {
     /// <summary>
-    /// 分享码解析结果 DTO（GS-TCP-P4-16 / P4-17）。
+    /// 分享码解析结果 DTO。
     /// </summary>
     public record ShareResolveDto(
         bool Ok,
