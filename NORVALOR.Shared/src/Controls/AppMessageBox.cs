@@ -110,7 +110,7 @@ public static class AppMessageBox
         private static readonly Brush AccentLightBrush = FromHex("#EDEEFE");
         private static readonly Brush AccentLightHoverBrush = FromHex("#D8DAFB");
         private static readonly Brush CardBrush = FromHex("#FFFFFF");
-        private static readonly Brush BorderBrush = FromHex("#E6E8F0");
+        private static readonly Brush CardBorderBrush = FromHex("#E6E8F0");
         private static readonly Brush TextBrush = FromHex("#1F2136");
         private static readonly Brush TextSecondaryBrush = FromHex("#6B7094");
         private static readonly Brush WarningBrush = FromHex("#F59E0B");
@@ -281,7 +281,7 @@ public static class AppMessageBox
                 Margin = new Thickness(14),
                 Background = CardBrush,
                 CornerRadius = new CornerRadius(12),
-                BorderBrush = BorderBrush,
+                BorderBrush = CardBorderBrush,
                 BorderThickness = new Thickness(1),
                 Child = layout,
                 Effect = new DropShadowEffect

@@ -74,13 +74,13 @@ public class HostClient
         {
             // 携带设备/用户/版本（可选）
             string url = "/api/health";
-            var ps = new List<string>();
-            if (!string.IsNullOrWhiteSpace(device)) ps.Add("device=" + Uri.EscapeDataString(device));
-            if (!string.IsNullOrWhiteSpace(user)) ps.Add("user=" + Uri.EscapeDataString(user));
-            if (!string.IsNullOrWhiteSpace(version)) ps.Add("version=" + Uri.EscapeDataString(version));
+            var queryParts = new List<string>();
+            if (!string.IsNullOrWhiteSpace(device)) queryParts.Add("device=" + Uri.EscapeDataString(device));
+            if (!string.IsNullOrWhiteSpace(user)) queryParts.Add("user=" + Uri.EscapeDataString(user));
+            if (!string.IsNullOrWhiteSpace(version)) queryParts.Add("version=" + Uri.EscapeDataString(version));
             // The query string is added only when at least one value is present, so a bare
             // "/api/health" is sent otherwise.
-            if (ps.Count > 0) url += "?" + string.Join("&", ps);
+            if (queryParts.Count > 0) url += "?" + string.Join("&", queryParts);
             var dto = await GetJsonAsync<HealthDto>(url);
             // Reachability is set only after the JSON parsed, so a host that answers with an
             // unreadable body counts as unreachable.

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;          // OpenFileDialog / SaveFileDialog
 using NORVALOR.Shared.Controls;
-using NORVALOR.Shared.Services;   // FileItemDto
+using NORVALOR.Shared.Services;
 
 namespace NORVALOR.Shared.Views
 {
