@@ -465,17 +465,17 @@ public partial class AppServer
         // once.
         if (chain.Count > 1 && v.AuditLevel < chain.Count)
         {
-            var done = v.AuditLevel;
+            var passedLevel = v.AuditLevel;
             v.AuditLevel = v.AuditLevel + 1;
             // The clamp repeats the index rule above. Because AuditLevel < chain.Count was checked
             // first, the incremented level is still in range.
             v.Auditor = chain[Math.Clamp(v.AuditLevel, 1, chain.Count) - 1];
-            AppendVoucherHistory(v, $"第 {done} 级通过（{opDisplay}），转交 {v.Auditor} 审核");
+            AppendVoucherHistory(v, $"第 {passedLevel} 级通过（{opDisplay}），转交 {v.Auditor} 审核");
             var nextAcc = NoticeService.AccountOfName(app, v.Auditor);
             if (!string.IsNullOrWhiteSpace(nextAcc))
-                NoticeService.PostSystemNotice(app, $"【审批提醒】{opDisplay} 已通过《{title}》第 {done} 级审核，等待您审核", nextAcc);
+                NoticeService.PostSystemNotice(app, $"【审批提醒】{opDisplay} 已通过《{title}》第 {passedLevel} 级审核，等待您审核", nextAcc);
             if (!string.IsNullOrWhiteSpace(applicantAcc))
-                NoticeService.PostSystemNotice(app, $"【审批提醒】您的申请《{title}》已通过第 {done} 级审核，转交 {v.Auditor} 继续审核", applicantAcc);
+                NoticeService.PostSystemNotice(app, $"【审批提醒】您的申请《{title}》已通过第 {passedLevel} 级审核，转交 {v.Auditor} 继续审核", applicantAcc);
             return true;
         }
         v.State = "已通过";
@@ -613,10 +613,10 @@ public partial class AppServer
             if (row.DiskConfigs != null) s.DiskConfigs = row.DiskConfigs;
             if (row.AttendanceSettings is JsonElement a && a.ValueKind == JsonValueKind.Object)
             {
-                if (a.TryGetProperty("workStart", out var ws) && TimeSpan.TryParse(ws.GetString(), out var t1)) s.WorkStartTime = t1;
-                if (a.TryGetProperty("workEnd", out var we) && TimeSpan.TryParse(we.GetString(), out var t2)) s.WorkEndTime = t2;
-                if (a.TryGetProperty("otStart", out var ot) && TimeSpan.TryParse(ot.GetString(), out var t3)) s.OvertimeStartTime = t3;
-                if (a.TryGetProperty("countWeekendOvertime", out var cw) && (cw.ValueKind == JsonValueKind.True || cw.ValueKind == JsonValueKind.False)) s.CountWeekendOvertime = cw.GetBoolean();
+                if (a.TryGetProperty("workStart", out var workStartEl) && TimeSpan.TryParse(workStartEl.GetString(), out var workStart)) s.WorkStartTime = workStart;
+                if (a.TryGetProperty("workEnd", out var workEndEl) && TimeSpan.TryParse(workEndEl.GetString(), out var workEnd)) s.WorkEndTime = workEnd;
+                if (a.TryGetProperty("otStart", out var otStartEl) && TimeSpan.TryParse(otStartEl.GetString(), out var otStart)) s.OvertimeStartTime = otStart;
+                if (a.TryGetProperty("countWeekendOvertime", out var weekendOtEl) && (weekendOtEl.ValueKind == JsonValueKind.True || weekendOtEl.ValueKind == JsonValueKind.False)) s.CountWeekendOvertime = weekendOtEl.GetBoolean();
             }
             s.Save();
             return Results.Json(new { Ok = true });

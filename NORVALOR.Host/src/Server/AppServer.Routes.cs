@@ -305,9 +305,9 @@ public partial class AppServer
                 // 收集功能绝不“抛到上层”：记到 logupload-error.txt 后一律返回 Ok，不影响客户端心跳/登录
                 try
                 {
-                    var ed = LogsDir();
-                    Directory.CreateDirectory(ed);
-                    File.AppendAllText(Path.Combine(ed, "logupload-error.txt"),
+                    var logsDir = LogsDir();
+                    Directory.CreateDirectory(logsDir);
+                    File.AppendAllText(Path.Combine(logsDir, "logupload-error.txt"),
                         $"[{DateTime.Now:HH:mm:ss.fff}] {ex}\r\n");
                 }
                 catch { }
@@ -646,10 +646,10 @@ public partial class AppServer
                                 if (row.ValueKind != JsonValueKind.Object) continue;
                                 string? cid = null;
                                 string? unread = null;
-                                if (row.TryGetProperty("Id", out var pId) && pId.ValueKind == JsonValueKind.String)
-                                    cid = pId.GetString();
-                                if (row.TryGetProperty("Unread", out var pU) && pU.ValueKind == JsonValueKind.String)
-                                    unread = pU.GetString();
+                                if (row.TryGetProperty("Id", out var idEl) && idEl.ValueKind == JsonValueKind.String)
+                                    cid = idEl.GetString();
+                                if (row.TryGetProperty("Unread", out var unreadEl) && unreadEl.ValueKind == JsonValueKind.String)
+                                    unread = unreadEl.GetString();
                                 if (string.IsNullOrWhiteSpace(cid)) continue;
                                 if (!ds.Conversations.Any(x => string.Equals(x.Id, cid, StringComparison.OrdinalIgnoreCase)))
                                     ops.Add(("conv_upsert", row.GetRawText()));
@@ -865,9 +865,9 @@ public partial class AppServer
                 var req = await ReadJsonAsync<AttendanceSettingsUpdateRequest>(ctx);
                 if (req == null) return Results.Json(new { ok = false, error = "参数无效" });
                 var s = SettingsService.Instance;
-                if (!string.IsNullOrWhiteSpace(req.WorkStartTime) && TimeSpan.TryParse(req.WorkStartTime, out var ws)) s.WorkStartTime = ws;
-                if (!string.IsNullOrWhiteSpace(req.WorkEndTime) && TimeSpan.TryParse(req.WorkEndTime, out var we)) s.WorkEndTime = we;
-                if (!string.IsNullOrWhiteSpace(req.OvertimeStartTime) && TimeSpan.TryParse(req.OvertimeStartTime, out var os)) s.OvertimeStartTime = os;
+                if (!string.IsNullOrWhiteSpace(req.WorkStartTime) && TimeSpan.TryParse(req.WorkStartTime, out var workStart)) s.WorkStartTime = workStart;
+                if (!string.IsNullOrWhiteSpace(req.WorkEndTime) && TimeSpan.TryParse(req.WorkEndTime, out var workEnd)) s.WorkEndTime = workEnd;
+                if (!string.IsNullOrWhiteSpace(req.OvertimeStartTime) && TimeSpan.TryParse(req.OvertimeStartTime, out var otStart)) s.OvertimeStartTime = otStart;
                 if (req.CountWeekendOvertime.HasValue) s.CountWeekendOvertime = req.CountWeekendOvertime.Value;
                 s.Save();
                 Log?.Invoke($"考勤设置已更新：上班 {s.WorkStartTime:hh\\:mm} 下班 {s.WorkEndTime:hh\\:mm} 加班起始 {s.OvertimeStartTime:hh\\:mm} 周末计加班={s.CountWeekendOvertime}");
@@ -1141,10 +1141,10 @@ public partial class AppServer
                         foreach (var r in recs)
                         {
                             if (r.Type != "下班") continue;
-                            if (!DateTime.TryParse(r.Time, out var wt)) continue;
-                            int wm = wt.Hour * 60 + wt.Minute;
-                            if (wm >= dayStartM && (baseMin == null || wm > baseMin.Value))
-                                baseMin = wm;
+                            if (!DateTime.TryParse(r.Time, out var offTime)) continue;
+                            int offMinutes = offTime.Hour * 60 + offTime.Minute;
+                            if (offMinutes >= dayStartM && (baseMin == null || offMinutes > baseMin.Value))
+                                baseMin = offMinutes;
                         }
 
                         // ② 次日工作时间起始前的下班，且其前无上班（跨午夜夜间加班）
@@ -1154,12 +1154,12 @@ public partial class AppServer
                             foreach (var r in nextRecs)
                             {
                                 if (r.Type != "下班") continue;
-                                if (!DateTime.TryParse(r.Time, out var wt)) continue;
-                                int wm = wt.Hour * 60 + wt.Minute;
+                                if (!DateTime.TryParse(r.Time, out var offTime)) continue;
+                                int offMinutes = offTime.Hour * 60 + offTime.Minute;
                                 bool hasPriorOn = nextRecs.Any(x => x.Type == "上班" && string.CompareOrdinal(x.Time, r.Time) < 0);
-                                if (wm < workStartMinutes && !hasPriorOn)
+                                if (offMinutes < workStartMinutes && !hasPriorOn)
                                 {
-                                    int candidate = 1440 + wm;
+                                    int candidate = 1440 + offMinutes;
                                     if (baseMin == null || candidate > baseMin.Value)
                                         baseMin = candidate;
                                 }
@@ -1168,10 +1168,10 @@ public partial class AppServer
 
                         if (baseMin.HasValue && baseMin.Value > overtimeMinutes)
                         {
-                            var ot = baseMin.Value - overtimeMinutes;
+                            var otMinutes = baseMin.Value - overtimeMinutes;
                             var bm = baseMin.Value;
-                            var wh = TimeSpan.FromMinutes(bm % 1440).ToString(@"hh\:mm");
-                            details.Add((d, isWeekend, wh, ot));
+                            var workEndText = TimeSpan.FromMinutes(bm % 1440).ToString(@"hh\:mm");
+                            details.Add((d, isWeekend, workEndText, otMinutes));
                         }
                     }
                     return Results.Json(new
@@ -1511,8 +1511,8 @@ public partial class AppServer
                 // 改密码（管理员可修改他人密码，无需旧密码）
                 if (!string.IsNullOrWhiteSpace(body.NewPassword))
                 {
-                    var (ph, sa) = AuthService.HashPasswordStrong(body.NewPassword);
-                    auth.UpdatePassword(accountToUpdate, ph, sa);
+                    var (hash, salt) = AuthService.HashPasswordStrong(body.NewPassword);
+                    auth.UpdatePassword(accountToUpdate, hash, salt);
                 }
                 // 改角色
                 if (!string.IsNullOrWhiteSpace(body.Role))
@@ -1586,9 +1586,9 @@ public partial class AppServer
                     string err = Json(new RemoteAuthResponse { Ok = false, Error = vPwd.Error ?? "原密码错误" });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
-                var (ph, sa) = AuthService.HashPasswordStrong(body.NewPassword);
-                auth.UpdatePassword(body.Account, ph, sa);
-                RecordCloudWrite("account_password", "accounts", JsonSerializer.Serialize(new { account = body.Account, salt = sa, passwordHash = ph }));
+                var (hash, salt) = AuthService.HashPasswordStrong(body.NewPassword);
+                auth.UpdatePassword(body.Account, hash, salt);
+                RecordCloudWrite("account_password", "accounts", JsonSerializer.Serialize(new { account = body.Account, salt = salt, passwordHash = hash }));
                 Log?.Invoke("密码已修改  " + body.Account);
                 string resp = Json(new RemoteAuthResponse { Ok = true });
                 return Results.Text(resp, "application/json; charset=utf-8");

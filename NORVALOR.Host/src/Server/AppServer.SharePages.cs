@@ -150,13 +150,13 @@ namespace NORVALOR.Host.Server
         {
             try
             {
-                var q = new StringBuilder();
-                Action<string, string> add = (k, v) => { if (q.Length > 0) q.Append('&'); q.Append(Uri.EscapeDataString(k) + "=" + Uri.EscapeDataString(v)); };
+                var query = new StringBuilder();
+                Action<string, string> add = (k, v) => { if (query.Length > 0) query.Append('&'); query.Append(Uri.EscapeDataString(k) + "=" + Uri.EscapeDataString(v)); };
                 add("path", path);
-                var qVal = ctx.Request.Query;
+                var requestQuery = ctx.Request.Query;
                 foreach (var key in new[] { "v", "exp", "sig", "pwd" })
                 {
-                    if (qVal.TryGetValue(key, out var vs) && vs.Count > 0) add(key, vs[0]);
+                    if (requestQuery.TryGetValue(key, out var values) && values.Count > 0) add(key, values[0]);
                 }
                 add("raw", "1");
                 bool isFolder;
@@ -165,10 +165,10 @@ namespace NORVALOR.Host.Server
                 // When the path cannot be resolved, the requested action decides whether this is a
                 // folder. The download URL carries the original signature query values, plus raw=1
                 // so the link returns the file instead of this page again.
-                string url = (isFolder ? "/api/files/zip" : "/api/files/download") + "?" + q;
+                string url = (isFolder ? "/api/files/zip" : "/api/files/download") + "?" + query;
                 return BuildSharePage(path, url,
-                    qVal["v"].ToString(),
-                    qVal["exp"].ToString());
+                    requestQuery["v"].ToString(),
+                    requestQuery["exp"].ToString());
             }
             catch { return ShareHtml(ShareErrorPage("链接无效", "分享的文件不存在或路径不正确，请联系分享者确认。")); }
         }
@@ -220,10 +220,10 @@ namespace NORVALOR.Host.Server
                     : "点击按钮后浏览器将直接保存文件。";
                 // The expiry value is Unix seconds in UTC and is shown in the host's local time
                 // zone. A value of 0, or one that cannot be parsed, keeps the default tip.
-                if (long.TryParse(expireStr, out long ex) && ex > 0)
+                if (long.TryParse(expireStr, out long expireUnix) && expireUnix > 0)
                 {
                     try {
-                        var local = DateTimeOffset.FromUnixTimeSeconds(ex);
+                        var local = DateTimeOffset.FromUnixTimeSeconds(expireUnix);
                         local = local.ToLocalTime();
                         string exp = local.ToString("yyyy-MM-dd HH:mm");
                         tip = isCompany

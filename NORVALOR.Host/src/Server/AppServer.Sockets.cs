@@ -433,9 +433,9 @@ public partial class AppServer
         {
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
-            var to = root.TryGetProperty("to", out var tTo) ? tTo.GetString() ?? "" : "";
-            var data = root.TryGetProperty("data", out var tData) && tData.ValueKind == JsonValueKind.Object
-                ? tData.GetRawText() : "{}";
+            var to = root.TryGetProperty("to", out var toEl) ? toEl.GetString() ?? "" : "";
+            var data = root.TryGetProperty("data", out var dataEl) && dataEl.ValueKind == JsonValueKind.Object
+                ? dataEl.GetRawText() : "{}";
 
             // 广播或指定目标
             var outJson = "{\"type\":\"signal\",\"from\":" + Json(fromDeviceId) +
@@ -455,9 +455,9 @@ public partial class AppServer
                 lock (_lock)
                 {
                     if (_meetingRosters.TryGetValue(meetingId, out var roster) &&
-                        roster.TryGetValue(to, out var ts))
+                        roster.TryGetValue(to, out var peerSocket))
                     {
-                        target = ts;
+                        target = peerSocket;
                     }
                 }
                 if (target != null)

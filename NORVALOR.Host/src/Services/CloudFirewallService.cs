@@ -316,14 +316,14 @@ public static class CloudFirewallService
             {
                 foreach (var p in arr.EnumerateArray())
                 {
-                    var proto = p.TryGetProperty("IpProtocol", out var pp) ? pp.GetString() : null;
-                    var range = p.TryGetProperty("PortRange", out var pr) ? pr.GetString() : null;
-                    var src = p.TryGetProperty("SourceCidrIp", out var ps) ? ps.GetString() : null;
-                    var pol = p.TryGetProperty("Policy", out var pol_) ? pol_.GetString() : null;
+                    var proto = p.TryGetProperty("IpProtocol", out var protoEl) ? protoEl.GetString() : null;
+                    var range = p.TryGetProperty("PortRange", out var rangeEl) ? rangeEl.GetString() : null;
+                    var src = p.TryGetProperty("SourceCidrIp", out var srcEl) ? srcEl.GetString() : null;
+                    var policy = p.TryGetProperty("Policy", out var policyEl) ? policyEl.GetString() : null;
                     if (string.Equals(proto, "tcp", StringComparison.OrdinalIgnoreCase)
                         && string.Equals(range, $"{port}/{port}", StringComparison.OrdinalIgnoreCase)
                         && string.Equals(src, "0.0.0.0/0", StringComparison.OrdinalIgnoreCase)
-                        && string.Equals(pol, "accept", StringComparison.OrdinalIgnoreCase))
+                        && string.Equals(policy, "accept", StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
             }
@@ -378,10 +378,10 @@ public static class CloudFirewallService
         {
             if (!first) canon.Append('&');
             first = false;
-            canon.Append(Per(kv.Key)).Append('=').Append(Per(kv.Value));
+            canon.Append(PercentEncode(kv.Key)).Append('=').Append(PercentEncode(kv.Value));
         }
         // stringToSign = HTTPMethod + & + pctEnc("/") + & + pctEnc(canonicalized)
-        var stringToSign = "GET&%2F&" + Per(canon.ToString());
+        var stringToSign = "GET&%2F&" + PercentEncode(canon.ToString());
         using var hmac = new HMACSHA1(Encoding.UTF8.GetBytes(accessKeySecret + "&"));
         var signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
         common["Signature"] = signature;
@@ -392,7 +392,7 @@ public static class CloudFirewallService
         {
             if (!first) query.Append('&');
             first = false;
-            query.Append(Per(kv.Key)).Append('=').Append(Per(kv.Value));
+            query.Append(PercentEncode(kv.Key)).Append('=').Append(PercentEncode(kv.Value));
         }
 
         using var req = new HttpRequestMessage(HttpMethod.Get, "https://ecs.aliyuncs.com/?" + query);
@@ -400,7 +400,7 @@ public static class CloudFirewallService
     }
 
     /// <summary>RFC3986 百分号编码：仅 0-9 A-Z a-z - _ . ~ 不编码，其余逐字节大写十六进制。</summary>
-    private static string Per(string s)
+    private static string PercentEncode(string s)
     {
         var sb = new StringBuilder(s.Length * 2);
         foreach (var b in Encoding.UTF8.GetBytes(s))
