@@ -164,7 +164,7 @@ namespace NORVALOR.Host.Server
 
         /// <summary>
         /// 补卡申请审批通过时，由主机自动把「对应时间的上下班打卡」写入共享考勤库（中央考勤机代为打卡）。
-        /// 申请单 Makeup 字段格式：类型|HH:mm（类型为 上班/下班，14.8.55）。仅处理「已通过」的补卡单，写入前按
+        /// 申请单 Makeup 字段格式：类型|HH:mm（类型为 上班/下班）。仅处理「已通过」的补卡单，写入前按
         /// 账号+日期+时刻+类型去重，避免重复提交或重复同步。
         /// </summary>
         private void ApplyMakeupAttendance(LanCollab.Desktop.Models.VoucherItem v)
@@ -175,7 +175,7 @@ namespace NORVALOR.Host.Server
             if (!string.Equals(v.State, "已通过", StringComparison.Ordinal)) return;
             if (string.IsNullOrWhiteSpace(v.Applicant)) return;
 
-            // 解析补卡时刻：格式 "类型|HH:mm"（14.8.55）；未提供时刻则退回默认上班/下班时刻
+            // 解析补卡时刻：格式 "类型|HH:mm"；未提供时刻则退回默认上班/下班时刻
             var mkParts = (v.Makeup ?? "").Split('|');
             var kind = mkParts.Length > 0 ? (mkParts[0] ?? "").Trim() : "";
             var timeText = mkParts.Length > 1 ? (mkParts[1] ?? "").Trim() : "";
@@ -347,7 +347,7 @@ namespace NORVALOR.Host.Server
         }
 
         /// <summary>
-        /// 获取所有打卡记录（主机视角，用于考勤回退时还原状态，14.8.12）
+        /// 获取所有打卡记录（主机视角，用于考勤回退时还原状态）
         /// </summary>
         public List<AttendanceRecord> GetAttendanceRecords()
         {
@@ -358,7 +358,7 @@ namespace NORVALOR.Host.Server
             }
         }
 
-        /// <summary>材料模板目录：指定根下 Materials，未配主数据库时走主数据缺省路径（14.7.4）。</summary>
+        /// <summary>材料模板目录：指定根下 Materials，未配主数据库时走主数据缺省路径。</summary>
         public static string MaterialTemplatesDir()
         {
             var env = Environment.GetEnvironmentVariable("NORVALOR_DATA_ROOT");
@@ -368,7 +368,7 @@ namespace NORVALOR.Host.Server
         }
 
         /// <summary>
-        /// 头像统一目录（14.13.8 2026-06-02）：指定根下 avatars，未配主数据库则固定 AppData\LanCollab\avatars。
+        /// 头像统一目录：指定根下 avatars，未配主数据库则固定 AppData\LanCollab\avatars。
         /// 内置 + 自定义头像均在此目录，消除此前自定义头像只落主机本地、客户端无法显示的缺陷。
         /// </summary>
         internal static string AvatarDir()
@@ -382,7 +382,7 @@ namespace NORVALOR.Host.Server
 
         /// <summary>
         /// 解析头像文件实际存放路径。统一目录(avatars)取文件；若不存在则回退项目资源目录(AssetsDir)。
-        /// 兼容 14.13.7（avatars 仅含 custom_*）之前 builtin_*.png 只在 AssetsDir 的旧数据；
+        /// 兼容旧数据（avatars 仅含 custom_*，builtin_*.png 只在 AssetsDir）；
         /// 此次将 builtin 一并收拢到 avatars。
         /// </summary>
         internal static string? AvatarFilePath(string file)
@@ -407,7 +407,7 @@ namespace NORVALOR.Host.Server
         }
 
         /// <summary>
-        /// 故障自愈（14.13.8 2026-06-02 真机 bug2）：同一账号一次仅允许一张自定义头像。
+        /// 故障自愈：同一账号一次仅允许一张自定义头像。
         /// 上传新文件名前清理同账号旧的自定义头像文件，避免文件名孤立导致客户端永远取不到图片。
         /// </summary>
         private static void CleanupCustomAvatars(string account, string keepFile)
@@ -455,7 +455,7 @@ namespace NORVALOR.Host.Server
         }
 
         /// <summary>
-        /// 添加打卡记录（用于云端同步回写，14.8.27）
+        /// 添加打卡记录（用于云端同步回写）
         /// </summary>
         public void AddAttendanceRecord(AttendanceRecord rec)
         {
@@ -469,7 +469,7 @@ namespace NORVALOR.Host.Server
             Log?.Invoke($"云端考勤导入  {rec.Account} {rec.Type} {rec.Time}");
         }
 
-        /// <summary>获取考勤规则设置（用于云端同步，14.8.27「考勤规则」）</summary>
+        /// <summary>获取考勤规则设置（用于云端同步「考勤规则」）</summary>
         public object GetAttendanceSettingsForSync()
         {
             var s = LanCollab.Desktop.Services.SettingsService.Instance;
@@ -482,7 +482,7 @@ namespace NORVALOR.Host.Server
             };
         }
 
-        /// <summary>获取共享存储配置（立基地址+磁盘+其他数据目录，用于云端同步，14.8.27）</summary>
+        /// <summary>获取共享存储配置（立基地址+磁盘+其他数据目录，用于云端同步）</summary>
         public object GetShareConfigForSync()
         {
             var s = LanCollab.Desktop.Services.SettingsService.Instance;
@@ -499,7 +499,7 @@ namespace NORVALOR.Host.Server
         private IResult ListFiles(string? path)
         {
             var rel = (path ?? "").Replace('\\', '/').TrimStart('/');
-            // 根节点：多盘共享时列出各盘根（用相对盘索引的虚拟路径 "0/" "1/"，避免物理路径泄漏，15.2）
+            // 根节点：多盘共享时列出各盘根（用相对盘索引的虚拟路径 "0/" "1/"，避免物理路径泄漏）
             if (string.IsNullOrEmpty(rel) && ShareRoots.Count > 1)
             {
                 var roots = new List<FileItemDto>();
@@ -558,7 +558,7 @@ namespace NORVALOR.Host.Server
         {
             var dir = ResolvePath(path);
             if (string.IsNullOrWhiteSpace(name)) return Results.BadRequest("缺少目录名");
-            // 与客户端 client 模式保持一致（41bbde3）：支持多级目录名（child/sub 或 child\sub）；
+            // 与客户端 client 模式保持一致：支持多级目录名（child/sub 或 child\sub）；
             // 剥除空格 .. 防穿越；Directory.CreateDirectory 递归创建中间级。
             var parts = name.Replace('\\', '/').Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries)
                 .Where(s => !string.IsNullOrWhiteSpace(s) && s != "." && s != "..")
