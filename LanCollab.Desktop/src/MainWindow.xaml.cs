@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         var navSelected = false;
         foreach (var child in NavButtons.Children)
         {
-            if (child is Button btn && btn.Visibility == Visibility.Visible && _navTags.TryGetValue(btn, out var tag2) && tag2 == "FileShare")
+            if (child is Button btn && btn.Visibility == Visibility.Visible && _navTags.TryGetValue(btn, out var tag) && tag == "FileShare")
             {
                 SelectNav(btn);
                 navSelected = true;
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
         {
             foreach (var child in NavButtons.Children)
             {
-                if (child is Button btn && btn.Visibility == Visibility.Visible && _navTags.TryGetValue(btn, out var tag3) && tag3 == "Dashboard")
+                if (child is Button btn && btn.Visibility == Visibility.Visible && _navTags.TryGetValue(btn, out var tag) && tag == "Dashboard")
                 {
                     SelectNav(btn);
                     break;

@@ -41,7 +41,7 @@ public class BoolToDoubleConverter : IValueConverter
         {
             var parts = p.Split('|');
             if (parts.Length == 2 && double.TryParse(
-                    flag ? parts[0] : parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var single)) return single;
+                    flag ? parts[0] : parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var size)) return size;
         }
         // A missing or malformed parameter, or a non-bool value, gives 20 rather than throwing.
         return 20D;

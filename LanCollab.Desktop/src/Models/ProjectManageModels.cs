@@ -74,8 +74,8 @@ namespace LanCollab.Desktop.Models
                 if (IsCompleted) return false;
                 if (string.IsNullOrWhiteSpace(Due)) return false;
 
-                var parsed = new[] { "yyyy-MM-dd", "MM-dd", "yyyy/MM/dd", "MM/dd" };
-                if (DateTime.TryParseExact(Due.Trim(), parsed, System.Globalization.CultureInfo.InvariantCulture,
+                var formats = new[] { "yyyy-MM-dd", "MM-dd", "yyyy/MM/dd", "MM/dd" };
+                if (DateTime.TryParseExact(Due.Trim(), formats, System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.None, out var dt))
                     return dt.Date < DateTime.Now.Date;
                 return false;

@@ -120,8 +120,8 @@ public sealed class DataSyncClient : IDisposable
         _cts = new CancellationTokenSource();
         // The loop holds its own token, so only cancelling this source ends it, even after _cts is
         // replaced.
-        var token2 = _cts.Token;
-        _ = Task.Run(() => RunLoopAsync(token2));
+        var loopToken = _cts.Token;
+        _ = Task.Run(() => RunLoopAsync(loopToken));
     }
 
     public void Stop()

@@ -635,9 +635,9 @@ namespace LanCollab.Desktop.Services
       if (string.IsNullOrEmpty(item.FullPath) || !File.Exists(item.FullPath)) return;
       Directory.CreateDirectory(targetDir);
       var dstLocal = System.IO.Path.Combine(targetDir, item.Name);
-      var dm2 = DownloadManager.Instance.Begin(item.Name, new FileInfo(item.FullPath).Length);
-      try { File.Copy(item.FullPath, dstLocal, overwrite: true); DownloadManager.Instance.Finish(dm2); }
-      catch (Exception ex) { DownloadManager.Instance.Fail(dm2, ex.Message); throw; }
+      var localDownload = DownloadManager.Instance.Begin(item.Name, new FileInfo(item.FullPath).Length);
+      try { File.Copy(item.FullPath, dstLocal, overwrite: true); DownloadManager.Instance.Finish(localDownload); }
+      catch (Exception ex) { DownloadManager.Instance.Fail(localDownload, ex.Message); throw; }
     }
 
     // 文件夹下载（压缩为 zip）。onProgress 接收 0~1 的进度（可为 null）
@@ -1016,8 +1016,8 @@ namespace LanCollab.Desktop.Services
       {
         // The session map is checked and filled under _previewLock, but the download runs outside
         // it, so two callers may download the same file at the same time.
-        if (_previewSessionCache.TryGetValue(relPath, out var cachedAny) && File.Exists(cachedAny))
-          return cachedAny!;
+        if (_previewSessionCache.TryGetValue(relPath, out var cachedPath) && File.Exists(cachedPath))
+          return cachedPath!;
       }
 
       // A cache file left over from an earlier session is reused without checking whether the host

@@ -1028,12 +1028,10 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
     private void ApplyScaleDrag(double dx, double dy, bool keepAspect)
     {
         var el = _selElement;
-        var ox = _origX;
-        var oy = _origY;
-        // Despite their names, ow and oh hold the right and bottom edge coordinates, not a width
-        // and height. The new size is the right edge minus ox and the bottom edge minus oy.
-        var ow = _origX + _origW;
-        var oh = _origY + _origH;
+        var left = _origX;
+        var top = _origY;
+        var right = _origX + _origW;
+        var bottom = _origY + _origH;
         // This is the aspect ratio for Shift-dragging. A 200×100 element gives 2, so dragging the
         // bottom-right corner to a width of 300 sets the height to 150. A zero side falls back to
         // 1 to avoid dividing by zero.
@@ -1042,67 +1040,67 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
         switch (_dragMode)
         {
             case "tl":
-                ox = _origX + dx;
-                oy = _origY + dy;
+                left = _origX + dx;
+                top = _origY + dy;
                 if (keepAspect)
                 {
-                    var w = ow - ox;
+                    var w = right - left;
                     // For top corners, the bottom edge stays fixed and the top edge moves to fit
                     // the ratio.
-                    oy = oh - w / ratio;
+                    top = bottom - w / ratio;
                 }
                 break;
             case "tr":
-                ow = _origX + _origW + dx;
-                oy = _origY + dy;
+                right = _origX + _origW + dx;
+                top = _origY + dy;
                 if (keepAspect)
                 {
-                    var w = ow - ox;
-                    oy = oh - w / ratio;
+                    var w = right - left;
+                    top = bottom - w / ratio;
                 }
                 break;
             case "bl":
-                ox = _origX + dx;
-                oh = _origY + _origH + dy;
+                left = _origX + dx;
+                bottom = _origY + _origH + dy;
                 if (keepAspect)
                 {
-                    var w = ow - ox;
+                    var w = right - left;
                     // For bottom corners, the top edge stays fixed and the bottom edge moves to
                     // fit the ratio.
-                    oh = oy + w / ratio;
+                    bottom = top + w / ratio;
                 }
                 break;
             case "br":
-                ow = _origX + _origW + dx;
-                oh = _origY + _origH + dy;
+                right = _origX + _origW + dx;
+                bottom = _origY + _origH + dy;
                 if (keepAspect)
                 {
-                    var w = ow - ox;
-                    oh = oy + w / ratio;
+                    var w = right - left;
+                    bottom = top + w / ratio;
                 }
                 break;
             case "t":
-                oy = _origY + dy;
+                top = _origY + dy;
                 break;
             case "b":
-                oh = _origY + _origH + dy;
+                bottom = _origY + _origH + dy;
                 break;
             case "l":
-                ox = _origX + dx;
+                left = _origX + dx;
                 break;
             case "r":
-                ow = _origX + _origW + dx;
+                right = _origX + _origW + dx;
                 break;
         }
-        var nw = ow - ox;
-        var nh = oh - oy;
+        var newWidth = right - left;
+        var newHeight = bottom - top;
         // A drag that would make either side smaller than 8 is ignored completely. The element
         // keeps its last valid geometry rather than being clamped.
-        if (nw < 8 || nh < 8) return;
-        el.X = ox;
-        el.Y = oy;
-        el.Width = nw;
-        el.Height = nh;
+        if (newWidth < 8 || newHeight < 8) return;
+        el.X = left;
+        el.Y = top;
+        el.Width = newWidth;
+        el.Height = newHeight;
     }
 
     private void SyncPropertyPanel()
@@ -1372,13 +1370,13 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
             return;
         }
         // 先解一次码做宽高和解码验证；再用同一批字节做尺寸计算
-        var tmp = DecodeBytes(pngBytes);
-        if (tmp == null)
+        var decoded = DecodeBytes(pngBytes);
+        if (decoded == null)
         {
             ClipboardLog("InsertImage: decode png failed, skip insert");
             return;
         }
-        double w = tmp.PixelWidth, h = tmp.PixelHeight;
+        double w = decoded.PixelWidth, h = decoded.PixelHeight;
         const double maxW = 500, maxH = 350;
         // The image is scaled down to fit 500×350 and is never enlarged. A 1000×700 image uses
         // min(0.5, 0.5) = 0.5 and becomes 500×350. A 300×200 image stays as it is.
@@ -1397,7 +1395,7 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
             Color = ToHex(_penColor),
             HasStroke = false,
         };
-        _imageCache[el.Id] = tmp;
+        _imageCache[el.Id] = decoded;
         AddElement(el, broadcast: true);
     }
 
@@ -2211,50 +2209,50 @@ public partial class WhiteboardEditor : System.Windows.Controls.UserControl
             switch (action)
             {
                 case "element_add":
-                    var elA = System.Text.Json.JsonSerializer.Deserialize<WhiteboardElement>(payload);
-                    if (elA == null) return;
-                    _elements.Add(elA);
-                    var feA = CreateElementUI(elA);
-                    _elementUIs[elA.Id] = feA;
-                    ElementLayer.Children.Add(feA);
+                    var added = System.Text.Json.JsonSerializer.Deserialize<WhiteboardElement>(payload);
+                    if (added == null) return;
+                    _elements.Add(added);
+                    var addedUi = CreateElementUI(added);
+                    _elementUIs[added.Id] = addedUi;
+                    ElementLayer.Children.Add(addedUi);
                     break;
                 case "element_update":
-                    var elU = System.Text.Json.JsonSerializer.Deserialize<WhiteboardElement>(payload);
-                    if (elU == null) return;
-                    var exist = _elements.FirstOrDefault(e => e.Id == elU.Id);
+                    var updated = System.Text.Json.JsonSerializer.Deserialize<WhiteboardElement>(payload);
+                    if (updated == null) return;
+                    var exist = _elements.FirstOrDefault(e => e.Id == updated.Id);
                     if (exist == null)
                     {
                         // An update for an unknown id is treated as an add.
-                        _elements.Add(elU);
-                        var feU = CreateElementUI(elU);
-                        _elementUIs[elU.Id] = feU;
-                        ElementLayer.Children.Add(feU);
+                        _elements.Add(updated);
+                        var updatedUi = CreateElementUI(updated);
+                        _elementUIs[updated.Id] = updatedUi;
+                        ElementLayer.Children.Add(updatedUi);
                     }
                     else
                     {
                         var idx = _elements.IndexOf(exist);
-                        _elements[idx] = elU;
-                        if (_elementUIs.TryGetValue(elU.Id, out var feT)) feT.Tag = elU;
-                        UpdateElementVisual(elU);
-                        if (_selElement != null && _selElement.Id == elU.Id)
+                        _elements[idx] = updated;
+                        if (_elementUIs.TryGetValue(updated.Id, out var existingUi)) existingUi.Tag = updated;
+                        UpdateElementVisual(updated);
+                        if (_selElement != null && _selElement.Id == updated.Id)
                         {
                             // The remote update replaces the element object, so the selection is
                             // pointed at the new instance and its frame is rebuilt.
-                            _selElement = elU;
-                            ShowTransform(elU);
+                            _selElement = updated;
+                            ShowTransform(updated);
                         }
                     }
                     break;
                 case "element_remove":
-                    var elR = _elements.FirstOrDefault(e => e.Id == payload);
-                    if (elR == null) return;
-                    _elements.Remove(elR);
-                    if (_elementUIs.TryGetValue(elR.Id, out var feR))
+                    var removed = _elements.FirstOrDefault(e => e.Id == payload);
+                    if (removed == null) return;
+                    _elements.Remove(removed);
+                    if (_elementUIs.TryGetValue(removed.Id, out var removedUi))
                     {
-                        ElementLayer.Children.Remove(feR);
-                        _elementUIs.Remove(elR.Id);
+                        ElementLayer.Children.Remove(removedUi);
+                        _elementUIs.Remove(removed.Id);
                     }
-                    if (_selElement != null && _selElement.Id == elR.Id) Deselect();
+                    if (_selElement != null && _selElement.Id == removed.Id) Deselect();
                     break;
                 case "stroke_snapshot":
                     LoadStrokes(payload);

@@ -127,7 +127,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                 if (annexB.Length == 0) return null;
 
                 // ---- ProcessInput ----
-                var sw = Stopwatch.GetTimestamp();
+                var inputStart = Stopwatch.GetTimestamp();
                 using (var sample = MediaFactory.MFCreateSample())
                 {
                     using (var mbuf = MediaFactory.MFCreateMemoryBuffer(annexB.Length))
@@ -144,10 +144,10 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                         _decoder.ProcessInput(0, sample, 0);
                     }
                 }
-                LastProcessInputMs = (long)Stopwatch.GetElapsedTime(sw).TotalMilliseconds;
+                LastProcessInputMs = (long)Stopwatch.GetElapsedTime(inputStart).TotalMilliseconds;
 
                 // ---- ProcessOutput (NV12 → BGRA) ----
-                sw = Stopwatch.GetTimestamp();
+                var outputStart = Stopwatch.GetTimestamp();
                 long readBackMs = 0, convertMs = 0;
                 var results = new List<byte[]>();
                 // Drains up to 16 frames per input; the loop ends early when the decoder asks for
@@ -164,15 +164,15 @@ namespace LanCollab.Desktop.Services.ScreenCapture
 
                             if (hr.Success && buffer.Sample != null)
                             {
-                                using var out2 = buffer.Sample!.GetBufferByIndex(0);
-                                var outLen = out2.CurrentLength;
+                                using var decodedBuffer = buffer.Sample!.GetBufferByIndex(0);
+                                var outLen = decodedBuffer.CurrentLength;
                                 if (outLen > 0)
                                 {
                                     var readBackStart = Stopwatch.GetTimestamp();
 
                                     // 合并 NV12 行: 解码器 stride 可能比显示宽度大，
                                     // 直接 Copy 全缓冲会把带填充区的右侧列错位复制，导致原画横线/竖线。
-                                    out2.Lock(out var outPtr, out _, out var outCap);
+                                    decodedBuffer.Lock(out var outPtr, out _, out var outCap);
                                     var nv12 = AllocNv12Buffer();
                                     var srcStride = _outputStride > 0 ? _outputStride : Width;
                                     var copyCap = Math.Min(outLen, outCap);
@@ -231,7 +231,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                                     }
                                     // Unlocked only after the diagnostic read, since nv12 is a
                                     // copy and no longer needs outPtr.
-                                    out2.Unlock();
+                                    decodedBuffer.Unlock();
                                     readBackMs += (long)Stopwatch.GetElapsedTime(readBackStart).TotalMilliseconds;
 
                                     // ---- NV12 → BGRA ----
@@ -259,7 +259,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                         }
                     }
                 }
-                LastProcessOutputMs = (long)Stopwatch.GetElapsedTime(sw).TotalMilliseconds;
+                LastProcessOutputMs = (long)Stopwatch.GetElapsedTime(outputStart).TotalMilliseconds;
                 LastReadBackMs = readBackMs;
                 LastConvertMs = convertMs;
                 return results.Count > 0 ? results : null;
@@ -356,16 +356,16 @@ namespace LanCollab.Desktop.Services.ScreenCapture
             // zero, negative or overrunning length, keeping only the units read so far.
             while (offset + 4 <= data.Length)
             {
-                var nal = (data[offset] << 24) | (data[offset + 1] << 16) | (data[offset + 2] << 8) | data[offset + 3];
+                var nalLen = (data[offset] << 24) | (data[offset + 1] << 16) | (data[offset + 2] << 8) | data[offset + 3];
                 // A length with the top bit set reads as negative here and is treated as the end
                 // of the data.
-                if (nal <= 0 || offset + 4 + nal > data.Length) break;
+                if (nalLen <= 0 || offset + 4 + nalLen > data.Length) break;
                 ms.WriteByte(0);
                 ms.WriteByte(0);
                 ms.WriteByte(0);
                 ms.WriteByte(1);
-                ms.Write(data, offset + 4, nal);
-                offset += 4 + nal;
+                ms.Write(data, offset + 4, nalLen);
+                offset += 4 + nalLen;
             }
             return ms.ToArray();
         }
@@ -376,12 +376,12 @@ namespace LanCollab.Desktop.Services.ScreenCapture
             var offset = 0;
             while (offset + 4 <= avcc.Length)
             {
-                var nal = (avcc[offset] << 24) | (avcc[offset + 1] << 16) | (avcc[offset + 2] << 8) | avcc[offset + 3];
-                if (nal <= 0 || offset + 4 + nal > avcc.Length) break;
+                var nalLen = (avcc[offset] << 24) | (avcc[offset + 1] << 16) | (avcc[offset + 2] << 8) | avcc[offset + 3];
+                if (nalLen <= 0 || offset + 4 + nalLen > avcc.Length) break;
                 // The NAL type sits in the low 5 bits of the first byte after the length prefix.
                 var nalType = avcc[offset + 4] & 0x1F;
                 if (nalType == 5 || nalType == 7 || nalType == 8) return true; // IDR or SPS or PPS
-                offset += 4 + nal;
+                offset += 4 + nalLen;
             }
             return false;
         }

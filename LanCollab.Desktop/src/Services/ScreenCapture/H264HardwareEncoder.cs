@@ -720,12 +720,12 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                         // drops. The raw pointer from QueryInterface is released separately in the
                         // finally block.
                         var codecApi = (ICodecApi)Marshal.GetObjectForIUnknown(codecApiPtr);
-                        var var = new PropVariant
+                        var propVariant = new PropVariant
                         {
                             vt = vt,
                             uintVal = unionVal,
                         };
-                        int hr = codecApi.SetValue(ref guid, ref var);
+                        int hr = codecApi.SetValue(ref guid, ref propVariant);
                         // A failed SetValue is logged but still returns, so the IMFAttributes
                         // fallback runs only when QueryInterface fails or an exception is thrown.
                         if (hr != 0)
@@ -909,7 +909,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                         inputType.Set(MF_MT_SUBTYPE, inputSubType);
                         inputType.Set(MF_MT_FRAME_SIZE, MediaFactory.PackSize(640, 480));
                         inputType.Set(MF_MT_FRAME_RATE, MediaFactory.PackRatio(30, 1));
-                        inputType.Set(MF_MT_INTERLACE_MODE, 2u); // Progressive
+                        inputType.Set(MF_MT_INTERLACE_MODE, MFVideoInterlace_Progressive);
                         transform.SetInputType(0, inputType);
                     }
                     if (HasH264OutputType(transform))
@@ -934,7 +934,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                             inputType.Set(MF_MT_SUBTYPE, inputSubType);
                             inputType.Set(MF_MT_FRAME_SIZE, MediaFactory.PackSize(640, 480));
                             inputType.Set(MF_MT_FRAME_RATE, MediaFactory.PackRatio(30, 1));
-                            inputType.Set(MF_MT_INTERLACE_MODE, 2u);
+                            inputType.Set(MF_MT_INTERLACE_MODE, MFVideoInterlace_Progressive);
                             transform.SetInputType(0, inputType);
                         }
                         return true;
@@ -967,7 +967,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                         inputType.Set(MF_MT_SUBTYPE, inputSubType);
                         inputType.Set(MF_MT_FRAME_SIZE, MediaFactory.PackSize(640, 480));
                         inputType.Set(MF_MT_FRAME_RATE, MediaFactory.PackRatio(30, 1));
-                        inputType.Set(MF_MT_INTERLACE_MODE, 2u); // Progressive
+                        inputType.Set(MF_MT_INTERLACE_MODE, MFVideoInterlace_Progressive);
                         transform.SetInputType(0, inputType);
                     }
                     // Only the first eight hex digits of each subtype GUID are logged, to keep the
@@ -1001,7 +1001,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                             inputType.Set(MF_MT_SUBTYPE, inputSubType);
                             inputType.Set(MF_MT_FRAME_SIZE, MediaFactory.PackSize(640, 480));
                             inputType.Set(MF_MT_FRAME_RATE, MediaFactory.PackRatio(30, 1));
-                            inputType.Set(MF_MT_INTERLACE_MODE, 2u);
+                            inputType.Set(MF_MT_INTERLACE_MODE, MFVideoInterlace_Progressive);
                             transform.SetInputType(0, inputType);
                         }
                         string shortGuid = inputSubType.ToString().Substring(0, 8);
@@ -1073,7 +1073,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                         candidate.Set(MF_MT_FRAME_SIZE, MediaFactory.PackSize((uint)width, (uint)height));
                         candidate.Set(MF_MT_FRAME_RATE, MediaFactory.PackRatio(fps, 1));
                         candidate.Set(MF_MT_AVG_BITRATE, bitrate);
-                        candidate.Set(MF_MT_INTERLACE_MODE, 2u);
+                        candidate.Set(MF_MT_INTERLACE_MODE, MFVideoInterlace_Progressive);
                         transform.SetOutputType(0, candidate);
                         return true;
                     }
