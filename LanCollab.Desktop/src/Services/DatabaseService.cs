@@ -199,15 +199,15 @@ public class DatabaseService
 
         // Reaching version 1 marks this step done; later starts skip the backup and migration
         // block.
-        if (current < 1)
+        if (current < CurrentSchemaVersion)
         {
             // The backup is taken before any versioned change so the pre-migration file can be
             // restored. The tag reads "v0_to_v1" for an unversioned database.
-            BackupDatabase($"v{current}_to_v{1}");
+            BackupDatabase($"v{current}_to_v{CurrentSchemaVersion}");
             ApplyVersionedMigrations(conn, current);
             // Written after the migrations run; if a migration throws, the version stays put and
             // the step repeats on next start.
-            SetUserVersion(conn, 1);
+            SetUserVersion(conn, CurrentSchemaVersion);
         }
 
         // Runs on every start regardless of version. Each patch checks for the column first, so

@@ -35,7 +35,7 @@ namespace LanCollab.Desktop.Services
             using var measureG = Graphics.FromImage(measureBmp);
             using var measureFont = new Font("微软雅黑", 13f);
 
-            const int tableX = Margin, tableY = 50 + 85;  // 标题区 85px 后开始
+            const int tableX = Margin, tableY = Margin + 85;  // 标题区 85px 后开始
             const int tableW = PageW - Margin * 2;         // 694px
             var first = new VoucherPageLayout
             {
@@ -180,7 +180,7 @@ namespace LanCollab.Desktop.Services
                     {
                         Title = "附件图片（续）",
                         IsContinuation = true,
-                        TableX = Margin, TableY = 50 + 85, TableW = PageW - Margin * 2
+                        TableX = Margin, TableY = Margin + 85, TableW = PageW - Margin * 2
                     };
                     cont.ImageRows.Add(lastRow);
                     pages.Add(cont);
@@ -262,9 +262,9 @@ namespace LanCollab.Desktop.Services
                 // The -4 offset is not multiplied by the scale, while the second line's gap of 4 *
                 // s is.
                 float lineY = titleY + 50 * s - 4;
-                g.DrawLine(titleBorderPen, 50 * s, lineY, (PageW - Margin) * s, lineY);
+                g.DrawLine(titleBorderPen, Margin * s, lineY, (PageW - Margin) * s, lineY);
                 float lineY2 = lineY + 4 * s;
-                g.DrawLine(titleBorderPen, 50 * s, lineY2, (PageW - Margin) * s, lineY2);
+                g.DrawLine(titleBorderPen, Margin * s, lineY2, (PageW - Margin) * s, lineY2);
             }
 
             // ── 文字信息行 ──
@@ -275,8 +275,8 @@ namespace LanCollab.Desktop.Services
                 {
                     double rowH = row.Height;
                     double bottom = rowY + rowH;
-                    // TableW is an int, so this is integer division. With three cells the
-                    // remainder would be lost.
+                    // TableW is a double, so this is floating-point division. With three cells
+                    // the fractional part of each column width is kept.
                     double colW = page.TableW / row.Cells.Count;
 
                     // 行底线
@@ -454,7 +454,7 @@ namespace LanCollab.Desktop.Services
                 // from the PNG title layout.
                 gfx.DrawString(page.Title, titleFont, textBrush,
                     new PdfSharpCore.Drawing.XRect(0, 55, PageW, 50), sf);
-                gfx.DrawLine(titleBorderPen, 50, 109, PageW - Margin, 109);
+                gfx.DrawLine(titleBorderPen, Margin, 109, PageW - Margin, 109);
             }
 
             if (page.Rows.Count > 0)
