@@ -347,7 +347,7 @@ namespace LanCollab.Desktop
                 : data.Text;
             
             // The text is cut at 80 chars plus "...", so a 100-char message shows 83 chars. The
-            // same rule applies at line 334.
+            // same rule applies in OnRemoteNewMessage.
             var preview = msg.Length > 80 ? msg[..80] + "..." : msg;
             
             // ★ 关键弹出：即使主窗口在隐藏/托盘模式也能收到
@@ -380,7 +380,7 @@ namespace LanCollab.Desktop
             LogError(e.Exception);
             AppMessageBox.Show($"程序发生未处理的异常：{e.Exception.Message}\n\n详情已写入 logs/error-*.txt", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             // Marking the exception handled keeps the app running after the message box. The
-            // non-dispatcher handler at 346 can only log.
+            // non-dispatcher handler, CurrentDomain_UnhandledException, can only log.
             e.Handled = true;
         }
 

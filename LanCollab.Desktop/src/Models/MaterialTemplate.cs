@@ -12,10 +12,6 @@ namespace LanCollab.Desktop.Models
         public string Id { get; set; } = Guid.NewGuid().ToString();
         public string Name { get; set; } = "费用报销单";
         public string Title { get; set; } = "费用报销单";
-        /// <summary>
-        /// Setting State also raises Percent, because Percent falls back on State when TotalBytes
-        /// is 0.
-        /// </summary>
         public double Width { get; set; } = 595.0;
         public double Height { get; set; } = 842.0;
 
