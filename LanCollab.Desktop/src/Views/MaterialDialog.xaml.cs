@@ -356,20 +356,20 @@ public partial class MaterialDialog : DialogWindowBase
     {
         // Index 10 is the last ComboBox item. It hides the amount section, shows the makeup
         // section and relabels the start date.
-        var isSelfMade = index == 10;
+        var isMakeup = index == (int)VoucherCategory.Makeup;
         // These null checks guard against events raised while InitializeComponent is still
         // creating elements further down the XAML.
         if (this.AmountSection is not null)
         {
-            this.AmountSection.Visibility = isSelfMade ? Visibility.Collapsed : Visibility.Visible;
+            this.AmountSection.Visibility = isMakeup ? Visibility.Collapsed : Visibility.Visible;
         }
         if (this.MakeupSection is not null)
         {
-            this.MakeupSection.Visibility = isSelfMade ? Visibility.Visible : Visibility.Collapsed;
+            this.MakeupSection.Visibility = isMakeup ? Visibility.Visible : Visibility.Collapsed;
         }
         if (this.ChkStartDate is not null)
         {
-            this.ChkStartDate.Content = isSelfMade ? "补卡日期" : "开始日期";
+            this.ChkStartDate.Content = isMakeup ? "补卡日期" : "开始日期";
         }
     }
 
