@@ -284,12 +284,12 @@ public partial class AttendanceView : UserControl
                         foreach (var o in nextDay)
                         {
                             if (o.Type != "下班") continue;
-                            if (!DateTime.TryParse(o.Time, out var otTime)) continue;
-                            int otMin = otTime.Hour * 60 + otTime.Minute;
+                            if (!DateTime.TryParse(o.Time, out var nextOutTime)) continue;
+                            int nextOutMin = nextOutTime.Hour * 60 + nextOutTime.Minute;
                             // Only next-day clock-outs before the configured work start can belong
                             // to this day's shift. For example, with a 09:00 start, 01:30
                             // qualifies and 10:00 does not.
-                            if (otMin >= workStartMin) continue;
+                            if (nextOutMin >= workStartMin) continue;
                             // This compares the raw time strings as text, which orders them
                             // correctly only when both use the same fixed-width format. Any
                             // next-day clock-in before this clock-out means the clock-out belongs
@@ -298,7 +298,7 @@ public partial class AttendanceView : UserControl
                             if (nextDutyIn) continue;
                             // Minutes from this day's midnight. A 01:30 next-day clock-out becomes
                             // 1440 + 90 = 1530.
-                            int nextOut = 1440 + otMin;
+                            int nextOut = 1440 + nextOutMin;
                             if (checkOutMin == null || nextOut > checkOutMin) checkOutMin = nextOut;
                         }
                     }
@@ -495,24 +495,24 @@ public partial class AttendanceView : UserControl
 
         foreach (var v in vouchers)
         {
-            var f = v.Applicant?.Trim() ?? "";
+            var applicant = v.Applicant?.Trim() ?? "";
             // Vouchers without an applicant are skipped entirely, including their details.
-            if (f.Length == 0) continue;
+            if (applicant.Length == 0) continue;
 
             // 填了调休时长的单据计入已调休，否则加班类单据计入累计加班
             if (!string.IsNullOrWhiteSpace(v.OffTime))
             {
-                var use = ParseOffTimeHours(v.OffTime);
-                offtime[f] = offtime.GetValueOrDefault(f) + use;
-                AddDetail(f, v, "调休", use);
-                if (!string.IsNullOrWhiteSpace(v.Department) && !dept.ContainsKey(f)) dept[f] = v.Department;
+                var offHours = ParseOffTimeHours(v.OffTime);
+                offtime[applicant] = offtime.GetValueOrDefault(applicant) + offHours;
+                AddDetail(applicant, v, "调休", offHours);
+                if (!string.IsNullOrWhiteSpace(v.Department) && !dept.ContainsKey(applicant)) dept[applicant] = v.Department;
             }
             else if (v.Category == "Overtime")
             {
                 var ot = ParseOvertimeHours(v);
-                overtime[f] = overtime.GetValueOrDefault(f) + ot;
-                AddDetail(f, v, "加班", ot);
-                if (!string.IsNullOrWhiteSpace(v.Department) && !dept.ContainsKey(f)) dept[f] = v.Department;
+                overtime[applicant] = overtime.GetValueOrDefault(applicant) + ot;
+                AddDetail(applicant, v, "加班", ot);
+                if (!string.IsNullOrWhiteSpace(v.Department) && !dept.ContainsKey(applicant)) dept[applicant] = v.Department;
             }
         }
 

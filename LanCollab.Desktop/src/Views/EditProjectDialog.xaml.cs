@@ -30,7 +30,7 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
         DataContext = this;
         StageItemsControl.ItemsSource = EditableStages;
         FillBasicInfo();
-        CloneStages();
+        LoadStages();
         RefreshPaths();
     }
 
@@ -48,7 +48,7 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
     /// Adds the project's own ProjectStage instances, not copies. Edits to a stage, including those
     /// made in StageNodesDialog, reach the project even if this dialog is cancelled.
     /// </summary>
-    private void CloneStages()
+    private void LoadStages()
     {
         EditableStages.Clear();
         foreach (var s in _project.Stages)
@@ -64,15 +64,15 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
         // The trailing backslash is trimmed so a root such as "D:\Share\" does not produce a
         // doubled separator.
         string root  = RootFolderBox.Text.Trim().TrimEnd('\\');
-        string pname = ProjectNameBox.Text.Trim();
+        string projectName = ProjectNameBox.Text.Trim();
         // With a blank project name, stages sit directly under the root.
-        string base_ = string.IsNullOrWhiteSpace(pname) ? root : root + "\\" + pname;
+        string projectFolder = string.IsNullOrWhiteSpace(projectName) ? root : root + "\\" + projectName;
         foreach (var s in EditableStages)
         {
             string oldName = s.Name;
             string oldFolder = s.FolderPath;
-            s.FolderPath = base_ + "\\" + (s.Name ?? "").Trim();
-            // A stage with a blank name still gets a path of base_ plus "\", but its tasks are
+            s.FolderPath = projectFolder + "\\" + (s.Name ?? "").Trim();
+            // A stage with a blank name still gets a path of projectFolder plus "\", but its tasks are
             // left untouched.
             if (string.IsNullOrWhiteSpace(oldName)) continue;
 
@@ -80,7 +80,7 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
             {
                 if (string.IsNullOrWhiteSpace(t.FolderPath)) continue;
                 string oldBase = string.IsNullOrWhiteSpace(oldFolder)
-                    ? $"{root}\\{pname}\\{oldName}"
+                    ? $"{root}\\{projectName}\\{oldName}"
                     : oldFolder.TrimEnd('\\');
                 // A task outside this stage's folder keeps its path. The match ignores case and
                 // ends on a path boundary, so a sibling folder sharing the prefix is not taken.
@@ -291,8 +291,8 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
     {
         // A path that cannot be split into a share root and sub-path creates nothing and raises no
         // error.
-        if (Services.FileShareService.Instance.TrySplitRemotePath(absolutePath, out string relRoot, out string sub))
-            Services.FileShareService.Instance.CreateFolderTree(relRoot, sub);
+        if (Services.FileShareService.Instance.TrySplitRemotePath(absolutePath, out string diskRoot, out string relativePath))
+            Services.FileShareService.Instance.CreateFolderTree(diskRoot, relativePath);
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e)

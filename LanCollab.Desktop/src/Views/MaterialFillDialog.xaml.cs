@@ -100,7 +100,7 @@ public partial class MaterialFillDialog : DialogWindowBase
     private void AddDate(string key, string label)
         => AddField(key, label, new DatePicker { SelectedDate = DateTime.Today });
 
-    private string V(string key) => _fields.TryGetValue(key, out var c)
+    private string FieldValue(string key) => _fields.TryGetValue(key, out var c)
         ? c switch
         {
             TextBox tb => tb.Text.Trim(),
@@ -116,7 +116,7 @@ public partial class MaterialFillDialog : DialogWindowBase
         if (t == null) return;
         foreach (var (key, name) in new[] { ("Reason", "事由"), ("Amount", "金额"), ("StartDate", "日期") })
         {
-            if (_fields.ContainsKey(key) && V(key).Length == 0)
+            if (_fields.ContainsKey(key) && FieldValue(key).Length == 0)
             {
                 AppMessageBox.Show(this, $"请填写{name}。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -125,49 +125,49 @@ public partial class MaterialFillDialog : DialogWindowBase
 
         // 时长：加班填写小时数；有起止日期的按天数（含首尾）
         var duration = "";
-        if (double.TryParse(V("OvertimeHours"), out var hours) && hours > 0) duration = $"共 {hours:0.#} 小时";
-        else if (DateTime.TryParse(V("StartDate"), out var s) && DateTime.TryParse(V("EndDate"), out var end))
+        if (double.TryParse(FieldValue("OvertimeHours"), out var hours) && hours > 0) duration = $"共 {hours:0.#} 小时";
+        else if (DateTime.TryParse(FieldValue("StartDate"), out var start) && DateTime.TryParse(FieldValue("EndDate"), out var end))
         {
-            if (end < s)
+            if (end < start)
             {
                 AppMessageBox.Show(this, "结束日期不能早于开始日期。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            duration = $"共 {(end - s).Days + 1} 天";
+            duration = $"共 {(end - start).Days + 1} 天";
         }
 
         var user = AuthService.Instance.CurrentUser;
-        var applicant = _fields.ContainsKey("Applicant") ? V("Applicant") : user?.Name ?? "";
+        var applicant = _fields.ContainsKey("Applicant") ? FieldValue("Applicant") : user?.Name ?? "";
         var chain = AuditorsBox.Text.Split(new[] { ';', '；' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var v = new VoucherItem
         {
             Title = string.IsNullOrWhiteSpace(t.Title) ? t.Name : t.Title,
             Type = VoucherText.CategoryName(t.Category),
             Applicant = applicant,
-            Date = _fields.ContainsKey("Date") ? V("Date") : DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
+            Date = _fields.ContainsKey("Date") ? FieldValue("Date") : DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
             State = "待审核",
-            Amount = V("Amount"),
-            Summary = V("Reason"),
+            Amount = FieldValue("Amount"),
+            Summary = FieldValue("Reason"),
             History = $"{applicant} 提交申请 · {DateTime.Now:MM-dd HH:mm}",
             Auditors = string.Join(";", chain),
             Auditor = chain.FirstOrDefault() ?? "",
             AuditLevel = 1,
             Category = t.Category.ToString(),
             DurationText = duration,
-            Department = V("Department"),
-            StartDate = V("StartDate"),
-            EndDate = V("EndDate"),
-            LeaveType = V("LeaveType"),
-            OvertimeType = V("OvertimeType"),
-            OffTime = V("OffTime"),
-            Destination = V("Destination"),
-            Transport = V("Transport"),
-            Makeup = t.Category == VoucherCategory.Makeup ? V("MakeupKind") + "|" + V("MakeupTime") : "",
-            InvoiceNo = V("InvoiceNo"),
-            Payee = V("Payee"),
-            Account = V("Account"),
-            Bank = V("Bank"),
-            Remark = V("Remark"),
+            Department = FieldValue("Department"),
+            StartDate = FieldValue("StartDate"),
+            EndDate = FieldValue("EndDate"),
+            LeaveType = FieldValue("LeaveType"),
+            OvertimeType = FieldValue("OvertimeType"),
+            OffTime = FieldValue("OffTime"),
+            Destination = FieldValue("Destination"),
+            Transport = FieldValue("Transport"),
+            Makeup = t.Category == VoucherCategory.Makeup ? FieldValue("MakeupKind") + "|" + FieldValue("MakeupTime") : "",
+            InvoiceNo = FieldValue("InvoiceNo"),
+            Payee = FieldValue("Payee"),
+            Account = FieldValue("Account"),
+            Bank = FieldValue("Bank"),
+            Remark = FieldValue("Remark"),
             NeedApplicant = t.NeedApplicant, NeedDate = t.NeedDate, NeedDepartment = t.NeedDepartment,
             NeedReason = t.NeedReason, NeedAmount = t.NeedAmount, NeedInvoiceNo = t.NeedInvoiceNo,
             NeedPayee = t.NeedPayee, NeedAccount = t.NeedAccount, NeedBank = t.NeedBank,

@@ -181,14 +181,14 @@ public partial class MeetingRoomWindow : Window
 
     // ---------------- 接收 ----------------
 
-    private void OnLanAccepted(LanDevice d, MeetingInviteData i)
+    private void OnLanAccepted(LanDevice d, MeetingInviteData invite)
     {
-        if (i.MeetingId == MeetingId) AddSystemLine($"{d.Name} 接受了会议邀请");
+        if (invite.MeetingId == MeetingId) AddSystemLine($"{d.Name} 接受了会议邀请");
     }
 
-    private void OnLanRejected(LanDevice d, MeetingInviteData i)
+    private void OnLanRejected(LanDevice d, MeetingInviteData invite)
     {
-        if (i.MeetingId == MeetingId) AddSystemLine($"{d.Name} 拒绝了会议邀请");
+        if (invite.MeetingId == MeetingId) AddSystemLine($"{d.Name} 拒绝了会议邀请");
     }
 
     private void OnLanEnded(LanDevice d, string meetingId) => Handle(d.Id, d.Name, "meeting_end", meetingId, null);

@@ -116,11 +116,11 @@ public partial class MeetingView : UserControl, INotifyPropertyChanged
         {
                     // Yes stores the meeting locally as the guest's copy, replies with an accept
                     // and opens the room. Any other answer sends a reject.
-                    var ok = AppMessageBox.Show(Window.GetWindow(this),
+                    var answer = AppMessageBox.Show(Window.GetWindow(this),
                         $"{device.Name} 邀请你加入会议：\n\n【{invite.Title}】\n主持人：{invite.Host}\n时间：{invite.Time}\n议程：{invite.Agenda}\n\n是否加入？",
                         "会议邀请", MessageBoxButton.YesNo, MessageBoxImage.Question);
 
-                    if (ok == MessageBoxResult.Yes)
+                    if (answer == MessageBoxResult.Yes)
                     {
                         var meeting = new MeetingItem
                         {
@@ -405,11 +405,11 @@ public partial class MeetingView : UserControl, INotifyPropertyChanged
 
         // The cancel button is shown only to the host or an admin, and only while the meeting is
         // neither ended nor canceled. End_Click checks the same rules again.
-        var isHost = SelectedMeeting != null
+        var canCancel = SelectedMeeting != null
             && (IsMeetingHost() || PermissionService.IsAdmin)
             && SelectedMeeting.State != "已结束"
             && SelectedMeeting.State != "已取消";
-        BtnEndMeeting.Visibility = isHost ? Visibility.Visible : Visibility.Collapsed;
+        BtnEndMeeting.Visibility = canCancel ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void ListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

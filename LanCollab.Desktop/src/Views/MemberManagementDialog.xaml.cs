@@ -263,9 +263,9 @@ namespace LanCollab.Desktop.Views
             // 成员带有账号时，以当前登录账号的身份同步删除服务端账号
             if (!string.IsNullOrWhiteSpace(person.Account))
             {
-                var cu = AuthService.Instance.CurrentUser;
-                if (cu != null && !string.IsNullOrWhiteSpace(cu.Account))
-                    NorvalorApiClient.Instance.DeleteAccountRemote(cu.Account, cu.Password, person.Account);
+                var currentUser = AuthService.Instance.CurrentUser;
+                if (currentUser != null && !string.IsNullOrWhiteSpace(currentUser.Account))
+                    NorvalorApiClient.Instance.DeleteAccountRemote(currentUser.Account, currentUser.Password, person.Account);
             }
             // Save locally whatever the remote call does, so the local list always drops the
             // person.

@@ -237,9 +237,9 @@ public partial class NewProjectDialog : Window, INotifyPropertyChanged
 
     private void CreateRemoteFolder(string absolutePath)
     {
-        // Paths that cannot be split into parent and name are skipped without notice.
-        if (FileShareService.Instance.TrySplitRemotePath(absolutePath, out var parentPath, out var folderName))
-            FileShareService.Instance.CreateFolderTree(parentPath, folderName);
+        // Paths that cannot be split into a disk root and a relative path are skipped without notice.
+        if (FileShareService.Instance.TrySplitRemotePath(absolutePath, out var diskRoot, out var relativePath))
+            FileShareService.Instance.CreateFolderTree(diskRoot, relativePath);
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e)

@@ -237,9 +237,9 @@ public partial class PeopleView : System.Windows.Controls.UserControl
         AppDataService.Instance.People.Remove(item);
         if (!string.IsNullOrWhiteSpace(item.Account))
         {
-            var u = AuthService.Instance.CurrentUser;
-            if (u != null && !string.IsNullOrWhiteSpace(u.Account))
-                _ = NorvalorApiClient.Instance.DeleteAccountRemote(u.Account, u.Password, item.Account);
+            var currentUser = AuthService.Instance.CurrentUser;
+            if (currentUser != null && !string.IsNullOrWhiteSpace(currentUser.Account))
+                _ = NorvalorApiClient.Instance.DeleteAccountRemote(currentUser.Account, currentUser.Password, item.Account);
         }
         AppDataService.Instance.SavePeople();
         RebuildDeptList();

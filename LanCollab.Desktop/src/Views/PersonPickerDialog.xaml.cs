@@ -93,11 +93,11 @@ public partial class PersonPickerDialog : DialogWindowBase
             };
             _allMembers.Add(row);
             _byAccount[displayAccount] = row;
-            const string unk = "未分组";
-            if (!_byDept.TryGetValue(unk, out var list))
+            const string ungroupedKey = "未分组";
+            if (!_byDept.TryGetValue(ungroupedKey, out var list))
             {
                 list = new List<MemberRow>();
-                _byDept[unk] = list;
+                _byDept[ungroupedKey] = list;
             }
             list.Add(row);
         }

@@ -222,13 +222,13 @@ namespace LanCollab.Desktop.Views
 
         private async Task AddRemoteSharedDiskAsync()
         {
-            var host = await NorvalorApiClient.Instance.GetShareConfigAsync();
-            if (host == null || !host.Ok)
+            var hostConfig = await NorvalorApiClient.Instance.GetShareConfigAsync();
+            if (hostConfig == null || !hostConfig.Ok)
             {
                 SharedDiskHint.Text = "读取主机配置失败";
                 return;
             }
-            var hostPaths = host?.HostPaths ?? new List<string>();
+            var hostPaths = hostConfig?.HostPaths ?? new List<string>();
             // The cache is only overwritten when the host returned paths. An empty or failed reply
             // keeps the list from an earlier read.
             if (hostPaths.Count > 0) _hostDriveCache = hostPaths;
@@ -240,17 +240,17 @@ namespace LanCollab.Desktop.Views
             string path = dlg.ResultPath;
 
             // The current list comes from the host's reply just read, not the local SharedDisks.
-            var settings = new List<string>(host.SharedDisks ?? new List<string>());
-            if (string.IsNullOrWhiteSpace(ChatStoreBox.Text)) ChatStoreBox.Text = host.ChatStorePath ?? "";
-            if (string.IsNullOrWhiteSpace(ApprovalStoreBox.Text)) ApprovalStoreBox.Text = host.ApprovalStorePath ?? "";
-            if (string.IsNullOrWhiteSpace(OtherDataBox.Text)) OtherDataBox.Text = host.OtherDataPath ?? "";
+            var disks = new List<string>(hostConfig.SharedDisks ?? new List<string>());
+            if (string.IsNullOrWhiteSpace(ChatStoreBox.Text)) ChatStoreBox.Text = hostConfig.ChatStorePath ?? "";
+            if (string.IsNullOrWhiteSpace(ApprovalStoreBox.Text)) ApprovalStoreBox.Text = hostConfig.ApprovalStorePath ?? "";
+            if (string.IsNullOrWhiteSpace(OtherDataBox.Text)) OtherDataBox.Text = hostConfig.OtherDataPath ?? "";
             // The duplicate check ignores case here too, matching the local-mode add.
-            if (settings.Contains(path, StringComparer.OrdinalIgnoreCase))
+            if (disks.Contains(path, StringComparer.OrdinalIgnoreCase))
             {
                 SharedDiskHint.Text = "该磁盘已在列表中";
                 return;
             }
-            settings.Add(path);
+            disks.Add(path);
 
             var session = AuthService.Instance.CurrentUser;
             if (session == null || string.IsNullOrWhiteSpace(session.Account))
@@ -259,7 +259,7 @@ namespace LanCollab.Desktop.Views
                 return;
             }
 
-            var payload = BuildRemotePayload(settings);
+            var payload = BuildRemotePayload(disks);
             var (ok, msg) = await NorvalorApiClient.Instance.SaveShareConfigAsync(session.Account, session.Password, payload);
             if (!ok)
             {
@@ -283,9 +283,9 @@ namespace LanCollab.Desktop.Views
                     AppMessageBox.Show("当前会话无登录账号，无法保存配置。", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
-                var settings = GetLocalDiskList();
-                settings.Remove(path);
-                var payload = BuildRemotePayload(settings);
+                var disks = GetLocalDiskList();
+                disks.Remove(path);
+                var payload = BuildRemotePayload(disks);
                 var (ok, msg) = await NorvalorApiClient.Instance.SaveShareConfigAsync(session.Account, session.Password, payload);
                 if (!ok)
                 {

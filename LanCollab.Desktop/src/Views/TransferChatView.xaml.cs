@@ -658,10 +658,10 @@ namespace LanCollab.Desktop.Views
                 const int MaxSide = 480;
                 int w = src.PixelWidth;
                 int h = src.PixelHeight;
-                int maxSide = Math.Max(w, h);
+                int longerSide = Math.Max(w, h);
                 // Never scales up. The longer side is capped at 480 pixels. For example, 1920×1080
                 // gives a scale of 0.25 and a 480×270 result, while 300×200 keeps a scale of 1.
-                double scale = MaxSide / (double)Math.Max(maxSide, MaxSide);
+                double scale = MaxSide / (double)Math.Max(longerSide, MaxSide);
                 var trans = new System.Windows.Media.Imaging.TransformedBitmap(src, new ScaleTransform(scale, scale));
                 trans.Freeze();
                 var enc = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 78 };

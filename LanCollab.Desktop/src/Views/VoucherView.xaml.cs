@@ -33,10 +33,10 @@ namespace LanCollab.Desktop.Views
             NewFormBtn.Visibility = _canApply ? Visibility.Visible : Visibility.Collapsed;
             TabPanel.Visibility = _isMyView ? Visibility.Collapsed : Visibility.Visible;
             MineOnlyTip.Visibility = _isMyView ? Visibility.Visible : Visibility.Collapsed;
-            var _auditManage = (!_isMyView && IsCurrentAdmin()) ? Visibility.Visible : Visibility.Collapsed;
-            ExportVouchersBtn.Visibility = _auditManage;
-            ImportVouchersBtn.Visibility = _auditManage;
-            ClearApprovedBtn.Visibility = _auditManage;
+            var adminToolsVisibility = (!_isMyView && IsCurrentAdmin()) ? Visibility.Visible : Visibility.Collapsed;
+            ExportVouchersBtn.Visibility = adminToolsVisibility;
+            ImportVouchersBtn.Visibility = adminToolsVisibility;
+            ClearApprovedBtn.Visibility = adminToolsVisibility;
             if (!AppDataService.Instance.UseRemoteStore)
             {
                 try { ApprovalStoreService.Instance.SyncToLocal(); }
