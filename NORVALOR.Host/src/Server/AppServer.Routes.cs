@@ -1440,10 +1440,10 @@ public partial class AppServer
                 return Results.Text(err, "application/json; charset=utf-8");
             }
             // 账号管理权限校验
-            var denyR = CheckAccountManageAllowed(ctx, body.OperatorAccount);
-            if (denyR != null)
+            var denyReason = CheckAccountManageAllowed(ctx, body.OperatorAccount);
+            if (denyReason != null)
             {
-                string err = Json(new RemoteAuthResponse { Ok = false, Error = denyR });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = denyReason });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
                 if (!auth.Register(body.Name ?? body.Account, body.Account, body.Password, body.Role ?? "成员"))
@@ -1478,19 +1478,18 @@ public partial class AppServer
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
             // 操作者验证（防匿名改账号/提权）
-            var authU = AuthService.Instance;
-            if (!authU.VerifyOnlyWithDetail(body.OperatorAccount ?? "", body.OperatorPassword ?? "").Ok)
+            var auth = AuthService.Instance;
+            if (!auth.VerifyOnlyWithDetail(body.OperatorAccount ?? "", body.OperatorPassword ?? "").Ok)
             {
                 string err = Json(new RemoteAuthResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
                 return Results.Text(err, "application/json; charset=utf-8");
             }
-            var denyU = CheckAccountManageAllowed(ctx, body.OperatorAccount);
-            if (denyU != null)
+            var denyReason = CheckAccountManageAllowed(ctx, body.OperatorAccount);
+            if (denyReason != null)
             {
-                string err = Json(new RemoteAuthResponse { Ok = false, Error = denyU });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = denyReason });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
-                var auth = AuthService.Instance;
                 string accountToUpdate = body.Account;
                 // 账号改名（管理员修改他人账号）
                 if (!string.IsNullOrWhiteSpace(body.NewAccount)
@@ -1545,19 +1544,19 @@ public partial class AppServer
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
             // 操作者验证（防匿名删号）
-            var authD = AuthService.Instance;
-            if (!authD.VerifyOnlyWithDetail(body.OperatorAccount ?? "", body.OperatorPassword ?? "").Ok)
+            var auth = AuthService.Instance;
+            if (!auth.VerifyOnlyWithDetail(body.OperatorAccount ?? "", body.OperatorPassword ?? "").Ok)
             {
                 string err = Json(new RemoteAuthResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
                 return Results.Text(err, "application/json; charset=utf-8");
             }
-            var denyD = CheckAccountManageAllowed(ctx, body.OperatorAccount);
-            if (denyD != null)
+            var denyReason = CheckAccountManageAllowed(ctx, body.OperatorAccount);
+            if (denyReason != null)
             {
-                string err = Json(new RemoteAuthResponse { Ok = false, Error = denyD });
+                string err = Json(new RemoteAuthResponse { Ok = false, Error = denyReason });
                     return Results.Text(err, "application/json; charset=utf-8");
                 }
-                bool ok = authD.DeleteUser(body.Account);
+                bool ok = auth.DeleteUser(body.Account);
                 if (ok)
                 {
                     RecordCloudWrite("account_delete", "accounts", JsonSerializer.Serialize(new
@@ -1731,15 +1730,15 @@ public partial class AppServer
             var body = await ReadJsonAsync<ShareConfigRequest>(ctx);
             if (body == null) return Results.BadRequest(new { ok = false, error = "参数错误" });
             // 操作者验证 + 权限（防匿名改磁盘/共享配置）
-            var authS = AuthService.Instance;
-            if (!authS.VerifyOnlyWithDetail(body.OperatorAccount ?? "", body.OperatorPassword ?? "").Ok)
+            var auth = AuthService.Instance;
+            if (!auth.VerifyOnlyWithDetail(body.OperatorAccount ?? "", body.OperatorPassword ?? "").Ok)
             {
                 string err = Json(new RemoteAuthResponse { Ok = false, Error = "操作者验证失败，请重新登录" });
                 return Results.Text(err, "application/json; charset=utf-8");
             }
 
             var settings = SettingsService.Instance;
-            var opUserInfo = authS.GetUserInfo(body.OperatorAccount ?? "");
+            var opUserInfo = auth.GetUserInfo(body.OperatorAccount ?? "");
             bool isSysAdmin = string.Equals(opUserInfo?.Role, "管理员", StringComparison.OrdinalIgnoreCase);
             if (!isSysAdmin)
             {

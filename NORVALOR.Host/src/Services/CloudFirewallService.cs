@@ -79,9 +79,9 @@ public static class CloudFirewallService
             {
                 foreach (var rule in set.EnumerateArray())
                 {
-                    var protocol = rule.TryGetProperty("Protocol", out var pp) ? pp.GetString() : null;
-                    var rport = rule.TryGetProperty("Port", out var pt) ? pt.GetString() : null;
-                    var action = rule.TryGetProperty("Action", out var pa) ? pa.GetString() : null;
+                    var protocol = rule.TryGetProperty("Protocol", out var protocolEl) ? protocolEl.GetString() : null;
+                    var rport = rule.TryGetProperty("Port", out var portEl) ? portEl.GetString() : null;
+                    var action = rule.TryGetProperty("Action", out var actionEl) ? actionEl.GetString() : null;
                     if (protocol == "TCP" && rport == port.ToString() && action == "ACCEPT")
                         return true;
                 }
