@@ -228,7 +228,7 @@ namespace LanCollab.Desktop.Views
                 SharedDiskHint.Text = "读取主机配置失败";
                 return;
             }
-            var hostPaths = hostConfig?.HostPaths ?? new List<string>();
+            var hostPaths = hostConfig.HostPaths ?? new List<string>();
             // The cache is only overwritten when the host returned paths. An empty or failed reply
             // keeps the list from an earlier read.
             if (hostPaths.Count > 0) _hostDriveCache = hostPaths;

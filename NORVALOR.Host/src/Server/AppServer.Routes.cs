@@ -1587,7 +1587,7 @@ public partial class AppServer
                 }
                 var (hash, salt) = AuthService.HashPasswordStrong(body.NewPassword);
                 auth.UpdatePassword(body.Account, hash, salt);
-                RecordCloudWrite("account_password", "accounts", JsonSerializer.Serialize(new { account = body.Account, salt = salt, passwordHash = hash }));
+                RecordCloudWrite("account_password", "accounts", JsonSerializer.Serialize(new { account = body.Account, salt, passwordHash = hash }));
                 Log?.Invoke("密码已修改  " + body.Account);
                 string resp = Json(new RemoteAuthResponse { Ok = true });
                 return Results.Text(resp, "application/json; charset=utf-8");
