@@ -32,6 +32,7 @@ public partial class MainWindow : Window
             Session.NotifyConnectionChanged(true);
             Session.Whiteboard.Host = uri.Host;
             Session.Whiteboard.Port = uri.Port;
+            Session.Whiteboard.AuthToken = host.AuthToken;
             await Session.Whiteboard.ConnectAsync();
             StatusText.Text = $"已连接 {health.HostName}";
         }

@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using System.Text.Json;
 using NORVALOR.Shared;
 using NORVALOR.Shared.Services;
@@ -32,12 +33,14 @@ public class SharedPagesTests
     }
 
     [Fact]
-    public async Task Whiteboard_draw_reaches_the_other_clients_of_the_room_only()
+    public async Task Whiteboard_needs_a_token_and_a_draw_reaches_the_other_clients_of_the_room_only()
     {
-        using var cloud = new CloudServer();
-        var a = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r1", DeviceId = "A" };
-        var b = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r1", DeviceId = "B" };
-        var other = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r2", DeviceId = "C" };
+        using var cloud = new CloudServer(prepare: d => CloudServer.SeedAdmin(d));
+        var token = await cloud.LoginAsync();
+        await Assert.ThrowsAsync<WebSocketException>(() => new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r1" }.ConnectAsync());
+        var a = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r1", DeviceId = "A", AuthToken = token };
+        var b = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r1", DeviceId = "B", AuthToken = token };
+        var other = new WhiteboardClient { Host = "127.0.0.1", Port = cloud.Port, Room = "r2", DeviceId = "C", AuthToken = token };
         var got = new TaskCompletionSource<WsMessage>();
         var strays = new List<string>();
         b.OnMessage += m => { if (m.Type == "wb-draw") got.TrySetResult(m); };

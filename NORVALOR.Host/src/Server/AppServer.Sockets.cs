@@ -327,6 +327,13 @@ public partial class AppServer
             ctx.Response.StatusCode = 400;
             return;
         }
+        EnsureAuthTokensLoaded();
+        var token = ctx.Request.Query["token"].ToString();
+        if (string.IsNullOrWhiteSpace(token) || !AuthTokens.ContainsKey(token))
+        {
+            ctx.Response.StatusCode = 401;
+            return;
+        }
 
         var room = ctx.Request.Query["room"].ToString();
         if (string.IsNullOrEmpty(room)) room = "default";

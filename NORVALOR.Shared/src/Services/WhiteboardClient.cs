@@ -14,6 +14,8 @@ public class WhiteboardClient
     public string Host { get; set; } = "127.0.0.1";
     public int Port { get; set; } = 8080;
     public string Room { get; set; } = "default";
+    /// <summary>登录后获得的 token，主机据此接受白板连接。</summary>
+    public string? AuthToken { get; set; }
     public string DeviceId { get; set; } = $"{Environment.MachineName}-{Environment.ProcessId}";
 
     private ClientWebSocket? _ws;
@@ -32,8 +34,8 @@ public class WhiteboardClient
         await DisconnectAsync();
         _cts = new CancellationTokenSource();
         _ws = new ClientWebSocket();
-        // The room name is escaped so spaces or ampersands cannot split the query string.
-        var uri = new Uri($"ws://{Host}:{Port}/ws/whiteboard?room={Uri.EscapeDataString(Room)}");
+        // The room name and token are escaped so spaces or ampersands cannot split the query string.
+        var uri = new Uri($"ws://{Host}:{Port}/ws/whiteboard?room={Uri.EscapeDataString(Room)}&token={Uri.EscapeDataString(AuthToken ?? "")}");
         await _ws.ConnectAsync(uri, CancellationToken.None);
         OnConnected?.Invoke();
         // The loop is started without awaiting and gets this socket instance, so a later reconnect
