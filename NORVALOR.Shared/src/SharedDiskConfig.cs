@@ -1,7 +1,7 @@
 namespace NORVALOR.Shared
 {
     /// <summary>
-    /// 共享目录（磁盘）配置：显示名与访问密码（PasswordHasher.Hash(pwd, Salt)），按目录路径查找。
+    /// 共享目录（磁盘）配置：显示名与访问密码（AuthService.HashPasswordStrong 的哈希与盐；旧的 PasswordHasher.Hash(pwd, Salt) 仍可校验），按目录路径查找。
     /// </summary>
     public class SharedDiskConfig
     {

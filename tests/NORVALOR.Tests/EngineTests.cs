@@ -16,7 +16,7 @@ public class EngineTests
         s.SharedDisks = new List<string> { disk };
         s.SetDiskPassword(disk + Path.DirectorySeparatorChar, "p@ss");
         var cfg = s.GetDiskConfig(disk.ToUpperInvariant())!;   // found ignoring case and the trailing separator
-        Assert.Equal(PasswordHasher.Hash("p@ss", cfg.Salt), cfg.PasswordHash, ignoreCase: true);
+        Assert.StartsWith("pbkdf2$", cfg.PasswordHash);   // a slow key derivation, not one SHA-256
         Assert.True(s.DiskHasPassword(disk));
         Assert.True(s.VerifyDiskPassword(disk, "p@ss"));
         Assert.False(s.VerifyDiskPassword(disk, "wrong"));

@@ -164,8 +164,7 @@ public partial class PersonDialog : DialogWindowBase
             Result.Name = name;
             Result.Account = account;
             Result.Role = role;
-            Result.Salt = AuthService.GenerateSalt();
-            Result.PasswordHash = AuthService.HashPassword(PasswordBox.Password, Result.Salt);
+            (Result.PasswordHash, Result.Salt) = AuthService.HashPasswordStrong(PasswordBox.Password);
 
             // The server account is created with the plain password, while only the salted hash is
             // kept on Result. Any failure returns before DialogResult is set, so the dialog stays
@@ -200,8 +199,7 @@ public partial class PersonDialog : DialogWindowBase
             // A new salt and hash are generated only when a new password was typed.
             if (!string.IsNullOrWhiteSpace(PasswordBox.Password))
             {
-                Result.Salt = AuthService.GenerateSalt();
-                Result.PasswordHash = AuthService.HashPassword(PasswordBox.Password, Result.Salt);
+                (Result.PasswordHash, Result.Salt) = AuthService.HashPasswordStrong(PasswordBox.Password);
             }
         }
 

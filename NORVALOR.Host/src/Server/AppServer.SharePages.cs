@@ -37,12 +37,12 @@ namespace NORVALOR.Host.Server
             if (r < 0 || r >= ShareRoots.Count) return "非法路径";
             var diskCfg = LanCollab.Desktop.Services.SettingsService.Instance.GetDiskConfig(ShareRoots[r]);
             // A root with no disk config, or with an empty hash, is open and needs no password.
-            // The hash comparison ignores case, so upper- or lowercase hex hashes both match.
+            // A PBKDF2 hash and an older SHA-256 hex hash both verify; the hex comparison ignores case.
             if (diskCfg == null) return null; // 无配置的根不设限
             if (string.IsNullOrEmpty(diskCfg.PasswordHash)) return null;
             if (string.IsNullOrEmpty(pwd))
                 return "该共享磁盘已设置访问密码，请输入密码";
-            if (!string.Equals(PasswordHasher.Hash(pwd, diskCfg.Salt), diskCfg.PasswordHash, StringComparison.OrdinalIgnoreCase))
+            if (!AuthService.VerifyStoredPassword(pwd, diskCfg.PasswordHash, diskCfg.Salt))
                 return "访问密码错误";
             return null;
         }
