@@ -602,9 +602,9 @@ namespace LanCollab.Desktop.Views
 
         private void SharedDiskMenu_Opened(object sender, RoutedEventArgs e)
         {
-            // In local mode the menu items are never gated by permission; in remote mode they need
-            // the shared-disk permission. Every item also needs a selected entry.
-            bool canEdit = !IsRemoteMode || CanSharedDisks;
+            // In both modes the menu items need the shared-disk permission, as adding a disk does.
+            // Every item also needs a selected entry.
+            bool canEdit = CanSharedDisks;
             bool hasSel = SharedDiskList.SelectedItem is SharedDiskEntry;
             CtxDiskRename.IsEnabled = canEdit && hasSel;
             CtxDiskRemove.IsEnabled = canEdit && hasSel;
