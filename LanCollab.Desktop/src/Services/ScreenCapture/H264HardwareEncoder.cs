@@ -1255,6 +1255,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         private interface ICodecApi
         {
             [PreserveSig] int IsSupported(ref Guid api);
+            [PreserveSig] int IsModifiable(ref Guid api);
             [PreserveSig] int GetParameterRange(ref Guid api, out PropVariant valueMin, out PropVariant valueMax, out PropVariant steppingDelta);
             [PreserveSig] int GetParameterValues(ref Guid api, out IntPtr values, out int valuesCount);
             [PreserveSig] int GetDefaultValue(ref Guid api, out PropVariant value);
@@ -1264,7 +1265,6 @@ namespace LanCollab.Desktop.Services.ScreenCapture
             /// zero.
             /// </summary>
             [PreserveSig] int SetValue(ref Guid api, ref PropVariant value);
-            [PreserveSig] int IsModifiable(ref Guid api);
         }
 
         #endregion
