@@ -23,6 +23,9 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
 
     public ObservableCollection<ProjectStage> EditableStages { get; } = new();
 
+    /// <summary>Puts back the stage and task folder paths as loaded, when the dialog closes unsaved.</summary>
+    private readonly List<Action> _restoreLoadedPaths = new();
+
     public EditProjectDialog(ProjectItem project)
     {
         InitializeComponent();
@@ -46,13 +49,31 @@ public partial class EditProjectDialog : Window, System.ComponentModel.INotifyPr
 
     /// <summary>
     /// Adds the project's own ProjectStage instances, not copies. Edits to a stage, including those
-    /// made in StageNodesDialog, reach the project even if this dialog is cancelled.
+    /// made in StageNodesDialog, reach the project even if this dialog is cancelled; only the folder
+    /// paths that RefreshPaths rewrites are put back then (OnClosed).
     /// </summary>
     private void LoadStages()
     {
         EditableStages.Clear();
         foreach (var s in _project.Stages)
+        {
             EditableStages.Add(s);
+            string stageFolder = s.FolderPath;
+            _restoreLoadedPaths.Add(() => s.FolderPath = stageFolder);
+            foreach (var t in s.Tasks)
+            {
+                string taskFolder = t.FolderPath;
+                _restoreLoadedPaths.Add(() => t.FolderPath = taskFolder);
+            }
+        }
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        // 未保存就关闭：还原 RefreshPaths 在项目自身节点上改写的目录路径
+        if (DialogResult != true)
+            foreach (var restore in _restoreLoadedPaths) restore();
+        base.OnClosed(e);
     }
 
     /// <summary>
