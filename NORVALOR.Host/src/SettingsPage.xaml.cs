@@ -195,21 +195,25 @@ public partial class SettingsPage : UserControl
         service.SharedDisks.Remove(entry.Path);
         service.RemoveDiskConfig(entry.Path);
         service.Save();
-        BuildDiskEntries();
+        _diskEntries.Remove(entry);
         RefreshDiskList();
         SyncDiskChanges();
     }
 
     /// <summary>
-    /// Every context-menu edit goes through this sequence: prune, save, rebuild the rows from
-    /// settings, then sync. That keeps the list showing the stored names and password flags.
+    /// Every context-menu edit goes through this sequence: save, re-read each row's name and
+    /// password flag from settings, then sync. The rows keep the page's unsaved additions and
+    /// removals, and a new folder keeps its name and password; Save_Click prunes the configs.
     /// </summary>
     private void SaveDiskConfigAndSync()
     {
         var service = LanCollab.Desktop.Services.SettingsService.Instance;
-        service.PruneDiskConfigs();
         service.Save();
-        BuildDiskEntries();
+        for (int i = 0; i < _diskEntries.Count; i++)
+        {
+            string path = _diskEntries[i].Path;
+            _diskEntries[i] = new SharedDiskEntry(path, service.GetDiskConfig(path)?.Name ?? "", service.DiskHasPassword(path));
+        }
         RefreshDiskList();
         SyncDiskChanges();
     }
