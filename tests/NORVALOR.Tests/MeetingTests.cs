@@ -64,6 +64,22 @@ public class MeetingTests
             var f = await frame.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(("m1", "h264", 640, 360, true, 7L), (f.MeetingId, f.Codec, f.Width, f.Height, f.IsKeyFrame, f.Seq));
             Assert.Equal(h264, f.Data);
+
+            // A sender that stops after one chunk sends no file_end. Once the watchdog finds it gone
+            // quiet, b closes the half-written file and drops the transfer.
+            var inbox = Directory.CreateTempSubdirectory("lan-in-").FullName;
+            SettingsService.Instance.SharedDisks = [inbox];
+            var half = Path.Combine(inbox, "half.bin");
+            await a.SendToAsync(toB, new NetPacket { Type = "file_meta", Data = JsonSerializer.Serialize(new FileMetaData { FileId = "f1", Name = "half.bin", Size = 6, TotalChunks = 2 }) });
+            while (!b.Transfers.Any()) await Task.Delay(20);
+            await a.SendToAsync(toB, new NetPacket { Type = "file_chunk", Data = JsonSerializer.Serialize(new FileChunkData { FileId = "f1", Index = 0, Base64 = "AAAA" }) });
+            while (b.Transfers.Single().DoneBytes == 0) await Task.Delay(20);
+            b.Devices.Single(d => d.Id == "dev-a").LastSeen = DateTime.Now.AddMinutes(-1);
+            using var watchdogStop = new CancellationTokenSource(500);
+            await (Task)typeof(LanNetworkService).GetMethod("WatchdogLoopAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(b, [watchdogStop.Token])!;
+            Assert.Empty(b.Transfers);
+            using (File.Open(half, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+            SettingsService.Instance.SharedDisks = [];
         }
         finally
         {

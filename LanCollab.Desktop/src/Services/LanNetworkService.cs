@@ -249,6 +249,7 @@ namespace LanCollab.Desktop.Services
                     var exist = Devices.FirstOrDefault(d => d.Id == pkt.FromId);
                     if (exist != null && exist.IsOnline) { exist.IsOnline = false; RaiseOffline(exist); }
                 }
+                ReleaseFileReceives(pkt.FromId);
             }
         }
 
@@ -286,6 +287,7 @@ namespace LanCollab.Desktop.Services
                 foreach (var d in stale)
                 {
                     lock (_devicesLock) { d.IsOnline = false; RaiseOffline(d); }
+                    ReleaseFileReceives(d.Id);
                 }
                 try { await Task.Delay(TimeSpan.FromSeconds(HeartbeatSeconds), ct); } catch { break; }
             }
@@ -556,7 +558,7 @@ namespace LanCollab.Desktop.Services
                     Directory.CreateDirectory(target);
                     var path = Path.GetFullPath(Path.Combine(target, meta.Name));
                     if (!IsInsideFolder(target, path)) return;
-                    var state = new FileReceiveState { Meta = meta, Stream = new FileStream(path, FileMode.Create, FileAccess.Write) };
+                    var state = new FileReceiveState { Meta = meta, FromId = pkt.FromId, Stream = new FileStream(path, FileMode.Create, FileAccess.Write) };
                     _fileReceives[meta.FileId] = state;
                     var task = new TransferTask { FileId = meta.FileId, Name = meta.Name, TotalBytes = meta.Size, IsSend = false, Peer = pkt.FromName, StartedAt = DateTime.Now };
                     RaiseOnUi(() => Transfers.Add(task));
@@ -614,6 +616,21 @@ namespace LanCollab.Desktop.Services
 
                 var task = Transfers.FirstOrDefault(t => t.FileId == end.FileId);
                 if (task != null) RaiseOnUi(() => _ = Task.Delay(3000).ContinueWith(_ => Transfers.Remove(task)));
+            }
+        }
+
+        /// <summary>发送方退出或离线后不会再发 file_end：关闭其未收完的文件并移除传输项。</summary>
+        private void ReleaseFileReceives(string fromId)
+        {
+            lock (_fileLock)
+            {
+                foreach (var (fileId, state) in _fileReceives.Where(r => r.Value.FromId == fromId).ToList())
+                {
+                    try { state.Stream.Dispose(); } catch { }
+                    _fileReceives.Remove(fileId);
+                    var task = Transfers.FirstOrDefault(t => t.FileId == fileId);
+                    if (task != null) RaiseOnUi(() => Transfers.Remove(task));
+                }
             }
         }
 
@@ -742,6 +759,7 @@ namespace LanCollab.Desktop.Services
             public int ReceivedChunks { get; set; }
             public NetPacket? EndPacket { get; set; }
             public FileMetaData Meta { get; set; } = new FileMetaData();
+            public string FromId { get; set; } = "";
         }
     }
 }
