@@ -228,7 +228,8 @@ public partial class SettingsPage : UserControl
         cfg.ShareRoots = settings.SharedDisks.ToList();
         cfg.ShareRoot = cfg.ShareRoots.FirstOrDefault() ?? "";
         ConfigService.Save(cfg);
-        _owner.ApplySettings();
+        // NotifyConfigSynced hands the share roots to the running server. ApplySettings is not
+        // called here: it reloads this page from storage, which would drop its unsaved edits.
         _owner.NotifyConfigSynced();
         _owner.Log($"共享磁盘配置已更新并同步（{settings.SharedDisks.Count} 个）");
     }
