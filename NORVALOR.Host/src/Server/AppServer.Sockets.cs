@@ -184,7 +184,10 @@ public partial class AppServer
     private static string SyncJsonForTable(string table)
     {
         var app = AppDataService.Instance;
-        object? data = table switch
+        object? data = null;
+        // The snapshot is taken under the same OnUi as every table write, so a concurrent save
+        // cannot change a table while it is copied.
+        OnUi(() => data = table switch
         {
             "meetings" => app.Meetings?.ToList(),
             "files" => app.Files?.ToList(),
@@ -199,7 +202,7 @@ public partial class AppServer
             "contacts" => app.Contacts?.ToList(),
             "pcbindings" => LastInstance?.GetBindings() ?? new List<PcBindingItem>(),
             _ => null,
-        };
+        });
         return SyncJson("table", table, data);  // type 固定 "table"，表名放 table
     }
 
@@ -245,6 +248,9 @@ public partial class AppServer
             catch
             {
                 lock (_lock) _syncClients.Remove(t);
+                // A socket still open would keep answering pings, so its client would never
+                // reconnect; aborting it ends HandleSyncWs and the client connects again.
+                try { t.Abort(); } catch { }
                 SyncLog("BROADCAST removed dead ws target");
             }
         }));
