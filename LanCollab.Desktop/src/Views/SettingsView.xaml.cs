@@ -334,7 +334,8 @@ namespace LanCollab.Desktop.Views
             DataModeHint.Text = canEdit
                 ? $"正在从主机 {NorvalorApiClient.Instance.Files.Host} 读取配置…"
                 : "当前登录账号不是管理员，主机共享配置为只读。";
-            ApplyEditPermission(canEdit);
+            // Editing waits for the host config, so a save cannot send an empty list in its place.
+            ApplyEditPermission(false);
 
             // GetShareConfig is synchronous, so it runs on a pool thread. The continuation also
             // runs off the UI thread, which is why every control update below goes through the
@@ -357,6 +358,7 @@ namespace LanCollab.Desktop.Views
                     ChatStoreBox.Text = resp.ChatStorePath ?? "";
                     ApprovalStoreBox.Text = resp.ApprovalStorePath ?? "";
                     OtherDataBox.Text = resp.OtherDataPath ?? "";
+                    ApplyEditPermission(canEdit);
                     SharedDiskHint.Text = $"已从主机读取配置（{disks.Count} 个共享磁盘）";
                 }));
             }, TaskScheduler.Default);
@@ -677,7 +679,12 @@ namespace LanCollab.Desktop.Views
             if (IsRemoteMode)
             {
                 if (!await SaveConfigToHostAsync(GetLocalDiskList()))
+                {
+                    // 同步失败则回滚本地改动
+                    s.SetDiskPassword(entry.Path, "");
+                    s.Save();
                     return;
+                }
                 SharedDiskHint.Text = "已设置访问密码并同步到主机";
             }
             else
@@ -701,13 +708,20 @@ namespace LanCollab.Desktop.Views
 
             // An empty string is how the password is cleared; BuildEntries treats a blank hash as
             // no password.
+            var cfg = s.GetDiskConfig(entry.Path)!;
+            var (oldHash, oldSalt) = (cfg.PasswordHash, cfg.Salt);
             s.SetDiskPassword(entry.Path, "");
             s.Save();
 
             if (IsRemoteMode)
             {
                 if (!await SaveConfigToHostAsync(GetLocalDiskList()))
+                {
+                    // 同步失败则回滚本地改动
+                    (cfg.PasswordHash, cfg.Salt) = (oldHash, oldSalt);
+                    s.Save();
                     return;
+                }
                 SharedDiskHint.Text = "已重置访问密码并同步到主机";
             }
             else
