@@ -43,14 +43,14 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         private static readonly Guid MFT_ENUM_HARDWARE_VENDOR_ID      = new Guid("3AECB0CC-035B-4BCC-8185-2B8D551EF3AF");
         private static readonly Guid MFT_TRANSFORM_CLSID_Attribute    = new Guid("6821C42B-47A4-4E04-B121-474E315A6C0A");
 
-        private static readonly Guid CODECAPI_AVEncVideoForceKeyFrame = new Guid("9EA2D1B2-6C0F-4F4F-86CB-56E922C48623");
+        private static readonly Guid CODECAPI_AVEncVideoForceKeyFrame = new Guid("398C1B98-8353-475A-9EF2-8F265D260345");
 
         // ---------- CODECAPI 补充定义 ----------
-        private static readonly Guid CODECAPI_AVEncCommonLowLatency = new Guid("C4BF8481-0B5A-4C7E-AF21-7D7C9A6E4950");
-        private static readonly Guid CODECAPI_AVEncMPEGGOPSize      = new Guid("2555E1D4-DE24-11D1-BE00-006097C26B4E");
+        private static readonly Guid CODECAPI_AVEncCommonLowLatency = new Guid("9D3ECD55-89E8-490A-970A-0C9548D5A56E");
+        private static readonly Guid CODECAPI_AVEncMPEGGOPSize      = new Guid("95F31B26-95A4-41AA-9303-246A7FC6EEF1");
 
         // ---------- IMFSample attribute GUID ----------
-        private static readonly Guid MFSampleExtension_CleanPoint = new Guid("9F85A4EF-5C47-4A1E-8C9F-8D24B74E8F4E");
+        private static readonly Guid MFSampleExtension_CleanPoint = new Guid("9CDF01D8-A0F0-43BA-B077-EAA06CBD728A");
 
         private const uint MFT_ENUM_FLAG_SYNCMFT    = 0x00000001;
         private const uint MFT_ENUM_FLAG_HARDWARE   = 0x00000004;
@@ -582,7 +582,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
                 // A keyframe is requested before streaming starts, so the first encoded frame is
                 // an IDR that a receiver can start decoding from.
                 ForceKeyFrame();
-                SetCodecProperty(CODECAPI_AVEncCommonLowLatency, 1); // 低延迟模式
+                SetCodecPropertyBool(CODECAPI_AVEncCommonLowLatency, true); // 低延迟模式（BOOL）
                 // The GOP length equals Fps, so a keyframe is requested about once per second.
                 SetCodecProperty(CODECAPI_AVEncMPEGGOPSize, (uint)Fps);
                 // 依次发送 BEGIN_STREAMING → START_OF_STREAM，通知 MFT 开始处理。
@@ -659,7 +659,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
             // The flag is consumed by the next Encode, which marks that input sample as a clean
             // point in addition to the codec-API request.
             _forceKeyPending = true;
-            SetCodecPropertyBool(CODECAPI_AVEncVideoForceKeyFrame, true);
+            SetCodecProperty(CODECAPI_AVEncVideoForceKeyFrame, 1); // VT_UI4，非零即下一帧为关键帧
         }
 
         /// <summary>重建编码器（编码失败后自恢复）。下一帧将重新产生 IDR 首帧，使接收端重置解码管线。</summary>
@@ -708,7 +708,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
             try
             {
                 // 优先走 ICodecApi::SetValue
-                var codecApiIid = new Guid("9012D57E-3C7E-4F62-9E65-33C4A19253F4"); // IID_ICodecAPI
+                var codecApiIid = new Guid("901DB4C7-31CE-41A2-85DC-8FA0BF41B8DA"); // IID_ICodecAPI
                 // The MFT is asked directly for ICodecAPI. On success the returned pointer holds a
                 // reference that the finally block releases.
                 var hrQ = Marshal.QueryInterface(_encoder.NativePointer, in codecApiIid, out IntPtr codecApiPtr);
@@ -1250,7 +1250,7 @@ namespace LanCollab.Desktop.Services.ScreenCapture
         /// position. Reordering these declarations would call the wrong native method.
         /// </summary>
         [ComImport]
-        [Guid("9012D57E-3C7E-4F62-9E65-33C4A19253F4")]
+        [Guid("901DB4C7-31CE-41A2-85DC-8FA0BF41B8DA")]
         [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface ICodecApi
         {
