@@ -18,8 +18,9 @@ public partial class PeopleView : System.Windows.Controls.UserControl
         LoadPeople();
         LanNetworkService.Instance.DeviceOnline += OnDeviceOnline;
         LanNetworkService.Instance.DeviceOffline += OnDeviceOffline;
-        // Devices collection changes also refresh the members list
-        LanNetworkService.Instance.Devices.CollectionChanged += (_, _) => ApplyFilter();
+        // Devices collection changes also refresh the members list. They come from the network
+        // threads, so the refresh is posted to the UI thread.
+        LanNetworkService.Instance.Devices.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(new Action(ApplyFilter));
         AvatarService.Instance.Downloaded += OnAvatarDownloaded;
         Loaded += (_, _) =>
         {
