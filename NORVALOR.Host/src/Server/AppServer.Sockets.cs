@@ -333,9 +333,7 @@ public partial class AppServer
             ctx.Response.StatusCode = 400;
             return;
         }
-        EnsureAuthTokensLoaded();
-        var token = ctx.Request.Query["token"].ToString();
-        if (string.IsNullOrWhiteSpace(token) || !AuthTokens.ContainsKey(token))
+        if (!IsAuthedRequest(ctx))
         {
             ctx.Response.StatusCode = 401;
             return;
